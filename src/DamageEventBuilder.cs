@@ -3,6 +3,7 @@ using UnityEngine;
 using System;
 using System.Collections.Generic;
 using Object = UnityEngine.Object;
+using DeathViz;
 
 /// <summary>
 /// Turns one TakeDamage call on the local player into a telemetry event.

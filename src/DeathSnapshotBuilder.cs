@@ -4,6 +4,8 @@ using BepInEx.Logging;
 using RoR2;
 using RoR2.Projectile;
 using UnityEngine;
+using DeathViz;
+using DeathViz.Tracking;
 
 /// <summary>
 /// Builds the death snapshot stored on RunTelemetry.death and appends a "death" lifecycle event.

@@ -5,6 +5,8 @@ using HarmonyLib; // Required for patching
 using RoR2; // Required for game events
 using RoR2.Projectile; // Required for projectile tracking
 using UnityEngine; // Required for Time
+using DeathViz;
+using DeathViz.Tracking;
 
 [System.Serializable]
 public class KillerInfo

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DeathViz.Telemetry;
-using DeathViz.UI;
 using UnityEngine;
 
 

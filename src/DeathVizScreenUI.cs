@@ -1170,16 +1170,16 @@ public static class DeathVizScreenUI
     {
         switch (symbol)
         {
-            case DeathVizLegendSymbol.Sphere:
-            case DeathVizLegendSymbol.Cone:
-            case DeathVizLegendSymbol.Wedge:
-            case DeathVizLegendSymbol.ArrowHead:
-            case DeathVizLegendSymbol.HalfCylinder:
-            case DeathVizLegendSymbol.SmallUniformBar:
-            case DeathVizLegendSymbol.ReportXBarPair:
-            case DeathVizLegendSymbol.YZBarPair:
-            case DeathVizLegendSymbol.GraphXBarPair:
-            case DeathVizLegendSymbol.ZBarPair:
+            case DeathVizLegendSymbol.Path:
+            case DeathVizLegendSymbol.Projectile:
+            case DeathVizLegendSymbol.Melee:
+            case DeathVizLegendSymbol.BeamCone:
+            case DeathVizLegendSymbol.GroundHit:
+            case DeathVizLegendSymbol.PersistentArea:
+            case DeathVizLegendSymbol.Blast:
+            case DeathVizLegendSymbol.Dot:
+            case DeathVizLegendSymbol.Environment:
+            case DeathVizLegendSymbol.Unknown:
                 return true;
             default:
                 return false;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using RoR2;
 using UnityEngine;
+using DeathViz;
 
 public sealed class SourceLessDamageAttributionTracker
 {

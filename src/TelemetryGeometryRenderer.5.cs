@@ -183,7 +183,8 @@ public partial class TelemetryGeometryRenderer {
             telemetry,
             id,
             track,
-            TryResolveKillingProjectileFallbackStartFromKillerAtDeath);
+            TryResolveKillingProjectileFallbackStartFromKillerAtDeath,
+            false);
     }
 
     private bool TryBuildOneSampleDamageBackedProjectilePath3D(string projectileId, ProjectileTrack track, out List<Vector3> points) {
@@ -203,7 +204,8 @@ public partial class TelemetryGeometryRenderer {
             projectileId,
             track,
             TryResolveKillingProjectileFallbackStartFromKillerAtDeath,
-            out Vector3 start)) {
+            out Vector3 start,
+            false)) {
             // When no spawn position resolves, the single sample is used as the start.
             start = VizUtil.Vec3(latest.pos);
         }
@@ -222,7 +224,7 @@ public partial class TelemetryGeometryRenderer {
 
     private bool TryGetProjectileImpactForOneSamplePath3D(string projectileId, ProjectileTrack track, out Vector3 end) {
         end = Vector3.zero;
-        if (DeathVizProjectilePathResolver.TryGetProjectileImpactWorldPosition(telemetry, projectileId, track, out end)) {
+        if (DeathVizProjectilePathResolver.TryGetProjectileImpactWorldPosition(telemetry, projectileId, track, out end, false)) {
             return true;
         }
 
@@ -283,7 +285,8 @@ public partial class TelemetryGeometryRenderer {
             projectileId,
             track,
             TryResolveKillingProjectileFallbackStartFromKillerAtDeath,
-            out pos);
+            out pos,
+            false);
     }
 
     private bool TryGetKillingProjectileFallbackEndWorldPosition(string projectileId, ProjectileTrack track, out Vector3 pos) {
@@ -291,7 +294,8 @@ public partial class TelemetryGeometryRenderer {
             telemetry,
             projectileId,
             track,
-            out pos);
+            out pos,
+            false);
     }
 
     private GameObject DrawProjectileSpawn(string id, ProjectileTrack track) {
@@ -494,7 +498,8 @@ public partial class TelemetryGeometryRenderer {
                 telemetry,
                 kv.Key,
                 track,
-                TryResolveKillingProjectileReplayFallbackStart3D);
+                TryResolveKillingProjectileReplayFallbackStart3D,
+                false);
             bool oneSampleDamageProjectileCanReplay = ShouldCreateOneSampleDamageBackedProjectileReplay3D(kv.Key, track);
             // A projectile gets replay state if either the normal replay path or the one-sample
             // damage path can animate it.

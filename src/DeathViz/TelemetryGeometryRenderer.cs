@@ -1,13 +1,7 @@
-namespace DeathViz
-{
     using System;
     using System.Collections.Generic;
     using TMPro;
     using UnityEngine;
-    using DeathViz.Utilities;
-    using DeathViz.Models;
-    using DeathViz.Replay;
-    using DeathViz.Resolvers;
 
     public partial class TelemetryGeometryRenderer
     {
@@ -1022,4 +1016,3 @@ namespace DeathViz
 
         private readonly List<ProjectileReplay3DState> projectileReplay3DStates = new List<ProjectileReplay3DState>();
     }
-}

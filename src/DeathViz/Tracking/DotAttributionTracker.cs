@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DeathViz.Models;
-using DeathViz.Services;
-using DeathViz.Telemetry;
 using RoR2;
 using RoR2.Projectile;
 using UnityEngine;

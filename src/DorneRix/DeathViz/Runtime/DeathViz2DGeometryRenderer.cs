@@ -1,11 +1,8 @@
-using DorneRix.DeathViz.Models;
 using RoR2;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace DorneRix.DeathViz.Runtime
-{
     public sealed partial class DeathViz2DGeometryRenderer
     {
         private void RegisterActiveReplayHoverTargets()
@@ -333,7 +330,7 @@ namespace DorneRix.DeathViz.Runtime
                 killerId,
                 timeline.WindowStartTime,
                 cursorT,
-                minWorldDistance: 0f
+                yOffset: 0f
             );
             SetLinePositions(killerActiveTrail, ProjectWorldPoints(worldPoints));
         }
@@ -383,7 +380,7 @@ namespace DorneRix.DeathViz.Runtime
                     state.enemyId,
                     timeline.WindowStartTime,
                     cursorT,
-                    minWorldDistance: 0f
+                    yOffset: 0f
                 );
 
                 var projectedPoints = ProjectWorldPoints(worldPoints);
@@ -423,7 +420,7 @@ namespace DorneRix.DeathViz.Runtime
                 telemetry,
                 timeline.WindowStartTime,
                 cursorT,
-                minWorldDistance: 0f
+                yOffset: 0f
             );
             SetLinePositions(line, ProjectWorldPoints(worldPoints));
         }
@@ -883,4 +880,3 @@ namespace DorneRix.DeathViz.Runtime
             }
         }
     }
-}
