@@ -134,6 +134,7 @@ public class Plugin : BaseUnityPlugin
     {
         Instance = this;
         Logger.LogInfo("DeathViz loaded! BUILD_ATTRIBUTION_PIPELINE_03");
+        DeathVizVisualConfig.Bind(Config);
 
         new Harmony("com.user1.deathviz").PatchAll();
 
