@@ -24,7 +24,7 @@ public static class DamageEventIdentity
     {
         private readonly Slot slot;
         private readonly Capture previous;
-        public readonly string id = Guid.NewGuid().ToString("N");
+        public readonly string id;
         private bool disposed;
 
         public Capture(Slot slot)
@@ -33,6 +33,9 @@ public static class DamageEventIdentity
             // Captures nest: a DamageInfo re-entering TakeDamage keeps the outer capture to
             // restore on dispose.
             previous = slot.active;
+            // A DamageInfo keeps its id across TakeDamage calls, so a hit arriving twice matches
+            // the event it already produced.
+            id = previous != null ? previous.id : string.IsNullOrEmpty(slot.completedId) ? Guid.NewGuid().ToString("N") : slot.completedId;
             slot.active = this;
         }
 

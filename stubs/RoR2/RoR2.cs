@@ -47,6 +47,8 @@ namespace RoR2
         public float health = 100f;
         public float shield;
         public float barrier;
+        // The game's god mode: every hit is absorbed.
+        public bool godMode;
         public float fullHealth { get; set; } = 100f;
         public float fullShield { get; set; }
 
@@ -60,7 +62,7 @@ namespace RoR2
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void TakeDamage(DamageInfo damageInfo)
         {
-            if (damageInfo == null || damageInfo.rejected || !alive) return;
+            if (damageInfo == null || damageInfo.rejected || !alive || godMode) return;
             float amount = damageInfo.damage;
             if (!(amount > 0f)) return;
 
