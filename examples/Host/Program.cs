@@ -50,5 +50,6 @@ public static class Program
         Console.WriteLine("  candidates: " + string.Join(", ", ((JArray)death["candidates"]).Select(c => c["attacker_type"] + "/" + c["hit_kind"])));
         foreach (string file in Directory.GetFiles(Path.Combine(root, "plugins", "DeathViz", "RoR2DB")))
             Console.WriteLine("Registry file: " + file);
+        Console.WriteLine("Config file: " + Path.Combine(BepInEx.Paths.ConfigPath, "com.user1.deathviz.cfg"));
     }
 }
