@@ -602,6 +602,12 @@ public static class DeathVizScreenUI
         if (root != null && canvas != null)
             return;
 
+        // Pooled entries were children of a previous root and went with it.
+        images.Clear();
+        texts.Clear();
+        proceduralLegendCircles.Clear();
+        proceduralLegendGeometries.Clear();
+
         root = new GameObject("DeathViz_ScreenUI");
         // DontDestroyOnLoad keeps the canvas and all pooled children across scene changes, so
         // pools are built once rather than per scene.

@@ -51,5 +51,7 @@ public static class Program
         foreach (string file in Directory.GetFiles(Path.Combine(root, "plugins", "DeathViz", "RoR2DB")))
             Console.WriteLine("Registry file: " + file);
         Console.WriteLine("Config file: " + Path.Combine(BepInEx.Paths.ConfigPath, "com.user1.deathviz.cfg"));
+
+        Replay.Show();
     }
 }
