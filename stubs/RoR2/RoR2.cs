@@ -192,11 +192,6 @@ namespace RoR2
             if (user != null && !localUsersList.Contains(user)) localUsersList.Add(user);
         }
 
-        public static void RemoveUser(LocalUser user)
-        {
-            localUsersList.Remove(user);
-        }
-
         public static void ClearUsers()
         {
             localUsersList.Clear();
@@ -392,10 +387,6 @@ namespace RoR2
         }
 
         // Host side: add a body prefab to the catalog.
-        public static void RegisterBodyPrefab(GameObject prefab)
-        {
-            if (prefab != null && !bodyPrefabs.Contains(prefab)) bodyPrefabs.Add(prefab);
-        }
     }
 
     public class RoR2Application : MonoBehaviour

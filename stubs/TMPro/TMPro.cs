@@ -39,7 +39,6 @@ namespace TMPro
 
         public Color32 faceColor { get; set; } = (Color32)Color.white;
         public Color32 outlineColor { get; set; } = (Color32)Color.black;
-        public float outlineWidth { get; set; }
 
         // A new font drops the per-text materials, so fontSharedMaterial is the font's material again.
         public TMP_FontAsset font
@@ -150,27 +149,14 @@ namespace TMPro
 
     // Horizontal flags (1..32) combined with vertical flags (256..8192).
     public enum TextAlignmentOptions
-    {
-        TopLeft = 257, Top = 258, TopRight = 260, TopJustified = 264,
-        Left = 513, Center = 514, Right = 516, Justified = 520,
-        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028,
-        BaselineLeft = 2049, Baseline = 2050, BaselineRight = 2052,
-        MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100,
-        CaplineLeft = 8193, Capline = 8194, CaplineRight = 8196,
-    }
+    { TopLeft = 257, Left = 513, Center = 514 }
 
-    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
+    public enum TextOverflowModes { Overflow = 0 }
 
     [Flags]
     public enum FontStyles
-    {
-        Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32,
-        Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512,
-    }
+    { Normal = 0 }
 
     public enum FontWeight
-    {
-        Thin = 100, ExtraLight = 200, Light = 300, Regular = 400, Medium = 500, SemiBold = 600, Bold = 700,
-        Heavy = 800, Black = 900,
-    }
+    { Regular = 400, Medium = 500 }
 }

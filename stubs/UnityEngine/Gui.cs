@@ -263,8 +263,8 @@ namespace UnityEngine
         public void Use() => type = EventType.Used;
     }
 
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12 }
-    public enum FontStyle { Normal = 0, Bold = 1, Italic = 2, BoldAndItalic = 3 }
-    public enum TextClipping { Overflow = 0, Clip = 1 }
-    public enum ScaleMode { StretchToFill = 0, ScaleAndCrop = 1, ScaleToFit = 2 }
+    public enum EventType { MouseDown = 0, MouseUp = 1, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12 }
+    public enum FontStyle { Normal = 0, Bold = 1, BoldAndItalic = 3 }
+    public enum TextClipping { Clip = 1 }
+    public enum ScaleMode { ScaleToFit = 2 }
 }

@@ -525,7 +525,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isActiveAndEnabled => isEnabled && !destroyed && gameObject != null && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -729,8 +728,6 @@ namespace UnityEngine
             }
         }
 
-        public int GetSiblingIndex() => parentRef != null ? parentRef.children.IndexOf(this) : 0;
-
         private void SetSiblingIndex(int index)
         {
             if (parentRef == null) return;
@@ -740,7 +737,6 @@ namespace UnityEngine
         }
 
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         private static float Div(float a, float b) => b == 0f ? 0f : a / b;
 
@@ -757,8 +753,6 @@ namespace UnityEngine
             return new Vector3(Div(v.x, localScl.x), Div(v.y, localScl.y), Div(v.z, localScl.z));
         }
 
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
 
@@ -846,7 +840,6 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
 
         public Bounds bounds
         {
@@ -1130,7 +1123,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static int frameCount { get; internal set; }
-        public static float realtimeSinceStartup => (float)Clock.Elapsed.TotalSeconds;
 
         public static float timeScale
         {
@@ -1277,9 +1269,7 @@ namespace UnityEngine
     // No level geometry exists here, so every cast and overlap finds nothing.
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
 
@@ -1331,32 +1321,15 @@ namespace UnityEngine
         public Transform transform => collider != null ? collider.transform : null;
     }
 
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
-    public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
+    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1 }
+    public enum CursorLockMode { None = 0, Locked = 1 }
     public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
 
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
     public enum KeyCode
-    {
-        None = 0,
-        Backspace = 8, Tab = 9, Clear = 12, Return = 13, Pause = 19, Escape = 27, Space = 32,
-        Quote = 39, Comma = 44, Minus = 45, Period = 46, Slash = 47,
-        Alpha0 = 48, Alpha1 = 49, Alpha2 = 50, Alpha3 = 51, Alpha4 = 52, Alpha5 = 53, Alpha6 = 54, Alpha7 = 55, Alpha8 = 56, Alpha9 = 57,
-        Semicolon = 59, Equals = 61, LeftBracket = 91, Backslash = 92, RightBracket = 93, BackQuote = 96,
-        A = 97, B = 98, C = 99, D = 100, E = 101, F = 102, G = 103, H = 104, I = 105, J = 106, K = 107, L = 108, M = 109,
-        N = 110, O = 111, P = 112, Q = 113, R = 114, S = 115, T = 116, U = 117, V = 118, W = 119, X = 120, Y = 121, Z = 122,
-        Delete = 127,
-        Keypad0 = 256, Keypad1 = 257, Keypad2 = 258, Keypad3 = 259, Keypad4 = 260, Keypad5 = 261, Keypad6 = 262, Keypad7 = 263, Keypad8 = 264, Keypad9 = 265,
-        KeypadPeriod = 266, KeypadDivide = 267, KeypadMultiply = 268, KeypadMinus = 269, KeypadPlus = 270, KeypadEnter = 271, KeypadEquals = 272,
-        UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276,
-        Insert = 277, Home = 278, End = 279, PageUp = 280, PageDown = 281,
-        F1 = 282, F2 = 283, F3 = 284, F4 = 285, F5 = 286, F6 = 287, F7 = 288, F8 = 289, F9 = 290, F10 = 291, F11 = 292, F12 = 293,
-        Numlock = 300, CapsLock = 301, ScrollLock = 302,
-        RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308,
-        Mouse0 = 323, Mouse1 = 324, Mouse2 = 325, Mouse3 = 326, Mouse4 = 327, Mouse5 = 328, Mouse6 = 329,
-    }
+    { None = 0, Escape = 27, A = 97, D = 100, E = 101, G = 103, L = 108, Q = 113, R = 114, S = 115, W = 119, X = 120, UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276, Home = 278, End = 279, F1 = 282, F5 = 286, F9 = 290, RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308, Mouse0 = 323, Mouse6 = 329 }
 
     // The engine's part, for the example and the tests: one call runs one frame; the Press/Release/Scroll/
     // Move calls stage input for the next Tick.
@@ -1524,10 +1497,8 @@ namespace UnityEngine
 
         public static void PressMouseButton(int button) => PressKey(Input.MouseKey(button));
         public static void ReleaseMouseButton(int button) => ReleaseKey(Input.MouseKey(button));
-        public static void TapMouseButton(int button) => TapKey(Input.MouseKey(button));
 
         // Screen pixels, origin bottom-left.
-        public static void SetMousePosition(Vector3 position) => Input.mousePosition = position;
 
         // Wheel notches: mouseScrollDelta.y = wheel, GetAxis("Mouse ScrollWheel") = wheel * 0.1.
         public static void Scroll(float wheel) => stagedWheel += wheel;
@@ -1589,7 +1560,6 @@ namespace UnityEngine.SceneManagement
 
         public int handle { get; }
         public string name { get; }
-        public bool isLoaded => handle != 0;
 
         public bool IsValid() => handle != 0;
 

@@ -153,7 +153,7 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Simple }
 
         private Sprite m_Sprite;
 
@@ -215,14 +215,12 @@ namespace UnityEngine.UI
         private readonly List<int> m_Indices = new List<int>();
 
         public int currentVertCount => m_Positions.Count;
-        public int currentIndexCount => m_Indices.Count;
 
         // Host side read-back: vertex i is Positions[i]/Colors[i]/UVs[i]; Indices holds 3 entries per triangle.
         public IReadOnlyList<Vector3> Positions => m_Positions;
         public IReadOnlyList<Color32> Colors => m_Colors;
         public IReadOnlyList<Vector2> UVs => m_UVs;
         public IReadOnlyList<int> Indices => m_Indices;
-        public int TriangleCount => m_Indices.Count / 3;
 
         public void Clear()
         {
@@ -249,11 +247,10 @@ namespace UnityEngine.UI
 
     public class CanvasScaler : UnityEngine.EventSystems.UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ConstantPixelSize }
 
         public ScaleMode uiScaleMode { get; set; } = ScaleMode.ConstantPixelSize;
         public float scaleFactor { get; set; } = 1f;
-        public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
     }
 
     public class GraphicRaycaster : UnityEngine.EventSystems.UIBehaviour
