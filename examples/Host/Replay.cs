@@ -58,13 +58,13 @@ public static class Replay
         Console.WriteLine("F1 again: replay open = " + (FreeCamera() != null) + ", time scale " + Time.timeScale + ", replay objects left " + ReplayObjects().Count);
     }
 
-    private static void Tap(KeyCode key, int frames)
+    public static void Tap(KeyCode key, int frames = 2)
     {
         EngineLoop.TapKey(key);
         Game.Tick(frames);
     }
 
-    private static void Hold(KeyCode key, float seconds)
+    public static void Hold(KeyCode key, float seconds)
     {
         EngineLoop.PressKey(key);
         Game.Seconds(seconds);
@@ -72,14 +72,19 @@ public static class Replay
         Game.Tick(1);
     }
 
-    private static Camera FreeCamera() => UnityEngine.Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.name == "DeathViz_FreeCamera");
+    public static Camera FreeCamera() => UnityEngine.Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.name == "DeathViz_FreeCamera");
 
     private static string CursorText() => ScreenTexts().FirstOrDefault(t => t.StartsWith("Cursor:")) ?? "(no timeline)";
 
     // Screen texts in drawing order (timeline, control bar, legend, analysis); the hover tooltip is its own label.
-    private static List<string> ScreenTexts()
+    public static List<string> ScreenTexts()
     {
         return UnityEngine.Object.FindObjectsOfType<TextMeshProUGUI>().Where(t => t.name.StartsWith("DeathViz_UI_Text")).Select(t => t.text).ToList();
+    }
+
+    public static string Tooltip()
+    {
+        return UnityEngine.Object.FindObjectsOfType<TextMeshProUGUI>().FirstOrDefault(t => t.name == "DeathViz_3D_TMPHoverTooltip")?.text;
     }
 
     private static List<GameObject> ReplayObjects()
@@ -95,8 +100,7 @@ public static class Replay
         List<string> texts = ScreenTexts();
         Console.WriteLine(key + ": " + (withObjects ? "screen texts: " : "new screen texts: ") + string.Join(" | ", texts.Where(t => withObjects || !shownTexts.Contains(t))));
         shownTexts = texts;
-        TextMeshProUGUI tooltip = UnityEngine.Object.FindObjectsOfType<TextMeshProUGUI>().FirstOrDefault(t => t.name == "DeathViz_3D_TMPHoverTooltip");
-        Console.WriteLine("  tooltip at the reticle: " + (tooltip != null ? tooltip.text.Replace("\n", " / ") : "(none)"));
+        Console.WriteLine("  tooltip at the reticle: " + (Tooltip()?.Replace("\n", " / ") ?? "(none)"));
         if (!withObjects) return;
         List<GameObject> objects = ReplayObjects();
         foreach (GameObject go in objects.Where(g => g.activeInHierarchy))

@@ -5,6 +5,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.Rendering.PostProcessing;
 using Xunit;
+using static Replay;
 
 // The 3D death replay as the user opens it with F1 on the game's run report, one test per job, then the rules
 // the jobs rest on.
@@ -403,20 +404,6 @@ public class ReplayTests : PluginTest
         }
     }
 
-    private static void Tap(KeyCode key, int frames = 2)
-    {
-        EngineLoop.TapKey(key);
-        Game.Tick(frames);
-    }
-
-    private static void Hold(KeyCode key, float seconds)
-    {
-        EngineLoop.PressKey(key);
-        Game.Seconds(seconds);
-        EngineLoop.ReleaseKey(key);
-        Game.Tick(1);
-    }
-
     // Holds the key half a second, lets the camera come to rest and returns how far it went.
     private static Vector3 Move(KeyCode key)
     {
@@ -439,18 +426,6 @@ public class ReplayTests : PluginTest
         Game.Tick(30);
         EngineLoop.ReleaseMouseButton(1);
         Game.Tick(1);
-    }
-
-    private static Camera FreeCamera() => UnityEngine.Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.name == "DeathViz_FreeCamera");
-
-    private static List<string> ScreenTexts()
-    {
-        return UnityEngine.Object.FindObjectsOfType<TextMeshProUGUI>().Where(t => t.name.StartsWith("DeathViz_UI_Text")).Select(t => t.text).ToList();
-    }
-
-    private static string Tooltip()
-    {
-        return UnityEngine.Object.FindObjectsOfType<TextMeshProUGUI>().FirstOrDefault(t => t.name == "DeathViz_3D_TMPHoverTooltip")?.text;
     }
 
     private static IEnumerable<GameObject> FindAll(System.Func<string, bool> name) => Resources.FindObjectsOfTypeAll<GameObject>().Where(o => name(o.name));
