@@ -61,18 +61,9 @@ namespace UnityEngine
         public GUISkin()
         {
             label = new GUIStyle { name = "label", wordWrap = true };
-            box = new GUIStyle { name = "box" };
-            button = new GUIStyle { name = "button" };
-            textField = new GUIStyle { name = "textfield" };
-            window = new GUIStyle { name = "window" };
         }
 
-        public Font font { get; set; }
         public GUIStyle label { get; set; }
-        public GUIStyle box { get; set; }
-        public GUIStyle button { get; set; }
-        public GUIStyle textField { get; set; }
-        public GUIStyle window { get; set; }
     }
 
     public sealed class GUIStyleState
@@ -255,7 +246,6 @@ namespace UnityEngine
         public KeyCode keyCode { get; set; }
         public int button { get; set; }
         public Vector2 mousePosition { get; set; }
-        public Vector2 delta { get; set; }
         public bool shift { get; set; }
         public bool control { get; set; }
         public bool alt { get; set; }

@@ -1412,7 +1412,7 @@ namespace UnityEngine
                 if (key >= KeyCode.Mouse0 && key <= KeyCode.Mouse6) events.Add(new Event(EventType.MouseUp) { button = key - KeyCode.Mouse0 });
                 else events.Add(new Event(EventType.KeyUp) { keyCode = key });
             }
-            if (Input.wheel != 0f) events.Add(new Event(EventType.ScrollWheel) { delta = new Vector2(0f, -Input.wheel) });
+            if (Input.wheel != 0f) events.Add(new Event(EventType.ScrollWheel));
             events.Add(new Event(EventType.Repaint));
 
             List<MonoBehaviour> handlers = Behaviours.FindAll(b => !b.destroyed && Messages.Has(b, "OnGUI"));
