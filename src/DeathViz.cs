@@ -169,6 +169,7 @@ public class Plugin : BaseUnityPlugin
         deathVizController.ForceExit(Logger);
         deathVizController.Reset();
         session.Reset();
+        stageTransitionPending = false;
         perceptionTracker.Reset();
         dotAttributionTracker.Reset();
         sourceLessDamageTracker.Reset();

@@ -60,6 +60,25 @@ public class RunTests : PluginTest
     }
 
     [Fact]
+    public void QuittingToTheMenuMidStageStartsTheNextRunOnItsFirstStage()
+    {
+        CharacterBody player = StartWithPlayer();
+        Game.Seconds(0.5f);
+        Object.Destroy(player.gameObject);
+        Game.Seconds(0.5f);
+
+        Game.StartRun();
+        player = Game.SpawnPlayer(Vector3.zero);
+        CharacterBody golem = Game.SpawnMonster("Golem", new Vector3(0f, 0f, 4f));
+        Game.Seconds(0.5f);
+        Game.Melee(golem, player, 5000f);
+
+        JObject death = ReadTelemetry(Assert.Single(TelemetryFiles()));
+        Assert.Equal(1, (int)death["stage"]);
+        Assert.DoesNotContain(death["events"], e => (string)e["type"] == "stage_transition");
+    }
+
+    [Fact]
     public void AfterOnDisableTheGamesEventsReachThePluginNoMore()
     {
         CharacterBody player = StartWithPlayer();
