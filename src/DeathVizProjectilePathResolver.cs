@@ -604,7 +604,7 @@ public static class DeathVizProjectilePathResolver
             if (track != null && track.samples != null && track.samples.Count > 0)
             {
                 ProjectileSample last = track.samples[track.samples.Count - 1];
-                if (last != null)
+                if (last != null && HasValidVec3(last.pos))
                 {
                     pos = VizUtil.Vec3(last.pos);
                     return true;
