@@ -634,11 +634,24 @@ public static class DeathVizProjectileReplayResolver
 
         if (track == null) return false;
 
-        if (track.samples != null && track.samples.Count > 0)
+        ProjectileSample firstSample = null;
+        ProjectileSample lastSample = null;
+        if (track.samples != null)
+        {
+            for (int i = 0; i < track.samples.Count; i++)
+            {
+                if (track.samples[i] == null) continue;
+                if (firstSample == null) firstSample = track.samples[i];
+                lastSample = track.samples[i];
+            }
+        }
+
+        if (track.samples != null && track.samples.Count > 0 &&
+            (firstSample != null || (track.first_seen_t >= 0f && track.last_seen_t >= 0f)))
         {
             // Known seen times take priority over sample times; negative means unknown.
-            actualStart = track.first_seen_t >= 0f ? track.first_seen_t : track.samples[0].t;
-            actualEnd = track.last_seen_t >= 0f ? track.last_seen_t : track.samples[track.samples.Count - 1].t;
+            actualStart = track.first_seen_t >= 0f ? track.first_seen_t : firstSample.t;
+            actualEnd = track.last_seen_t >= 0f ? track.last_seen_t : lastSample.t;
             return true;
         }
 
