@@ -279,7 +279,7 @@ public class PerceptionTracker
             snapshot.state_summary = BuildStateSummary(snapshot.body_state, snapshot.weapon_state, snapshot.aim_state);
 
             // Only the killer's id is compared here; the killer flag is set when the ids match.
-            if (telemetry.death != null && snapshot.id == telemetry.death.killer.id)
+            if (telemetry.death != null && telemetry.death.killer != null && snapshot.id == telemetry.death.killer.id)
                 snapshot.is_killer = true;
 
             PopulatePerceptionSummary(telemetry, snapshot);
@@ -361,7 +361,7 @@ public class PerceptionTracker
             snapshot.aim_state = latestSample.aim_state ?? "";
             snapshot.state_summary = latestSample.state_summary ?? "";
 
-            if (snapshot.id == telemetry.death.killer.id)
+            if (telemetry.death.killer != null && snapshot.id == telemetry.death.killer.id)
                 snapshot.is_killer = true;
 
             PopulatePerceptionSummary(telemetry, snapshot);
