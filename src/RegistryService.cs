@@ -28,6 +28,10 @@ public class RegistryService
     private readonly HashSet<string> importedRunIds =
         new HashSet<string>(StringComparer.Ordinal);
 
+    private bool enemyRegistryLoadFailed;
+
+    private bool attackRegistryLoadFailed;
+
     private const string DevBackupRegistryEnvironmentVariable = "ROR2MOD_DEV_REGISTRY_ROOT";
 
     private string TelemetryFolder =>
@@ -110,17 +114,25 @@ public class RegistryService
                 .ToList()
         };
 
-        File.WriteAllText(
-            EnemyRegistryPath,
-            JsonConvert.SerializeObject(enemyFile, Formatting.Indented)
-        );
+        // A registry file that failed to load is left untouched on disk so its contents are kept.
+        if (!enemyRegistryLoadFailed)
+            File.WriteAllText(
+                EnemyRegistryPath,
+                JsonConvert.SerializeObject(enemyFile, Formatting.Indented)
+            );
+        else
+            logger?.LogWarning("Enemy registry not written because it failed to load.");
 
-        File.WriteAllText(
-            AttackRegistryPath,
-            JsonConvert.SerializeObject(attackFile, Formatting.Indented)
-        );
+        if (!attackRegistryLoadFailed)
+            File.WriteAllText(
+                AttackRegistryPath,
+                JsonConvert.SerializeObject(attackFile, Formatting.Indented)
+            );
+        else
+            logger?.LogWarning("Attack registry not written because it failed to load.");
 
-        MirrorRegistryToDevBackup(logger);
+        if (!enemyRegistryLoadFailed && !attackRegistryLoadFailed)
+            MirrorRegistryToDevBackup(logger);
 
         logger.LogInfo(
             $"Registry saved. enemies={enemyFile.enemies.Count}, attacks={attackFile.attacks.Count}"
@@ -1001,6 +1013,8 @@ public class RegistryService
 
     private void LoadEnemyRegistry(ManualLogSource logger)
     {
+        enemyRegistryLoadFailed = false;
+
         if (!File.Exists(EnemyRegistryPath))
             return;
 
@@ -1025,13 +1039,16 @@ public class RegistryService
         catch (Exception ex)
         {
             // If an exception occurs mid-file, any entries added before the failure stay loaded;
-            // the next Save will then write back only those entries.
+            // the file on disk is not overwritten by Save.
+            enemyRegistryLoadFailed = true;
             logger.LogWarning("Failed to load enemy registry: " + ex.Message);
         }
     }
 
     private void LoadAttackRegistry(ManualLogSource logger)
     {
+        attackRegistryLoadFailed = false;
+
         if (!File.Exists(AttackRegistryPath))
             return;
 
@@ -1053,6 +1070,7 @@ public class RegistryService
         }
         catch (Exception ex)
         {
+            attackRegistryLoadFailed = true;
             logger.LogWarning("Failed to load attack registry: " + ex.Message);
         }
     }

@@ -246,8 +246,11 @@ public class RegistryTests : PluginTest
 
         Assert.Contains("[Warning:DeathViz] Failed to load enemy registry: ", Log);
         Assert.Contains("[Warning:DeathViz] Failed to load attack registry: ", Log);
-        Assert.Contains("Registry saved. enemies=1, attacks=1", Log);
-        Assert.Equal(2, (int)Attack("LEMURIAN_BODY_NAME")["times_observed"]);
+        Assert.Contains("[Warning:DeathViz] Enemy registry not written because it failed to load.", Log);
+        Assert.Contains("[Warning:DeathViz] Attack registry not written because it failed to load.", Log);
+        Assert.Equal("{ \"enemies\": [ {", File.ReadAllText(Path.Combine(RegistryFolder, "enemy_registry.json")));
+        Assert.Equal("not json", File.ReadAllText(Path.Combine(RegistryFolder, "attack_registry.json")));
+        Assert.Single(TelemetryFiles());
     }
 
     private RegistryService LoadedRegistry()
