@@ -44,6 +44,7 @@ public static class ScreenLabelLayout
         var sorted = new List<Item>(labels);
         sorted.Sort((a, b) =>
         {
+            if (a == null || b == null) return (a == null ? 1 : 0) - (b == null ? 1 : 0);
             int c = b.priority.CompareTo(a.priority);
             if (c != 0) return c;
             // Ties go to the lower order value, which keeps placement stable from frame to frame
@@ -94,6 +95,7 @@ public static class ScreenLabelLayout
         var sorted = new List<Item>(labels);
         sorted.Sort((a, b) =>
         {
+            if (a == null || b == null) return (a == null ? 1 : 0) - (b == null ? 1 : 0);
             int c = b.priority.CompareTo(a.priority);
             if (c != 0) return c;
             return a.order.CompareTo(b.order);
