@@ -836,7 +836,7 @@ using UnityEngine;
                 var bestScore = float.MinValue;
                 // Only cameras that render layer 31 are considered. If none does, null is returned
                 // and widths are left as they were.
-                var requiredLayerMask = 1 << 31;
+                var requiredLayerMask = 1 << DeathVizEnvironmentFilter.DeathVizOverlayLayer;
 
                 for (var i = 0; i < cameras.Length; i++)
                 {

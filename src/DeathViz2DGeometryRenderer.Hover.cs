@@ -659,7 +659,7 @@ public sealed partial class DeathViz2DGeometryRenderer
         int mask = ~0;
         // All layers are tested except layer 31 and the "UI" layer, when that layer exists.
         // Trigger colliders are ignored as well.
-        mask &= ~(1 << 31);
+        mask &= ~(1 << DeathVizEnvironmentFilter.DeathVizOverlayLayer);
         int uiLayer = LayerMask.NameToLayer("UI");
         if (uiLayer >= 0)
             mask &= ~(1 << uiLayer);

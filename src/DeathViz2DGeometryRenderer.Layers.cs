@@ -239,7 +239,7 @@ public sealed partial class DeathViz2DGeometryRenderer
         projection=new DeathViz2DProjection(overlayY);
 
         root=new GameObject("DeathViz2D_Geometry");
-        root.layer=31;
+        root.layer=DeathVizEnvironmentFilter.DeathVizOverlayLayer;
 
         root.transform.SetParent(parent.transform,false);
 
@@ -468,7 +468,7 @@ public sealed partial class DeathViz2DGeometryRenderer
 
     private void CreateLayer(string key,string name) {
         GameObject layer=new GameObject(name);
-        layer.layer=31;
+        layer.layer=DeathVizEnvironmentFilter.DeathVizOverlayLayer;
         layer.transform.SetParent(root.transform,false);
 
         layerRoots[key]=layer;

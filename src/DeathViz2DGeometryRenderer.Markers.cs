@@ -470,7 +470,7 @@ public sealed partial class DeathViz2DGeometryRenderer
         color = DeathVizVisualConfig.ApplyConfiguredColorByName(name, color);
 
         GameObject markerObject = new GameObject(name);
-        markerObject.layer = 31;
+        markerObject.layer = DeathVizEnvironmentFilter.DeathVizOverlayLayer;
         markerObject.transform.SetParent(parent.transform, true);
         markerObject.transform.position = ApplyDeterministic2DOverlayDepth(parent, name, position);
         markerObject.transform.rotation = GetFlatShapeRotation2D(direction);

@@ -753,7 +753,7 @@ public sealed partial class DeathViz2DGeometryRenderer
         GameObject markerObject = GameObject.CreatePrimitive(PrimitiveType.Quad);
         markerObject.name = name;
         // All overlay geometry goes on layer 31, the same layer the lines use.
-        markerObject.layer = 31;
+        markerObject.layer = DeathVizEnvironmentFilter.DeathVizOverlayLayer;
         markerObject.transform.SetParent(parent.transform, true);
         markerObject.transform.position = ApplyDeterministic2DOverlayDepth(parent, name, position);
         markerObject.transform.localScale = Vector3.one * scale;
@@ -787,7 +787,7 @@ public sealed partial class DeathViz2DGeometryRenderer
 
         GameObject markerObject = GameObject.CreatePrimitive(primitiveType);
         markerObject.name = name;
-        markerObject.layer = 31;
+        markerObject.layer = DeathVizEnvironmentFilter.DeathVizOverlayLayer;
         markerObject.transform.SetParent(parent.transform, true);
         markerObject.transform.position = ApplyDeterministic2DOverlayDepth(parent, name, position);
         markerObject.transform.localScale = Vector3.one * scale;
@@ -845,7 +845,7 @@ public sealed partial class DeathViz2DGeometryRenderer
         color = DeathVizVisualConfig.ApplyConfiguredColorByName(name, color);
 
         GameObject lineObject = new GameObject(name);
-        lineObject.layer = 31;
+        lineObject.layer = DeathVizEnvironmentFilter.DeathVizOverlayLayer;
         // The parent is attached with local space kept, but the line itself uses world-space
         // positions, so the parent transform does not move the points.
         lineObject.transform.SetParent(parent.transform, false);

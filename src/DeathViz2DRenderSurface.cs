@@ -71,14 +71,14 @@ public sealed class DeathViz2DRenderSurface
         root = new GameObject("DeathViz2D_Root");
         // Layer 31 is reserved for the overlay; it is added to the camera's culling mask and
         // removed from the collision mask.
-        root.layer = 31;
+        root.layer = DeathVizEnvironmentFilter.DeathVizOverlayLayer;
         // Survives scene loads so the view is not destroyed while the replay is open.
         Object.DontDestroyOnLoad(root);
 
         Camera sourceCamera = cameraSettingsSource != null ? cameraSettingsSource : Camera.main;
 
         cameraObject = new GameObject("DeathViz2D_TopDownCamera");
-        cameraObject.layer = 31;
+        cameraObject.layer = DeathVizEnvironmentFilter.DeathVizOverlayLayer;
         cameraObject.transform.SetParent(root.transform, false);
         camera = cameraObject.AddComponent<Camera>();
 
@@ -348,7 +348,7 @@ public sealed class DeathViz2DRenderSurface
     public void ApplyOverlayLayerRecursive()
     {
         if (root == null) return;
-        SetLayerRecursive(root, 31);
+        SetLayerRecursive(root, DeathVizEnvironmentFilter.DeathVizOverlayLayer);
     }
 
     public void HandleInput(Rect textureRect)
@@ -374,7 +374,7 @@ public sealed class DeathViz2DRenderSurface
         if (sourceCamera != null)
         {
             // Keeps the game's visible layers and always adds the overlay layer.
-            camera.cullingMask = sourceCamera.cullingMask | (1 << 31);
+            camera.cullingMask = sourceCamera.cullingMask | (1 << DeathVizEnvironmentFilter.DeathVizOverlayLayer);
         }
         else
         {
@@ -384,7 +384,7 @@ public sealed class DeathViz2DRenderSurface
         int uiLayer = LayerMask.NameToLayer("UI");
         // UI is excluded so game HUD elements do not appear in the top-down view.
         if (uiLayer >= 0) camera.cullingMask &= ~(1 << uiLayer);
-        camera.cullingMask |= 1 << 31;
+        camera.cullingMask |= 1 << DeathVizEnvironmentFilter.DeathVizOverlayLayer;
     }
 
     private void HandleZoom(Rect textureRect)
@@ -561,7 +561,7 @@ public sealed class DeathViz2DRenderSurface
     {
         int mask = camera != null ? camera.cullingMask : ~0;
         // Overlay, UI and Ignore Raycast layers never block the camera.
-        mask &= ~(1 << 31);
+        mask &= ~(1 << DeathVizEnvironmentFilter.DeathVizOverlayLayer);
 
         int uiLayer = LayerMask.NameToLayer("UI");
         if (uiLayer >= 0) mask &= ~(1 << uiLayer);

@@ -218,7 +218,7 @@ public sealed class DeathViz2DSceneFilter : MonoBehaviour
                 continue;
 
             // Preserve RoR2's visible/pickup indicator layer.
-            if (r.gameObject.layer == 31)
+            if (r.gameObject.layer == DeathVizEnvironmentFilter.DeathVizOverlayLayer)
                 continue;
 
             if (ShouldHideRenderer(r))
@@ -258,7 +258,7 @@ public sealed class DeathViz2DSceneFilter : MonoBehaviour
             if (p == null || p.gameObject == null || !p.enabled)
                 continue;
 
-            if (p.gameObject.layer == 31)
+            if (p.gameObject.layer == DeathVizEnvironmentFilter.DeathVizOverlayLayer)
                 continue;
 
             // Only enabled projectors get past the check above, so the saved state is always true.
@@ -278,7 +278,7 @@ public sealed class DeathViz2DSceneFilter : MonoBehaviour
             if (light.shadows == LightShadows.None)
                 continue;
 
-            if (light.gameObject.layer == 31)
+            if (light.gameObject.layer == DeathVizEnvironmentFilter.DeathVizOverlayLayer)
                 continue;
 
             suppressedShadowLights.Add(light);

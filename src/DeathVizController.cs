@@ -296,7 +296,7 @@ public class DeathVizController
         geometryRenderer.BuildFromTelemetry(telemetry, registryService, input, logger);
         // Layer 31 is the dedicated Death Replay render layer named above. SetLayerUiMode(false)
         // has just configured the camera for it.
-        geometryRenderer.SetRenderLayerRecursive(31);
+        geometryRenderer.SetRenderLayerRecursive(DeathVizEnvironmentFilter.DeathVizOverlayLayer);
         geometryRenderer.SetEnemyRoleOverlaysVisible(false); // W47: 3D starts with role overlays hidden until grayscale is toggled.
         // Anything left from the 2D panel is cleared when switching into 3D.
         panel2D.Clear();
