@@ -674,7 +674,7 @@
                 sourceObject = playerActiveTrail3D.gameObject,
                 sourceLine = playerActiveTrail3D,
                 pathPoints = DeathVizTooltipGeometry.GetLinePoints(playerActiveTrail3D),
-                pathRadiusPixels = 11f,
+                pathRadiusPixels = DeathViz3DStyle.HoverTooltipPathRadiusPx,
                 icon = playerIcon
             });
         }
@@ -716,7 +716,7 @@
                 sourceObject = killerActiveTrail3D.gameObject,
                 sourceLine = killerActiveTrail3D,
                 pathPoints = DeathVizTooltipGeometry.GetLinePoints(killerActiveTrail3D),
-                pathRadiusPixels = 11f,
+                pathRadiusPixels = DeathViz3DStyle.HoverTooltipPathRadiusPx,
                 icon = killerIcon
             });
         }
@@ -737,7 +737,7 @@
                 Texture2D projectileIcon =
                     DeathVizRuntimeEnemyIconResolver.ResolveFromProjectile(state.track);
 
-                string projectileClusterTooltip =
+                string endTooltip =
                     DeathVizProjectileTextPolicy.BuildProjectileReplayEndTooltip(
                         state.track,
                         telemetry,
@@ -756,13 +756,13 @@
                     targets.Add(new DeathVizReplayHoverTarget
                     {
                         layerKey = "ProjectilePath",
-                        text = projectileClusterTooltip,
+                        text = endTooltip,
                         worldPos = state.cone.transform.position,
                         color = state.color,
                         sourceObject = state.cone,
                         projectileId = state.id,
                         projectileTrack = state.track,
-                        radiusPixels = 20f,
+                        radiusPixels = DeathViz3DStyle.HoverTooltipConeRadiusPx,
                         icon = projectileIcon
                     });
                 }
@@ -784,7 +784,7 @@
                         projectileId = state.id,
                         projectileTrack = state.track,
                         pathPoints = DeathVizTooltipGeometry.GetLinePoints(state.activeTrail),
-                        pathRadiusPixels = 11f,
+                        pathRadiusPixels = DeathViz3DStyle.HoverTooltipPathRadiusPx,
                         icon = projectileIcon
                     });
                 }
@@ -988,10 +988,10 @@
                 this.projectileTrack = projectileTrack;
                 // Zero or negative radii fall back to 18 px for points and 11 px for paths; world
                 // radius is clamped to zero or more.
-                this.radiusPixels = radiusPixels > 0f ? radiusPixels : 18f;
+                this.radiusPixels = radiusPixels > 0f ? radiusPixels : DeathViz3DStyle.HoverTooltipMarkerRadiusPx;
                 this.worldRadius = Mathf.Max(0f, worldRadius);
                 this.pathPoints = pathPoints;
-                this.pathRadiusPixels = pathRadiusPixels > 0f ? pathRadiusPixels : 11f;
+                this.pathRadiusPixels = pathRadiusPixels > 0f ? pathRadiusPixels : DeathViz3DStyle.HoverTooltipPathRadiusPx;
                 this.icon = icon;
             }
         }

@@ -33,7 +33,7 @@ public partial class TelemetryGeometryRenderer
         if (layerControls.ShouldShowAnyTags)
         {
             GUIStyle style = UIAssets.CreateGeometryLabelStyle();
-            style.fontSize = 16;
+            style.fontSize = DeathViz3DStyle.WorldLabelFontSize;
             style.normal.textColor = Color.white;
             style.richText = true;
             style.clipping = TextClipping.Clip;
@@ -112,10 +112,10 @@ public partial class TelemetryGeometryRenderer
 
         bool showImpactDistance = !string.IsNullOrWhiteSpace(deathSummary.impactDistance);
 
-        float panelWidth = 360f;
+        float panelWidth = DeathViz3DStyle.DeathAnalysisPanelWidth;
         // The impact-distance row takes 22 px. Without it, the panel is 202 instead of 224 px
         // high, and the last divider moves up from 159 to 137.
-        float panelHeight = 224f - (showImpactDistance ? 0f : 22f);
+        float panelHeight = DeathViz3DStyle.DeathAnalysisPanelHeight - (showImpactDistance ? 0f : 22f);
         float margin = 20f;
         float contentPadding = 15f;
 
@@ -180,8 +180,8 @@ public partial class TelemetryGeometryRenderer
     void DrawCenterHoverReticle()
     {
         Vector2 center = ScreenToGuiPoint(GetTooltipFocusScreenPoint());
-        float outerSize = 8f;
-        float innerSize = 4f;
+        float outerSize = DeathViz3DStyle.HoverTooltipReticleOuterSize;
+        float innerSize = DeathViz3DStyle.HoverTooltipReticleInnerSize;
 
         Rect outerRect = new Rect(center.x - (outerSize * 0.5f), center.y - (outerSize * 0.5f), outerSize, outerSize);
         Rect innerRect = new Rect(center.x - (innerSize * 0.5f), center.y - (innerSize * 0.5f), innerSize, innerSize);
@@ -229,14 +229,14 @@ public partial class TelemetryGeometryRenderer
         Vector2 focusScreen = ScreenToGuiPoint(GetTooltipFocusScreenPoint());
 
         GUIStyle tooltipStyle = UIAssets.CreateGeometryLabelStyle();
-        tooltipStyle.fontSize = 14;
+        tooltipStyle.fontSize = DeathViz3DStyle.HoverTooltipFontSize;
         tooltipStyle.richText = true;
         tooltipStyle.wordWrap = true;
         tooltipStyle.normal.textColor = DeathViz3DStyle.HoverTooltipTextColor;
 
         GUIContent content = new GUIContent(tooltipText);
         bool showIcon = hovered.icon != null;
-        float padding = 8f;
+        float padding = DeathViz3DStyle.HoverTooltipPadding;
         float iconSize = showIcon ? 52f : 0f;
         float iconGap = showIcon ? 10f : 0f;
         float iconBlockWidth = iconSize + iconGap;
@@ -244,23 +244,23 @@ public partial class TelemetryGeometryRenderer
         // Width is clamped between 180 and 420 plus the icon block. For example, 100 px of text
         // with no icon gives 116, which becomes 180. With an icon, the upper limit grows by 62 so
         // the text column keeps 420 px.
-        float width = Mathf.Clamp(contentWidth + iconBlockWidth + (padding * 2f), 180f, 420f + iconBlockWidth);
+        float width = Mathf.Clamp(contentWidth + iconBlockWidth + (padding * 2f), DeathViz3DStyle.HoverTooltipMinWidth, DeathViz3DStyle.HoverTooltipMaxWidth + iconBlockWidth);
         // The text column never drops below 40 px, so CalcHeight always gets a usable width.
         float textAvailableWidth = Mathf.Max(40f, width - iconBlockWidth - (padding * 2f));
         float textHeight = tooltipStyle.CalcHeight(content, textAvailableWidth);
         float contentHeight = showIcon ? Mathf.Max(textHeight, iconSize) : textHeight;
         float height = contentHeight + (padding * 2f);
 
-        float panelX = focusScreen.x + 18f;
-        float panelY = focusScreen.y + 18f;
+        float panelX = focusScreen.x + DeathViz3DStyle.HoverTooltipOffsetX;
+        float panelY = focusScreen.y + DeathViz3DStyle.HoverTooltipOffsetY;
 
         // The tooltip normally sits 18 px below-right of the centre. It flips to the other side of
         // the centre only on the axis that would run past the 8 px screen margin.
         if (panelX + width > Screen.width - 8f)
-            panelX = focusScreen.x - width - 18f;
+            panelX = focusScreen.x - width - DeathViz3DStyle.HoverTooltipOffsetX;
 
         if (panelY + height > Screen.height - 8f)
-            panelY = focusScreen.y - height - 18f;
+            panelY = focusScreen.y - height - DeathViz3DStyle.HoverTooltipOffsetY;
 
         // The final clamp keeps the tooltip inside the 8 px margin even after flipping. If the
         // tooltip is wider than the screen, the upper bound falls below 8 and Mathf.Clamp returns
@@ -443,7 +443,7 @@ public partial class TelemetryGeometryRenderer
 
         // The 6 px hover tolerance applies to paths, world-radius circles and renderer bounds.
         // Plain points use radiusPixels instead, or 18 px when that is not set.
-        float maxDistance = 6f;
+        float maxDistance = DeathViz3DStyle.HoverTooltipGeometryPaddingPx;
         float bestDistance;
         float bestDepth;
 
@@ -505,7 +505,7 @@ public partial class TelemetryGeometryRenderer
             return false;
 
         float pointDistance = Vector2.Distance(focusScreen, new Vector2(pointProjected.x, pointProjected.y));
-        float maxPixels = radiusPixels > 0f ? radiusPixels : 18f;
+        float maxPixels = radiusPixels > 0f ? radiusPixels : DeathViz3DStyle.HoverTooltipMarkerRadiusPx;
         if (pointDistance > maxPixels)
             return false;
 
@@ -697,8 +697,7 @@ public partial class TelemetryGeometryRenderer
             return false;
 
         Vector3 cameraPosition = camera.transform.position;
-        Vector3 worldPoint = worldPos;
-        Vector3 direction = worldPoint - cameraPosition;
+        Vector3 direction = worldPos - cameraPosition;
         float distance = direction.magnitude;
 
         // A point within 0.05 units of the camera is treated as visible, because the direction
@@ -739,7 +738,7 @@ public partial class TelemetryGeometryRenderer
         if (item == null || !item.visible)
             return;
 
-        int fontSize = style != null ? style.fontSize : 16;
+        int fontSize = style != null ? style.fontSize : DeathViz3DStyle.WorldLabelFontSize;
 
         // Rich text is stripped first and the text is escaped later. Label text therefore always
         // renders literally, wrapped only in the single colour tag built below.
@@ -748,7 +747,7 @@ public partial class TelemetryGeometryRenderer
 
         // The shadow is the same text offset by 1 px down-right and drawn first, so it sits behind
         // the coloured label.
-        Rect shadowRect = new Rect(item.rect.x + 1f, item.rect.y + 1f, item.rect.width, item.rect.height);
+        Rect shadowRect = new Rect(item.rect.x + DeathViz3DStyle.WorldLabelShadowOffsetX, item.rect.y + DeathViz3DStyle.WorldLabelShadowOffsetY, item.rect.width, item.rect.height);
         DeathVizScreenUI.GeometryLabel(shadowRect, labelText, fontSize, DeathViz3DStyle.WorldLabelShadowColor, TextAlignmentOptions.TopLeft);
         DeathVizScreenUI.GeometryLabel(item.rect, BuildTmpColoredLabel3D(labelText, labelColor), fontSize, Color.white, TextAlignmentOptions.TopLeft);
     }

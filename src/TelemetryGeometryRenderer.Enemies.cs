@@ -61,7 +61,7 @@ public partial class TelemetryGeometryRenderer
 
             // The marker stays null, so this tooltip is anchored only to the lifted world position
             // and has no source object.
-            Vector3 p = VizUtil.Vec3(enemy.pos) + Vector3.up * AttackReplay3DPulsePostSeconds;
+            Vector3 p = VizUtil.Vec3(enemy.pos) + Vector3.up * DeathVizProjectilePathResolver.EnemyPathVerticalOffset;
             GameObject marker = null;
 
             string label = DeathVizLabelFormatter.FormatEnemyRoleLabel(prefix, enemy, registryService, true);
@@ -415,7 +415,7 @@ public partial class TelemetryGeometryRenderer
             if (!TryGetReplayWindowEnemyStartPosition(
                     telemetry,
                     enemy.id,
-                    AttackReplay3DPulsePostSeconds,
+                    DeathVizProjectilePathResolver.EnemyPathVerticalOffset,
                     out Vector3 previewStartPosition))
             {
                 continue;
@@ -431,7 +431,7 @@ public partial class TelemetryGeometryRenderer
                 continue;
             }
 
-            Vector3 previewEndPosition = VizUtil.Vec3(enemy.pos) + Vector3.up * AttackReplay3DPulsePostSeconds;
+            Vector3 previewEndPosition = VizUtil.Vec3(enemy.pos) + Vector3.up * DeathVizProjectilePathResolver.EnemyPathVerticalOffset;
             // Both ends are snapped to the replay start position and to the snapshot position,
             // lifted by the same offset as the path points, so the smoothed line meets the markers
             // exactly.
@@ -480,7 +480,7 @@ public partial class TelemetryGeometryRenderer
                 0f,
                 pathLine,
                 smoothedPoints,
-                11f,
+                DeathViz3DStyle.HoverTooltipPathRadiusPx,
                 icon);
 
             string label = DeathVizLabelFormatter.FormatEnemyRoleLabel(prefix, enemy, registryService, true);
@@ -632,7 +632,7 @@ public partial class TelemetryGeometryRenderer
                 state.enemyId,
                 replayTimeline.WindowStartTime,
                 cursorT,
-                AttackReplay3DPulsePostSeconds);
+                DeathVizProjectilePathResolver.EnemyPathVerticalOffset);
 
             if (trail == null || trail.Count == 0)
             {
@@ -749,7 +749,7 @@ public partial class TelemetryGeometryRenderer
                     worldPos = state.activeMarker.transform.position,
                     color = state.color,
                     sourceObject = state.activeMarker,
-                    radiusPixels = 18f,
+                    radiusPixels = DeathViz3DStyle.HoverTooltipMarkerRadiusPx,
                     icon = icon
                 });
             }
@@ -769,7 +769,7 @@ public partial class TelemetryGeometryRenderer
                     sourceObject = state.activeTrail.gameObject,
                     sourceLine = state.activeTrail,
                     pathPoints = DeathVizTooltipGeometry.GetLinePoints(state.activeTrail),
-                    pathRadiusPixels = 11f,
+                    pathRadiusPixels = DeathViz3DStyle.HoverTooltipPathRadiusPx,
                     icon = icon
                 });
             }
@@ -818,7 +818,7 @@ public partial class TelemetryGeometryRenderer
                 continue;
 
             Vector3 p = VizUtil.Vec3(sample.pos);
-            p.y += AttackReplay3DPulsePostSeconds;
+            p.y += DeathVizProjectilePathResolver.EnemyPathVerticalOffset;
             rawPoints.Add(p);
 
             if (p.x < minX) minX = p.x;
@@ -842,7 +842,7 @@ public partial class TelemetryGeometryRenderer
             return false;
         }
 
-        smoothedPoints = VisualPathSmoother.SmoothForSingleLine(rawPoints, 8, 18f);
+        smoothedPoints = VisualPathSmoother.SmoothForSingleLine(rawPoints, TelemetryConstants.VisualPathSmoothingSamplesPerSegment, TelemetryConstants.VisualPathSmoothingMaxSegmentDistance);
         // Smoothing must still leave at least two points, or the path is treated as missing.
         return smoothedPoints != null && smoothedPoints.Count >= 2;
     }
@@ -908,12 +908,12 @@ public partial class TelemetryGeometryRenderer
             float lift = 1.30f;
             pos.y += lift;
 
-            Color planeColor = DeathViz3DStyle.DeathCandidateColor;
+            Color candidateColor = DeathViz3DStyle.DeathCandidateColor;
             GameObject marker = geometry.CreateMarker(
                 string.Format("DeathCandidate_{0}_{1}", i, candidate.attacker_id),
                 pos,
-                0.113322f,
-                planeColor);
+                DeathViz3DStyle.DeathCandidateMarkerScale,
+                candidateColor);
 
             string label = DeathVizLabelFormatter.FormatCandidateLabel(candidate, registryService);
             Texture2D icon = DeathVizRuntimeEnemyIconResolver.ResolveDeathCandidate(candidate);
@@ -922,7 +922,7 @@ public partial class TelemetryGeometryRenderer
                 "DeathCandidates",
                 label,
                 pos,
-                planeColor,
+                candidateColor,
                 marker,
                 null,
                 null,
@@ -932,7 +932,7 @@ public partial class TelemetryGeometryRenderer
                 0f,
                 icon);
 
-            AddLabel("DeathCandidates", label, pos + Vector3.up * 0.42f, planeColor);
+            AddLabel("DeathCandidates", label, pos + Vector3.up * 0.42f, candidateColor);
             drawn++;
         }
 
@@ -1075,9 +1075,7 @@ public partial class TelemetryGeometryRenderer
         // Screen space has y growing upward while GUI space has it growing downward, so y is
         // flipped.
         float y = Screen.height - screenPos.y;
-        const float labelMaxWidth = 560f;
-        const float labelStackStep = 24f;
-        Rect anchorRect = CreateScreenLabelRect(x, y, text, style, labelMaxWidth, labelStackStep);
+        Rect anchorRect = CreateScreenLabelRect(x, y, text, style, DeathViz3DStyle.WorldLabelWidth, DeathViz3DStyle.WorldLabelHeight);
 
         screenLabels.Add(new ScreenLabelLayout.Item
         {

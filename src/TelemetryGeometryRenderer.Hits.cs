@@ -405,23 +405,23 @@ public partial class TelemetryGeometryRenderer
     {
         // Killing blows always get the largest marker, whatever the hit kind.
         if (killingBlow)
-            return 0.219978f;
+            return DeathViz3DStyle.KillingHitMarkerScale;
 
         switch (NormalizeHitKind(hitKind))
         {
             case "beam_or_cone":
             case "hitscan":
-                return 0.126654f;
+                return DeathViz3DStyle.BeamConeHitMarkerScale;
             case "aoe_ground":
             case "persistent_area":
             case "aoe_blast":
-                return 0.139986f;
+                return DeathViz3DStyle.AoeHitMarkerScale;
             case "dot":
-                return 0.113322f;
+                return DeathViz3DStyle.DotHitMarkerScale;
             case "environment":
-                return 0.113322f;
+                return DeathViz3DStyle.EnvironmentHitMarkerScale;
             default:
-                return 0.139986f;
+                return DeathViz3DStyle.GenericHitSphereScale;
         }
     }
 
@@ -456,7 +456,7 @@ public partial class TelemetryGeometryRenderer
 
         // This fallback is used when the event has no radius or a radius of 0.01 or less. It gives
         // 1.6665 for a killing blow and 1.3332 otherwise.
-        return e != null && e.is_killing_blow ? 1.6665f : 1.3332f;
+        return e != null && e.is_killing_blow ? DeathViz3DStyle.KillingBlastAoeRadius : DeathViz3DStyle.BlastAoeRadius;
     }
 
     private Vector3 GetPersistentAreaCenter3D(TelemetryEvent e, Vector3 fallbackCenter)
@@ -523,7 +523,7 @@ public partial class TelemetryGeometryRenderer
                 return g.CreateCubeMarker(
                     string.Format("{0}_{1}", detailTag, index),
                     markerPos,
-                    e != null && e.is_killing_blow ? 0.239976f : 0.17331599f,
+                    e != null && e.is_killing_blow ? DeathViz3DStyle.KillingMeleeHitCubeScale : DeathViz3DStyle.MeleeHitCubeScale,
                     color);
 
             case "beam_or_cone":
@@ -578,7 +578,7 @@ public partial class TelemetryGeometryRenderer
                     0f,
                     null,
                     BuildHorizontalRingTooltipPoints(aoeTooltipCenter, aoeRadius),
-                    11f,
+                    DeathViz3DStyle.HoverTooltipPathRadiusPx,
                     aoeHoverIcon,
                     0f);
 
@@ -607,7 +607,7 @@ public partial class TelemetryGeometryRenderer
                     blastCenter,
                     blastRadius,
                     color,
-                    0.045f);
+                    DeathViz3DStyle.AoeBlastSphereStaticAlpha);
 
                 if (blastSphere != null)
                 {
@@ -637,9 +637,9 @@ public partial class TelemetryGeometryRenderer
                 int stackedCount = g.CreateStackedSphereMarker(
                     string.Format("{0}_{1}", detailTag, index),
                     markerPos,
-                    e != null && e.is_killing_blow ? 5 : 4,
-                    e != null && e.is_killing_blow ? 0.073326f : 0.059994f,
-                    0.073326f,
+                    e != null && e.is_killing_blow ? DeathViz3DStyle.KillingDotStackCount : DeathViz3DStyle.DotStackCount,
+                    e != null && e.is_killing_blow ? DeathViz3DStyle.KillingDotStackSphereScale : DeathViz3DStyle.DotStackSphereScale,
+                    DeathViz3DStyle.DotStackVerticalSpacing,
                     color);
 
                 // The tooltip is registered only when at least one sphere was actually created, so
@@ -709,7 +709,7 @@ public partial class TelemetryGeometryRenderer
         g.CreateLine(
             string.Format("BeamConeHitLine_{0}", index),
             beamPoints,
-            e.is_killing_blow ? 0.018000001f : 0.010000001f,
+            e.is_killing_blow ? DeathViz3DStyle.KillingBeamConeHitLineWidth : DeathViz3DStyle.BeamConeHitLineWidth,
             new Color(color.r, color.g, color.b, e.is_killing_blow ? 0.85f : 0.55f));
 
         string beamHoverAttackName = DeathVizLabelFormatter.FormatHitLabel(
@@ -733,7 +733,7 @@ public partial class TelemetryGeometryRenderer
             0f,
             null,
             beamPoints,
-            11f,
+            DeathViz3DStyle.HoverTooltipPathRadiusPx,
             beamHoverIcon,
             0f);
 
@@ -774,8 +774,8 @@ public partial class TelemetryGeometryRenderer
         if (g == null)
             return;
 
-        float extent = 0.283305f;
-        float width = 0.010000001f;
+        float extent = DeathViz3DStyle.BeamConeCrosshairRadius;
+        float width = DeathViz3DStyle.BeamConeHitLineWidth;
 
         CreateStaticSegment(
             g,
@@ -819,11 +819,11 @@ public partial class TelemetryGeometryRenderer
         // This always yields 9: one center cone plus eight ring cones.
         int cones = Mathf.Max(
             1,
-            9);
+            DeathViz3DStyle.GroundAoeConeCount);
 
         // Placing the ring at 72% of the AoE radius keeps the outer cones inside the drawn ring.
         // For a radius of 1.6665 they sit about 1.2 units from the center.
-        float placementRadius = radius * 0.72f;
+        float placementRadius = radius * DeathViz3DStyle.GroundAoeConePlacementRadiusMultiplier;
 
         for (int c = 0; c < cones; c++)
         {
@@ -834,14 +834,14 @@ public partial class TelemetryGeometryRenderer
                                     placementRadius);
 
             // worldSpot remains the range/spot location; the cone center is lifted upward.
-            Vector3 coneCenter = worldSpot + Vector3.up * 0.233310f;
+            Vector3 coneCenter = worldSpot + Vector3.up * DeathViz3DStyle.GroundAoeConeLength;
 
             GameObject coneObj = g.CreateConeMarker(
                 string.Format("{0}_{1}", name, c),
                 coneCenter,
                 Vector3.up,
-                0.233310f,
-                0.066660f,
+                DeathViz3DStyle.GroundAoeConeLength,
+                DeathViz3DStyle.GroundAoeConeRadius,
                 color);
 
             if (coneObj != null)
@@ -871,9 +871,9 @@ public partial class TelemetryGeometryRenderer
             string.Format("PersistentAreaCylinder_{0}", index),
             cylinderCenter,
             areaRadius,
-            0.46662f,
+            DeathViz3DStyle.PersistentAreaWallHeight,
             color,
-            0.62f);
+            DeathViz3DStyle.PersistentAreaStaticAlpha);
 
         if (cylinder != null)
         {
@@ -900,7 +900,7 @@ public partial class TelemetryGeometryRenderer
             0f,
             null,
             BuildHorizontalRingTooltipPoints(cylinderCenter, areaRadius),
-            11f,
+            DeathViz3DStyle.HoverTooltipPathRadiusPx,
             areaHoverIcon,
             areaRadius);
     }
@@ -973,7 +973,7 @@ public partial class TelemetryGeometryRenderer
             name,
             ringCenter,
             radius,
-            0.0050000004f,
+            DeathViz3DStyle.AoeRingWidth,
             color);
     }
 
@@ -1029,7 +1029,7 @@ public partial class TelemetryGeometryRenderer
             telemetry,
             replayTimeline.WindowStartTime,
             replayTimeline.WindowStartTime,
-            0.45f);
+            DeathVizProjectilePathResolver.PlayerPathVerticalOffset);
 
         if (trail == null || trail.Count == 0)
             return false;
@@ -1086,7 +1086,7 @@ public partial class TelemetryGeometryRenderer
             telemetry,
             replayTimeline.WindowStartTime,
             telemetry.death.t,
-            0.45f);
+            DeathVizProjectilePathResolver.PlayerPathVerticalOffset);
 
         // A path needs at least two points to draw a line.
         if (path == null || path.Count < 2)
@@ -1101,7 +1101,7 @@ public partial class TelemetryGeometryRenderer
         Vector3 deathPos = VizUtil.Vec3(telemetry.death.player_pos);
         // The 0.45 lift matches the height used when building the trail, so the snapped end meets
         // the path.
-        deathPos.y += 0.45f;
+        deathPos.y += DeathVizProjectilePathResolver.PlayerPathVerticalOffset;
 
         // The ends are snapped to the window start and the raised death spot, so the line meets
         // the death marker exactly.
@@ -1140,7 +1140,7 @@ public partial class TelemetryGeometryRenderer
                 0f,
                 pathLineRenderer,
                 path,
-                11f,
+                DeathViz3DStyle.HoverTooltipPathRadiusPx,
                 hoverIcon,
                 0f);
 
@@ -1164,12 +1164,12 @@ public partial class TelemetryGeometryRenderer
             return 0;
 
         Vector3 pos = VizUtil.Vec3(telemetry.death.player_pos);
-        pos.y += 0.45f;
+        pos.y += DeathVizProjectilePathResolver.PlayerPathVerticalOffset;
 
         GameObject deathMarker = g.CreateMarker(
             "DeathPoint_TetherDeathEndpoint",
             pos,
-            0.183315f,
+            DeathViz3DStyle.PlayerDeathMarkerScale,
             DeathViz3DStyle.ActivePlayerTimeEndColor);
 
         string deathPointLabel = DeathVizLabelFormatter.FormatDeathPointLabel();

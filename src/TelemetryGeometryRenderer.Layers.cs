@@ -30,7 +30,7 @@ public partial class TelemetryGeometryRenderer
 
             // The cursor time is read for each state, and only the DoT label uses it, to describe
             // ticks up to the cursor.
-            float cursorT = (float)replayTimeline.CursorTime;
+            float cursorT = replayTimeline.CursorTime;
             TelemetryEvent displayEvent = GetAttackReplay3DDisplayEvent(state);
             if (displayEvent == null)
                 continue;
@@ -82,7 +82,7 @@ public partial class TelemetryGeometryRenderer
             worldPos = obj.transform.position,
             color = color,
             sourceObject = obj,
-            radiusPixels = 18f,
+            radiusPixels = DeathViz3DStyle.HoverTooltipMarkerRadiusPx,
             icon = icon
         });
     }
@@ -105,7 +105,7 @@ public partial class TelemetryGeometryRenderer
             sourceObject = line.gameObject,
             sourceLine = line,
             pathPoints = points,
-            pathRadiusPixels = 11f,
+            pathRadiusPixels = DeathViz3DStyle.HoverTooltipPathRadiusPx,
             icon = icon
         });
     }
@@ -249,23 +249,23 @@ public partial class TelemetryGeometryRenderer
     private float GetAttackReplay3DMarkerScale(string hitKind, bool killingBlow)
     {
         if (killingBlow)
-            return 0.219978f;
+            return DeathViz3DStyle.KillingHitMarkerScale;
 
         switch (DeathVizHitPolicy.NormalizeHitKind(hitKind))
         {
             case "beam_or_cone":
             case "hitscan":
-                return 0.126654f;
+                return DeathViz3DStyle.BeamConeHitMarkerScale;
             case "aoe_ground":
             case "persistent_area":
             case "aoe_blast":
-                return 0.139986f;
+                return DeathViz3DStyle.AoeHitMarkerScale;
             case "dot":
-                return 0.113322f;
+                return DeathViz3DStyle.DotHitMarkerScale;
             case "environment":
-                return 0.113322f;
+                return DeathViz3DStyle.EnvironmentHitMarkerScale;
             default:
-                return 0.139986f;
+                return DeathViz3DStyle.GenericHitSphereScale;
         }
     }
 
@@ -286,7 +286,7 @@ public partial class TelemetryGeometryRenderer
         if (e != null && e.has_blast_radius && e.blast_radius > 0.01f)
             return e.blast_radius;
 
-        return 1.3332f;
+        return DeathViz3DStyle.BlastAoeRadius;
     }
 
     private float GetAttackReplay3DRingRadius(string hitKind, bool killingBlow)
@@ -295,13 +295,13 @@ public partial class TelemetryGeometryRenderer
         {
             case "beam_or_cone":
             case "hitscan":
-                return 0.46662f;
+                return DeathViz3DStyle.BeamConeTargetRingRadius;
             case "aoe_ground":
                 return killingBlow ? 1.9998f : 1.6665f;
             case "persistent_area":
                 return killingBlow ? 1.9998f : 1.6665f;
             case "aoe_blast":
-                return killingBlow ? 1.6665f : 1.3332f;
+                return killingBlow ? DeathViz3DStyle.KillingBlastAoeRadius : DeathViz3DStyle.BlastAoeRadius;
             default:
                 return 0.46662f;
         }
@@ -315,7 +315,7 @@ public partial class TelemetryGeometryRenderer
     private List<Vector3> BuildAttackReplay3DRingPoints(Vector3 center, float radius)
     {
         List<Vector3> pts = new List<Vector3>();
-        int segments = 96;
+        int segments = DeathViz3DStyle.RingSegments;
         // The radius is clamped to at least 0.05 so that a zero or negative radius still draws a
         // visible ring.
         radius = Mathf.Max(0.05f, radius);
@@ -532,7 +532,7 @@ public partial class TelemetryGeometryRenderer
 
     public void OnLayerControlsGUI(bool interactive, bool showQuickControls, bool showAdvancedLayers)
     {
-        OnLayerControlsGUI(interactive, showQuickControls, showAdvancedLayers, 216f);
+        OnLayerControlsGUI(interactive, showQuickControls, showAdvancedLayers, DeathViz3DStyle.LayerPanelY);
     }
 
     /// <summary>
@@ -833,7 +833,7 @@ public partial class TelemetryGeometryRenderer
                 telemetry,
                 replayTimeline.CursorTime,
                 replayTimeline.DeathTime,
-                0.45f);
+                DeathVizProjectilePathResolver.PlayerPathVerticalOffset);
             SetContextLine3D(playerContextPath3D, pts);
         }
     }
@@ -866,7 +866,7 @@ public partial class TelemetryGeometryRenderer
                 killerId,
                 replayTimeline.CursorTime,
                 replayTimeline.DeathTime,
-                AttackReplay3DPulsePostSeconds);
+                DeathVizProjectilePathResolver.EnemyPathVerticalOffset);
             SetContextLine3D(killerContextPath3D, pts);
         }
     }
@@ -900,7 +900,7 @@ public partial class TelemetryGeometryRenderer
                     state.enemyId,
                     replayTimeline.CursorTime,
                     replayTimeline.DeathTime,
-                    AttackReplay3DPulsePostSeconds);
+                    DeathVizProjectilePathResolver.EnemyPathVerticalOffset);
                 SetContextLine3D(state.line, pts);
             }
         }

@@ -16,15 +16,14 @@ public partial class TelemetryGeometryRenderer {
         // The killer point is raised 0.6 and the player point 0.45, so the tether runs between
         // body heights and not between the feet.
         pos.y += 0.6f;
-        Vector3 player = VizUtil.Vec3(telemetry.death.player_pos) + Vector3.up * 0.45f;
-        var marker = g.CreateMarker("DeathPoint_TetherKillerEndpoint", pos, 0.183315f, DeathViz3DStyle.DeathColor);
-        var enemyObj = marker;
+        Vector3 player = VizUtil.Vec3(telemetry.death.player_pos) + Vector3.up * DeathVizProjectilePathResolver.PlayerPathVerticalOffset;
+        var marker = g.CreateMarker("DeathPoint_TetherKillerEndpoint", pos, DeathViz3DStyle.KillerMarkerScale, DeathViz3DStyle.DeathColor);
         EnemySnapshot enemy3D = FindNearbyEnemySnapshot(killerId);
         string killerType3D = telemetry.death.killer != null ? telemetry.death.killer.type : "";
         var icon3D = DeathVizRuntimeEnemyIconResolver.ResolveKiller(telemetry);
         string plain3DKiller = DeathVizLabelFormatter.FormatKillerLabel(killerType3D, registryService);
         string killerLabel = DeathVizEnemyPolicy.BuildStatusAwareEnemyLabel(enemy3D, plain3DKiller);
-        RegisterHoverTooltip("Killer", killerLabel, pos, DeathViz3DStyle.KillerColor, enemyObj, null, null, 0f, null, null, 0f, icon3D);
+        RegisterHoverTooltip("Killer", killerLabel, pos, DeathViz3DStyle.KillerColor, marker, null, null, 0f, null, null, 0f, icon3D);
         // When the killer path replay is active, that layer supplies the identity label, and a
         // second floating name here would duplicate it.
         if (!ShouldUseKillerReplayIdentityLabel3D()) {
@@ -35,9 +34,9 @@ public partial class TelemetryGeometryRenderer {
         float dist = telemetry.death.killing_blow_distance_to_player > 0f ? telemetry.death.killing_blow_distance_to_player : Vector3.Distance(pos, player);
         string distMeasurementLabel = DeathVizLabelFormatter.FormatKillerDistanceLabel(dist);
         var tether = new List<Vector3>() { pos, player };
-        var line = g.CreateStaticContextLine("DeathPoint_KillerToDeathTether", tether, 0.008f, GetTetherColor(attackKind));
+        var line = g.CreateStaticContextLine("DeathPoint_KillerToDeathTether", tether, DeathViz3DStyle.KillerToDeathTetherWidth, GetTetherColor(attackKind));
         if (line != null) {
-            RegisterHoverTooltip("Killer", killerLabel + "\n" + distMeasurementLabel + "\nKILLER TO DEATH TETHER", Vector3.Lerp(pos, player, 0.5f), DeathViz3DStyle.KillerColor, line.gameObject, null, null, 0f, line, tether, 11f, icon3D);
+            RegisterHoverTooltip("Killer", killerLabel + "\n" + distMeasurementLabel + "\nKILLER TO DEATH TETHER", Vector3.Lerp(pos, player, 0.5f), DeathViz3DStyle.KillerColor, line.gameObject, null, null, 0f, line, tether, DeathViz3DStyle.HoverTooltipPathRadiusPx, icon3D);
         }
         AddLabel("Killer", distMeasurementLabel, Vector3.Lerp(pos, player, 0.5f) + Vector3.up * 0.35f, DeathViz3DStyle.KillerColor);
         // Returns 2 for the marker and the tether even when the tether line was not created.
@@ -71,12 +70,12 @@ public partial class TelemetryGeometryRenderer {
             killerId,
             replayTimeline.WindowStartTime,
             telemetry.death.t,
-            AttackReplay3DPulsePostSeconds);
+            DeathVizProjectilePathResolver.EnemyPathVerticalOffset);
 
         if (points == null || points.Count < 2) return 0;
-        if (!TryGetReplayWindowEnemyStartPosition(telemetry, killerId, AttackReplay3DPulsePostSeconds, out Vector3 killerStartOrigin)) return 0;
+        if (!TryGetReplayWindowEnemyStartPosition(telemetry, killerId, DeathVizProjectilePathResolver.EnemyPathVerticalOffset, out Vector3 killerStartOrigin)) return 0;
         if (!TryGetKillerPositionAtDeath(telemetry, killerId, out Vector3 killerDeathOrigin)) return 0;
-        killerDeathOrigin.y += AttackReplay3DPulsePostSeconds;
+        killerDeathOrigin.y += DeathVizProjectilePathResolver.EnemyPathVerticalOffset;
         // The path ends are snapped so that the static preview starts and ends exactly where the
         // replay markers sit at window start and at death.
         SnapContextPathEndpoints3D(points, killerStartOrigin, killerDeathOrigin);
@@ -102,7 +101,7 @@ public partial class TelemetryGeometryRenderer {
             // The status line is appended only when it is not blank, so the tooltip falls back to
             // just KILLER PATH.
             if (!string.IsNullOrWhiteSpace(statusKiller)) killerLabel += "\n" + statusKiller;
-            RegisterHoverTooltip("KillerPath", killerLabel, points[points.Count - 1], DeathViz3DStyle.KillerColor, line.gameObject, null, null, 0f, line, points, 11f, icon);
+            RegisterHoverTooltip("KillerPath", killerLabel, points[points.Count - 1], DeathViz3DStyle.KillerColor, line.gameObject, null, null, 0f, line, points, DeathViz3DStyle.HoverTooltipPathRadiusPx, icon);
 
             if (layerControls != null && layerControls.ShowFullContextPaths) {
                 AddLabel("KillerPath", statusKiller, points[points.Count - 1] + Vector3.up * 0.6f, DeathViz3DStyle.KillerColor);
@@ -131,10 +130,10 @@ public partial class TelemetryGeometryRenderer {
             if (track == null) continue;
             if (!DeathVizProjectileFilter.IsProjectileEvidence(telemetry, projectileId, track)) continue;
             bool hasTrackSamples = track.samples != null && track.samples.Count > 0;
-            bool bcPathFallbackAllowed = DeathVizCombatColorPolicy.ShouldRenderKillingProjectileVisual(telemetry, track);
+            bool lethalFallbackAllowed = DeathVizCombatColorPolicy.ShouldRenderKillingProjectileVisual(telemetry, track);
             // A track with no samples is still kept when the killing-projectile fallback allows
             // it, because its path comes from other evidence.
-            if (!hasTrackSamples && !bcPathFallbackAllowed) continue;
+            if (!hasTrackSamples && !lethalFallbackAllowed) continue;
 
             var visual = new ProjectileVizObject {
                 id = projectileId,
@@ -148,7 +147,7 @@ public partial class TelemetryGeometryRenderer {
 
             // The path is drawn only when it can be rendered. The spawn marker is tried for every
             // evidence track whether or not a path exists.
-            if (HasRenderableProjectilePath(projectileId, track, bcPathFallbackAllowed)) {
+            if (HasRenderableProjectilePath(projectileId, track, lethalFallbackAllowed)) {
                 visual.pathObject = DrawProjectilePath(projectileId, track);
                 if (visual.pathObject != null) count++;
             }
@@ -175,8 +174,8 @@ public partial class TelemetryGeometryRenderer {
         // A track with a single sample but damage evidence becomes a two-point line from spawn to
         // impact. This runs before the general resolver so that one sample still gives a drawable
         // path.
-        if (TryBuildOneSampleDamageBackedProjectilePath3D(id, track, out List<Vector3> persistentOneSampleHitPoints)) {
-            return persistentOneSampleHitPoints;
+        if (TryBuildOneSampleDamageBackedProjectilePath3D(id, track, out List<Vector3> oneSamplePoints)) {
+            return oneSamplePoints;
         }
 
         return DeathVizProjectilePathResolver.BuildProjectileWorldPathPoints(
@@ -233,7 +232,7 @@ public partial class TelemetryGeometryRenderer {
             end = VizUtil.Vec3(evt.victim_pos);
             // Victim positions are raised by 0.45 to meet the same body height the player path
             // uses.
-            end.y += 0.45f;
+            end.y += DeathVizProjectilePathResolver.PlayerPathVerticalOffset;
             return true;
         }
 
@@ -313,7 +312,7 @@ public partial class TelemetryGeometryRenderer {
         }
 
         Color color = DeathVizProjectileVisualPolicy.GetStaticSpawnColor(track, telemetry);
-        var marker = g.CreateMarker("ProjectileSpawn_" + id, pos, 0.093324f, color);
+        var marker = g.CreateMarker("ProjectileSpawn_" + id, pos, DeathViz3DStyle.ProjectileSpawnMarkerScale, color);
         string label = DeathVizProjectileTextPolicy.BuildProjectileSpawnLabel(track, telemetry, registryService);
         string tooltip = DeathVizProjectileTextPolicy.BuildProjectileSpawnTooltip(track, telemetry, registryService);
         var enemyIcon = DeathVizRuntimeEnemyIconResolver.ResolveFromProjectile(track);
@@ -359,12 +358,12 @@ public partial class TelemetryGeometryRenderer {
         var icon = DeathVizRuntimeEnemyIconResolver.ResolveFromProjectile(track);
         if (line != null) {
             string tooltip = DeathVizProjectileTextPolicy.BuildProjectilePathTooltip(track, telemetry, registryService, DeathVizCombatColorPolicy.ShouldRenderKillingProjectileVisual(telemetry, track) && !DeathVizProjectilePathResolver.HasProjectileSamples(track));
-            RegisterHoverTooltip("ProjectilePath", tooltip, coneTrimmedPoints[coneTrimmedPoints.Count - 1], pathColor, line.gameObject, id, track, 0f, line, coneTrimmedPoints, 11f, icon);
+            RegisterHoverTooltip("ProjectilePath", tooltip, coneTrimmedPoints[coneTrimmedPoints.Count - 1], pathColor, line.gameObject, id, track, 0f, line, coneTrimmedPoints, DeathViz3DStyle.HoverTooltipPathRadiusPx, icon);
 
             // The cone takes the untrimmed points, so its tip sits on the real end while the line
             // stops short of it by the cone length. Only non-lethal paths register it as static
             // context.
-            var endCone = CreateProjectilePathEndCone(g, line, id, points, track, pathColor, !lethalPath);
+            CreateProjectilePathEndCone(g, line, id, points, track, pathColor, !lethalPath);
         }
 
         return line != null ? line.gameObject : null;
@@ -387,7 +386,7 @@ public partial class TelemetryGeometryRenderer {
             // the path line transform, so moving or hiding the line also moves or hides the cone.
             cone.transform.SetParent(pathLine.transform, true);
             string tooltip = DeathVizProjectileTextPolicy.BuildProjectilePathEndTooltip(track, telemetry, registryService);
-            RegisterHoverTooltip("ProjectilePath", tooltip, end, color, cone, id, track, 20f, null, null, 0f, icon);
+            RegisterHoverTooltip("ProjectilePath", tooltip, end, color, cone, id, track, DeathViz3DStyle.HoverTooltipConeRadiusPx, null, null, 0f, icon);
             if (registerAsStaticContext) g.RegisterStaticContextObject(cone);
         }
 
@@ -562,7 +561,7 @@ public partial class TelemetryGeometryRenderer {
         }
 
         SetReplay3DLineVisible(playerActiveTrail3D, true);
-        List<Vector3> points = DeathVizReplaySampleResolver.BuildPlayerWorldTrailUpToTime(telemetry, replayTimeline.WindowStartTime, replayTimeline.CursorTime, 0.45f);
+        List<Vector3> points = DeathVizReplaySampleResolver.BuildPlayerWorldTrailUpToTime(telemetry, replayTimeline.WindowStartTime, replayTimeline.CursorTime, DeathVizProjectilePathResolver.PlayerPathVerticalOffset);
         g.SetLinePositions(playerActiveTrail3D, points);
         ApplyPlayerReplay3DColor();
 
@@ -598,7 +597,7 @@ public partial class TelemetryGeometryRenderer {
         }
 
         SetReplay3DLineVisible(killerActiveTrail3D, true);
-        List<Vector3> points = DeathVizReplaySampleResolver.BuildEnemyWorldTrailUpToTime(telemetry, killerId, replayTimeline.WindowStartTime, replayTimeline.CursorTime, AttackReplay3DPulsePostSeconds);
+        List<Vector3> points = DeathVizReplaySampleResolver.BuildEnemyWorldTrailUpToTime(telemetry, killerId, replayTimeline.WindowStartTime, replayTimeline.CursorTime, DeathVizProjectilePathResolver.EnemyPathVerticalOffset);
         g.SetLinePositions(killerActiveTrail3D, points);
         ApplyKillerReplay3DColor();
 

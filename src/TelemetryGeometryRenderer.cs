@@ -160,7 +160,7 @@ public partial class TelemetryGeometryRenderer
                     predictedPos,
                     blastRadius,
                     color,
-                    0.065f);
+                    DeathViz3DStyle.AoeBlastSphereReplayMaxAlpha);
 
                 if (state.pulseBlastSphere != null)
                 {
@@ -172,13 +172,13 @@ public partial class TelemetryGeometryRenderer
             {
                 // Nine cones: index 0 at the ring center and eight spaced evenly around it (see
                 // GetGroundAoeReplay3DConeOffset).
-                int coneCount = Mathf.Max(1, 9);
+                int coneCount = Mathf.Max(1, DeathViz3DStyle.GroundAoeConeCount);
                 float ringRadius = GetAttackReplay3DRingRadius(renderHitKind, evt.is_killing_blow);
                 // Cones sit at 72% of the outline ring radius so their bases stay inside the drawn
                 // ring.
-                float placementRadius = ringRadius * 0.72f;
-                float coneHeight = 0.23331f;
-                float coneRadius = 0.06666f;
+                float placementRadius = ringRadius * DeathViz3DStyle.GroundAoeConePlacementRadiusMultiplier;
+                float coneHeight = DeathViz3DStyle.GroundAoeConeLength;
+                float coneRadius = DeathViz3DStyle.GroundAoeConeRadius;
 
                 for (int coneIndex = 0; coneIndex < coneCount; coneIndex++)
                 {
@@ -210,9 +210,9 @@ public partial class TelemetryGeometryRenderer
                     $"AttackReplayPersistentAreaCylinder_{eventIndex}",
                     persistentAreaCenter,
                     areaRadius,
-                    0.46662f,
+                    DeathViz3DStyle.PersistentAreaWallHeight,
                     color,
-                    0.80f
+                    DeathViz3DStyle.PersistentAreaReplayMaxAlpha
                 );
             }
             else if (renderHitKind == "melee")
@@ -220,7 +220,7 @@ public partial class TelemetryGeometryRenderer
                 state.pulseMarker = attackLine.CreateCubeMarker(
                     $"AttackReplayMarker_{eventIndex}",
                     predictedPos,
-                    evt.is_killing_blow ? 0.239976f : 0.17331599f,
+                    evt.is_killing_blow ? DeathViz3DStyle.KillingMeleeHitCubeScale : DeathViz3DStyle.MeleeHitCubeScale,
                     color
                 );
             }
@@ -228,13 +228,13 @@ public partial class TelemetryGeometryRenderer
             {
                 // Five markers are always created; UpdateAttackReplay3DDotMarkers shows four for a
                 // normal tick and all five for a killing blow.
-                int dotMarkerCount = Mathf.Max(4, 5);
+                int dotMarkerCount = Mathf.Max(DeathViz3DStyle.DotStackCount, DeathViz3DStyle.KillingDotStackCount);
                 for (int dotMarkerIndex = 0; dotMarkerIndex < dotMarkerCount; dotMarkerIndex++)
                 {
                     GameObject? dotMarker = attackLine.CreateMarker(
                         $"AttackReplayDotMarker_{eventIndex}_{dotMarkerIndex}",
                         predictedPos + GetAttackReplay3DDotStackOffset(dotMarkerIndex),
-                        0.059994f,
+                        DeathViz3DStyle.DotStackSphereScale,
                         color);
 
                     if (dotMarker == null)
@@ -569,21 +569,21 @@ public partial class TelemetryGeometryRenderer
         state.pulseMarker.SetActive(true);
         state.pulseMarker.transform.position = markerPos;
 
-        bool renderzone = GetRenderedHitKind3D(state.hitKind) == "persistent_area";
+        bool isZone = GetRenderedHitKind3D(state.hitKind) == "persistent_area";
         // Zone cylinders keep a fixed size so the area they cover does not appear to change; point
         // markers swing between 85% and 125% of base scale.
-        state.pulseMarker.transform.localScale = renderzone
+        state.pulseMarker.transform.localScale = isZone
             ? state.markerBaseScale
             : state.markerBaseScale * Mathf.Lerp(0.85f, 1.25f, pulse01);
 
-        if (renderzone)
+        if (isZone)
         {
             // This is a filled, non-telegraphed zone. Give it the existing
             // persistent-area transparency range instead of reusing the
             // brighter point/readout marker alpha.
             float areaAlpha = Mathf.Lerp(
-                0.5f,
-                0.8f,
+                DeathViz3DStyle.PersistentAreaReplayMinAlpha,
+                DeathViz3DStyle.PersistentAreaReplayMaxAlpha,
                 Mathf.Clamp01(pulse01));
             ApplyAttackReplay3DObjectColor(
                 state.pulseMarker,
@@ -607,14 +607,14 @@ public partial class TelemetryGeometryRenderer
         TelemetryEvent? displayEvt = GetAttackReplay3DDisplayEvent(state);
         bool killingBlow = displayEvt != null && displayEvt.is_killing_blow;
         int visibleCount = killingBlow
-            ? 5
-            : 4;
+            ? DeathViz3DStyle.KillingDotStackCount
+            : DeathViz3DStyle.DotStackCount;
         float dotSize = killingBlow
-            ? 0.073326f
-            : 0.059994f;
+            ? DeathViz3DStyle.KillingDotStackSphereScale
+            : DeathViz3DStyle.DotStackSphereScale;
         // Scale is relative to the base dot size, so a killing-blow stack is 0.073326 / 0.059994,
         // about 1.22 times larger, before the pulse is applied.
-        float dotScaleMultiplier = dotSize / 0.059994f;
+        float dotScaleMultiplier = dotSize / DeathViz3DStyle.DotStackSphereScale;
         float pulseScale = Mathf.Lerp(0.85f, 1.25f, pulse01);
 
         for (int i = 0; i < state.pulseDotMarkers.Count; i++)
@@ -649,8 +649,8 @@ public partial class TelemetryGeometryRenderer
     {
         // Stacks rise 0.073326 units per index and alternate slightly left and right; for example,
         // index 3 sits at (0.019998, 0.219978, 0).
-        float side = (index % 2 == 0) ? -0.019998f : 0.019998f;
-        return new Vector3(side, 0.073326f * index, 0f);
+        float side = (index % 2 == 0) ? -DeathViz3DStyle.DotStackSideOffset : DeathViz3DStyle.DotStackSideOffset;
+        return new Vector3(side, DeathViz3DStyle.DotStackVerticalSpacing * index, 0f);
     }
 
     private void HideAttackReplay3DDotMarkers(AttackReplay3DState? state)
@@ -729,7 +729,7 @@ public partial class TelemetryGeometryRenderer
             {
                 // Three axis-aligned strokes of 0.283305 units each way form a 3D cross at the
                 // impact point.
-                float half = 0.283305f;
+                float half = DeathViz3DStyle.BeamConeCrosshairRadius;
                 AddAttackReplay3DSegment(state, ref lineIndex, markerPos + Vector3.left * half, markerPos + Vector3.right * half, pulseColor);
                 AddAttackReplay3DSegment(state, ref lineIndex, markerPos + Vector3.down * half, markerPos + Vector3.up * half, pulseColor);
                 AddAttackReplay3DSegment(state, ref lineIndex, markerPos + Vector3.back * half, markerPos + Vector3.forward * half, pulseColor);
@@ -778,8 +778,8 @@ public partial class TelemetryGeometryRenderer
         }
 
         float ringRadius = GetAttackReplay3DRingRadius(GetRenderedHitKind3D(state.hitKind), state.evt != null && state.evt.is_killing_blow);
-        float placementRadius = ringRadius * 0.72f;
-        float coneHeight = 0.23331f;
+        float placementRadius = ringRadius * DeathViz3DStyle.GroundAoeConePlacementRadiusMultiplier;
+        float coneHeight = DeathViz3DStyle.GroundAoeConeLength;
         float coneScalePulse = Mathf.Lerp(0.85f, 1.18f, pulse01);
 
         for (int i = 0; i < state.pulseGroundCones.Count; i++)
@@ -875,7 +875,7 @@ public partial class TelemetryGeometryRenderer
         // before impact, bright at impact, and fade. The lower alpha ceiling
         // here is intentional because the filled sphere is larger than the
         // other replay markers and should not dominate the area.
-        float sphereAlpha = Mathf.Lerp(0.012f, 0.065f, Mathf.Clamp01(pulse01));
+        float sphereAlpha = Mathf.Lerp(DeathViz3DStyle.AoeBlastSphereReplayMinAlpha, DeathViz3DStyle.AoeBlastSphereReplayMaxAlpha, Mathf.Clamp01(pulse01));
         ApplyAttackReplay3DObjectColor(
             state.pulseBlastSphere,
             new Color(pulseColor.r, pulseColor.g, pulseColor.b, sphereAlpha));
@@ -1106,7 +1106,7 @@ public partial class TelemetryGeometryRenderer
             worldPos = sphere.transform.position,
             color = color,
             sourceObject = sphere,
-            radiusPixels = 18f,
+            radiusPixels = DeathViz3DStyle.HoverTooltipMarkerRadiusPx,
             worldRadius = worldRadius,
             icon = icon
         });
