@@ -61,7 +61,7 @@ using UnityEngine;
                     playerActiveTrail.gameObject,
                     playerActiveTrail,
                     pathPoints: GetLinePoints2D(playerActiveTrail),
-                    pathRadiusPixels: 11f,
+                    pathRadiusPixels: DeathViz3DStyle.HoverTooltipPathRadiusPx,
                     icon: playerIcon
                 );
             }
@@ -90,7 +90,7 @@ using UnityEngine;
                     killerActiveTrail.gameObject,
                     killerActiveTrail,
                     pathPoints: GetLinePoints2D(killerActiveTrail),
-                    pathRadiusPixels: 11f,
+                    pathRadiusPixels: DeathViz3DStyle.HoverTooltipPathRadiusPx,
                     icon: killerIcon
                 );
             }
@@ -124,7 +124,7 @@ using UnityEngine;
                         state.activeTriangle,
                         projectileId: state.id,
                         projectileTrack: state.track,
-                        radiusPixels: 20f,
+                        radiusPixels: DeathViz3DStyle.HoverTooltipConeRadiusPx,
                         icon: projectileIcon
                     );
                 }
@@ -141,7 +141,7 @@ using UnityEngine;
                         projectileId: state.id,
                         projectileTrack: state.track,
                         pathPoints: GetLinePoints2D(state.activeTrail),
-                        pathRadiusPixels: 11f,
+                        pathRadiusPixels: DeathViz3DStyle.HoverTooltipPathRadiusPx,
                         icon: projectileIcon
                     );
                 }
@@ -187,7 +187,7 @@ using UnityEngine;
                         state.activeTrail.gameObject,
                         state.activeTrail,
                         pathPoints: GetLinePoints2D(state.activeTrail),
-                        pathRadiusPixels: 11f,
+                        pathRadiusPixels: DeathViz3DStyle.HoverTooltipPathRadiusPx,
                         icon: enemyIcon
                     );
                 }
@@ -624,11 +624,11 @@ using UnityEngine;
                 this.projectileTrack = projectileTrack;
                 // Zero or negative values fall back to defaults: an 18 px point radius and an 11
                 // px path band.
-                this.radiusPixels = radiusPixels > 0f ? radiusPixels : 18f;
+                this.radiusPixels = radiusPixels > 0f ? radiusPixels : DeathViz3DStyle.HoverTooltipMarkerRadiusPx;
                 // A negative world radius is stored as 0.
                 this.worldRadius = Mathf.Max(0f, worldRadius);
                 this.pathPoints = pathPoints;
-                this.pathRadiusPixels = pathRadiusPixels > 0f ? pathRadiusPixels : 11f;
+                this.pathRadiusPixels = pathRadiusPixels > 0f ? pathRadiusPixels : DeathViz3DStyle.HoverTooltipPathRadiusPx;
                 this.icon = icon;
             }
         }
@@ -697,7 +697,7 @@ using UnityEngine;
                     // Exponential smoothing based on frame time. At 60 fps (dt ≈ 0.0167) blend ≈ 1
                     // − e^−0.2 ≈ 0.18 per frame, and it converges at the same real speed at any
                     // frame rate. Unscaled time keeps it moving while the game is paused.
-                    var blend = 1f - Mathf.Exp(-12f * Time.unscaledDeltaTime);
+                    var blend = 1f - Mathf.Exp(-DeathViz2DStyle.ResponsivePathWidthResponseSpeed * Time.unscaledDeltaTime);
                     currentWidth = Mathf.Lerp(currentWidth, targetWidth, blend);
                 }
 
@@ -717,7 +717,7 @@ using UnityEngine;
                 // The reference width is at least 2 px, so very thin authored paths still start
                 // visible.
                 var referenceWidthPixels = Mathf.Max(
-                    2f,
+                    DeathViz2DStyle.ResponsivePathReferenceScreenPixels,
                     baseWidth / Mathf.Max(0.000001f, referenceWorldUnitsPerPixel)
                 );
 
@@ -725,8 +725,8 @@ using UnityEngine;
                 // zoom-out = 5.25, clamped to 4.5.
                 var widthPixels = Mathf.Clamp(
                     referenceWidthPixels * GetZoomWidthMultiplier(camera, forwardDepth),
-                    1.35f,
-                    4.5f
+                    DeathViz2DStyle.ResponsivePathMinScreenPixels,
+                    DeathViz2DStyle.ResponsivePathMaxScreenPixels
                 );
 
                 return worldUnitsPerPixel * widthPixels;
@@ -736,8 +736,8 @@ using UnityEngine;
             {
                 // Aims for 2 px on screen but never below the authored width. The 0.65 world-unit
                 // cap wins over both, so a wider base width is cut down to 0.65.
-                var desiredVisiblePixels = worldUnitsPerPixel * 2.0f;
-                return Mathf.Min(Mathf.Max(baseWidth, desiredVisiblePixels), 0.65f);
+                var desiredVisiblePixels = worldUnitsPerPixel * DeathViz2DStyle.LineWidthMinScreenPixels;
+                return Mathf.Min(Mathf.Max(baseWidth, desiredVisiblePixels), DeathViz2DStyle.LineWidthMaxWorldWidth);
             }
 
             private static float GetZoomWidthMultiplier(Camera camera, float forwardDepth)
@@ -752,22 +752,22 @@ using UnityEngine;
 
                 // Half-heights of 6–90 units map to 0.70–1.00 up to 45, then 1.00–1.75 up to 90.
                 // Values outside the range hold the end multipliers.
-                var normalized = Mathf.Clamp(zoomStrength, 6f, 90f);
+                var normalized = Mathf.Clamp(zoomStrength, DeathViz2DStyle.MinOrthographicSize, DeathViz2DStyle.MaxOrthographicSize);
 
                 // Near the original game zoom keep roughly 1:1 width. Dezoomed views become clearly
                 // more forceful; very close views become only slightly thinner.
-                if (normalized <= 45f)
+                if (normalized <= DeathViz2DStyle.DefaultOrthographicSize)
                 {
-                    var z = Mathf.InverseLerp(6f, 45f, normalized);
+                    var z = Mathf.InverseLerp(DeathViz2DStyle.MinOrthographicSize, DeathViz2DStyle.DefaultOrthographicSize, normalized);
                     // SmoothStep flattens the ends so the multiplier changes gently near 6, 45 and
                     // 90.
                     z = Mathf.SmoothStep(0f, 1f, z);
-                    return Mathf.Lerp(0.70f, 1.00f, z);
+                    return Mathf.Lerp(DeathViz2DStyle.ResponsivePathZoomedInMultiplier, 1.00f, z);
                 }
 
-                var zOut = Mathf.InverseLerp(45f, 90f, normalized);
+                var zOut = Mathf.InverseLerp(DeathViz2DStyle.DefaultOrthographicSize, DeathViz2DStyle.MaxOrthographicSize, normalized);
                 zOut = Mathf.SmoothStep(0f, 1f, zOut);
-                return Mathf.Lerp(1.00f, 1.75f, zOut);
+                return Mathf.Lerp(1.00f, DeathViz2DStyle.ResponsivePathZoomedOutMultiplier, zOut);
             }
 
             private static bool IsResponsivePathLine(LineRenderer line)

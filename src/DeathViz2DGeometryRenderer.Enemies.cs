@@ -35,7 +35,7 @@ public sealed partial class DeathViz2DGeometryRenderer
 
             // Counts as a killing path when the track is flagged as the killing projectile, or
             // when the KillingOnly filter would accept it even though it is not the active filter.
-            bool askedKillingPath =
+            bool isKillingPath =
                 projectileObject.track != null &&
                 (
                     projectileObject.track.is_killing_projectile ||
@@ -49,10 +49,10 @@ public sealed partial class DeathViz2DGeometryRenderer
             // True when a path line exists, the track has a visible path, or the killing-path rule
             // holds. This only gates the path, which must still pass the current filter in
             // showPath.
-            bool hasAskedKillingPath =
+            bool hasPathOrKillingPath =
                 (projectileObject.pathObject != null ||
                  DeathVizProjectileFilter.HasVisiblePath(projectileObject.track)) ||
-                askedKillingPath;
+                isKillingPath;
 
             // Spawns stay hidden until the timeline is ready. Before that there is no cursor time
             // to test against, so no spawn shows even when every toggle is on.
@@ -76,13 +76,13 @@ public sealed partial class DeathViz2DGeometryRenderer
                         projectileObject.id,
                         projectileObject.track,
                         layerControls.HitFilter) ||
-                    askedKillingPath
+                    isKillingPath
                 );
 
             bool showPath =
                 layerControls.ShowFullContextPaths &&
                 match &&
-                hasAskedKillingPath;
+                hasPathOrKillingPath;
 
             // Hit visibility is computed here but applied to no object in this loop.
             bool showHits =
@@ -446,7 +446,7 @@ public sealed partial class DeathViz2DGeometryRenderer
             float windowStartTime =
                 timeline != null && timeline.IsReady
                     ? timeline.WindowStartTime
-                    : Mathf.Max(0f, deathTime - 15f);
+                    : Mathf.Max(0f, deathTime - TelemetryConstants.SlidingWindowSeconds);
             Vector3 actualStartPos;
             if (!TryGetReplayWindowEnemyStartOverlayPosition(enemy.id, out actualStartPos))
                 continue;
@@ -569,7 +569,7 @@ public sealed partial class DeathViz2DGeometryRenderer
         if (footprint < 1.25f)
             return false;
 
-        smoothedPoints = VisualPathSmoother.SmoothForSingleLine(overlayPoints, 8, 18f);
+        smoothedPoints = VisualPathSmoother.SmoothForSingleLine(overlayPoints, TelemetryConstants.VisualPathSmoothingSamplesPerSegment, TelemetryConstants.VisualPathSmoothingMaxSegmentDistance);
 
         return smoothedPoints != null && smoothedPoints.Count >= 2;
     }
@@ -635,7 +635,7 @@ public sealed partial class DeathViz2DGeometryRenderer
                 GetLayerRoot("DeathCandidates"),
                 string.Format("DeathCandidate_{0}_{1}", i, candidate.attacker_id),
                 pos,
-                0.239976f,
+                DeathViz2DStyle.DeathCandidateMarkerScale,
                 color);
 
             string label = DeathVizLabelFormatter.FormatCandidateLabel(candidate, registryService);
@@ -730,7 +730,7 @@ public sealed partial class DeathViz2DGeometryRenderer
         if (layerControls.ShouldShowAnyTags)
         {
             GUIStyle style = UIAssets.CreateGeometryLabelStyle();
-            style.fontSize = 16;
+            style.fontSize = DeathViz2DStyle.WorldLabelFontSize;
             style.normal.textColor = Color.white;
             style.richText = true;
             style.clipping = TextClipping.Clip;
@@ -846,8 +846,8 @@ public sealed partial class DeathViz2DGeometryRenderer
             guiY,
             text,
             style,
-            560f,
-            24f);
+            DeathViz2DStyle.WorldLabelWidth,
+            DeathViz2DStyle.WorldLabelHeight);
 
         screenLabels.Add(
             new ScreenLabelLayout.Item
@@ -871,8 +871,8 @@ public sealed partial class DeathViz2DGeometryRenderer
             return;
 
         Rect shadowRect = new Rect(
-            item.rect.x + 1f,
-            item.rect.y + 1f,
+            item.rect.x + DeathViz3DStyle.WorldLabelShadowOffsetX,
+            item.rect.y + DeathViz3DStyle.WorldLabelShadowOffsetY,
             item.rect.width,
             item.rect.height);
 
@@ -885,14 +885,14 @@ public sealed partial class DeathViz2DGeometryRenderer
         DeathVizScreenUI.GeometryLabel(
             shadowRect,
             text,
-            style != null ? style.fontSize : 16,
+            style != null ? style.fontSize : DeathViz2DStyle.WorldLabelFontSize,
             DeathViz3DStyle.WorldLabelShadowColor,
             TextAlignmentOptions.TopLeft);
 
         DeathVizScreenUI.GeometryLabel(
             item.rect,
             BuildTmpColoredLabel(text, labelColor),
-            style != null ? style.fontSize : 16,
+            style != null ? style.fontSize : DeathViz2DStyle.WorldLabelFontSize,
             Color.white,
             TextAlignmentOptions.TopLeft);
     }
@@ -1090,8 +1090,8 @@ public sealed partial class DeathViz2DGeometryRenderer
             tmp2DHoverReticleInnerImage == null)
             return;
 
-        float outerSize = 8f;
-        float innerSize = 4f;
+        float outerSize = DeathViz3DStyle.HoverTooltipReticleOuterSize;
+        float innerSize = DeathViz3DStyle.HoverTooltipReticleInnerSize;
 
         tmp2DHoverReticleOuterRoot.SetActive(true);
         tmp2DHoverReticleInnerRoot.SetActive(true);

@@ -39,8 +39,8 @@ public sealed partial class DeathViz2DGeometryRenderer
                     attackerOverlay,
                     markerPos
                 },
-                e != null && e.is_killing_blow ? 0.0924f : 0.0616f,
-                new Color(color.r, color.g, color.b, e != null && e.is_killing_blow ? 0.85f : AttackReplay2DPulsePostSeconds)
+                e != null && e.is_killing_blow ? 0.0924f : DeathViz2DStyle.HitLineWidth,
+                new Color(color.r, color.g, color.b, e != null && e.is_killing_blow ? 0.85f : 0.55f)
             );
 
             // The tooltip is registered only for a line that was actually created, so hover is
@@ -58,7 +58,7 @@ public sealed partial class DeathViz2DGeometryRenderer
                     null,
                     0f,
                     GetLinePoints2D(beamLine),
-                    11f,
+                    DeathViz3DStyle.HoverTooltipPathRadiusPx,
                     attackerIcon
                 );
             }
@@ -70,8 +70,8 @@ public sealed partial class DeathViz2DGeometryRenderer
             GetLayerRoot(layerKey),
             "BeamConeCrosshair_" + index,
             markerPos,
-            0.3333f,
-            0.0484f,
+            DeathViz2DStyle.BeamConeCrosshair2DRadius,
+            DeathViz2DStyle.BeamConeCrosshair2DLineWidth,
             new Color(color.r, color.g, color.b, 0.78f)
         );
 
@@ -93,7 +93,7 @@ public sealed partial class DeathViz2DGeometryRenderer
                 null,
                 0f,
                 GetLinePoints2D(line),
-                11f,
+                DeathViz3DStyle.HoverTooltipPathRadiusPx,
                 attackerIcon
             );
         }
@@ -122,7 +122,7 @@ public sealed partial class DeathViz2DGeometryRenderer
             "GroundHitRing_" + index,
             markerPos,
             radius,
-            0.044f,
+            DeathViz2DStyle.AoeRingWidth,
             new Color(color.r, color.g, color.b, 0.75f)
         );
 
@@ -139,7 +139,7 @@ public sealed partial class DeathViz2DGeometryRenderer
             null,
             0f,
             BuildCircleTooltipPoints2D(markerPos, radius),
-            11f,
+            DeathViz3DStyle.HoverTooltipPathRadiusPx,
             attackerIcon
         );
 
@@ -209,7 +209,7 @@ public sealed partial class DeathViz2DGeometryRenderer
             "PersistentAreaOuterRing_" + index,
             center,
             radius,
-            0.044f,
+            DeathViz2DStyle.AoeRingWidth,
             color
         );
 
@@ -226,7 +226,7 @@ public sealed partial class DeathViz2DGeometryRenderer
             null,
             0f,
             BuildCircleTooltipPoints2D(center, radius),
-            11f,
+            DeathViz3DStyle.HoverTooltipPathRadiusPx,
             attackerIcon,
             radius
         );
@@ -249,7 +249,7 @@ public sealed partial class DeathViz2DGeometryRenderer
     {
         float radius = GetAoeBlastRadius2D(e);
         Vector3 center = GetAoeBlastCenter2D(e, markerPos);
-        Color fillColor = new Color(color.r, color.g, color.b, 0.045f);
+        Color fillColor = new Color(color.r, color.g, color.b, DeathViz2DStyle.AoeBlastStaticAlpha);
 
         GameObject fillDisc = CreateFlatDiscMarker2D(
             GetLayerRoot(layerKey),
@@ -270,7 +270,7 @@ public sealed partial class DeathViz2DGeometryRenderer
             null,
             0f,
             BuildCircleTooltipPoints2D(center, radius),
-            11f,
+            DeathViz3DStyle.HoverTooltipPathRadiusPx,
             attackerIcon
         );
 
@@ -326,8 +326,8 @@ public sealed partial class DeathViz2DGeometryRenderer
             "EnvironmentalFilledDiamond_" + index,
             markerPos,
             GetHitShapeDirection2D(e, markerPos),
-            0.549945f,
-            e != null && e.is_killing_blow ? 1.1208879f : 0.949905f,
+            DeathViz2DStyle.EnvironmentalDiamondWidth,
+            e != null && e.is_killing_blow ? 1.1208879f : DeathViz2DStyle.EnvironmentalDiamondHeight,
             fillColor
         );
 
@@ -344,7 +344,7 @@ public sealed partial class DeathViz2DGeometryRenderer
             null,
             null,
             null,
-            18f,
+            DeathViz3DStyle.HoverTooltipMarkerRadiusPx,
             null,
             0f,
             attackerIcon
@@ -372,8 +372,8 @@ public sealed partial class DeathViz2DGeometryRenderer
             "UnknownFilledTriangle_" + index,
             markerPos,
             GetHitShapeDirection2D(e, markerPos),
-            e != null && e.is_killing_blow ? 0.40115985f : 0.339966f,
-            e != null && e.is_killing_blow ? 0.16911641f : 0.143319f,
+            e != null && e.is_killing_blow ? 0.40115985f : DeathViz2DStyle.UnknownTriangleLength,
+            e != null && e.is_killing_blow ? 0.16911641f : DeathViz2DStyle.UnknownTriangleHalfWidth,
             fillColor
         );
 
@@ -517,18 +517,18 @@ public sealed partial class DeathViz2DGeometryRenderer
     {
         GameObject parent = GetLayerRoot(layerKey);
 
-        float triangleLength = 0.239976f;
-        float triangleWidth = 0.079992f;
+        float triangleLength = DeathViz2DStyle.GroundHitTriangleLength;
+        float triangleHalfWidth = DeathViz2DStyle.GroundHitTriangleHalfWidth;
 
         // Ground/AoE hit keeps the ordinary triangle burst from the older
         // replay geometry: many flat triangles, one at center and the rest on
         // a perimeter, all pointing outward.
-        float placementRadius = radius * 0.72f;
+        float placementRadius = radius * DeathViz2DStyle.GroundHitTrianglePlacementRadiusMultiplier;
 
         // The count of 9 gives one center triangle plus 8 on the perimeter, 45 degrees apart.
-        for (int i = 0; i < 9; i++)
+        for (int i = 0; i < DeathViz2DStyle.GroundHitTriangleCount; i++)
         {
-            Vector3 burstOffset = GetGroundHitTriangleOffset2D(i, 9, placementRadius);
+            Vector3 burstOffset = GetGroundHitTriangleOffset2D(i, DeathViz2DStyle.GroundHitTriangleCount, placementRadius);
             Vector3 p = center + burstOffset;
             // The center triangle has a zero offset and so no outward direction. It points along
             // +z so the marker code always gets a non-zero direction.
@@ -540,7 +540,7 @@ public sealed partial class DeathViz2DGeometryRenderer
                 p,
                 outward,
                 triangleLength,
-                triangleWidth,
+                triangleHalfWidth,
                 new Color(color.r, color.g, color.b, 0.82f)
             );
 
@@ -658,35 +658,35 @@ public sealed partial class DeathViz2DGeometryRenderer
     {
         if (killingBlow)
         {
-            return 1.55f * 0.3333f;
+            return 1.55f * DeathViz2DStyle.MarkerScale;
         }
 
         // The kind is normalized first, so only the canonical spellings listed here are matched.
         switch (NormalizeHitKind(hitKind))
         {
             case "projectile":
-                return 0.78f * 0.3333f;
+                return 0.78f * DeathViz2DStyle.MarkerScale;
 
             case "melee":
-                return 1.08f * 0.3333f;
+                return 1.08f * DeathViz2DStyle.MarkerScale;
 
             case "beam_or_cone":
             case "hitscan":
-                return 0.76f * 0.3333f;
+                return 0.76f * DeathViz2DStyle.MarkerScale;
 
             case "aoe_ground":
             case "persistent_area":
             case "aoe_blast":
-                return 0.82f * 0.3333f;
+                return 0.82f * DeathViz2DStyle.MarkerScale;
 
             case "dot":
-                return 0.68f * 0.3333f;
+                return 0.68f * DeathViz2DStyle.MarkerScale;
 
             case "environment":
-                return 1.05f * 0.3333f;
+                return 1.05f * DeathViz2DStyle.MarkerScale;
         }
 
-        return 0.74f * 0.3333f;
+        return 0.74f * DeathViz2DStyle.MarkerScale;
     }
 
     /// <summary>
@@ -825,7 +825,7 @@ public sealed partial class DeathViz2DGeometryRenderer
             GetLayerRoot("PlayerDeathLocation"),
             "DeathPoint_TetherDeathEndpoint",
             p,
-            0.416625f,
+            DeathViz2DStyle.DeathMarkerScale,
             DeathViz3DStyle.ActivePlayerTimeEndColor
         );
 
@@ -905,7 +905,7 @@ public sealed partial class DeathViz2DGeometryRenderer
                 null,
                 0f,
                 points,
-                11f,
+                DeathViz3DStyle.HoverTooltipPathRadiusPx,
                 playerIcon
             );
 
@@ -1005,7 +1005,7 @@ public sealed partial class DeathViz2DGeometryRenderer
             GetLayerRoot("Killer"),
             "DeathPoint_KillerToDeathTether",
             tetherPoints,
-            0.066f,
+            DeathViz2DStyle.KillerToDeathTetherWidth,
             GetTetherColor(attackKind)
         );
 
@@ -1022,7 +1022,7 @@ public sealed partial class DeathViz2DGeometryRenderer
                 null,
                 0f,
                 tetherPoints,
-                11f,
+                DeathViz3DStyle.HoverTooltipPathRadiusPx,
                 killerIcon
             );
 
@@ -1128,7 +1128,7 @@ public sealed partial class DeathViz2DGeometryRenderer
                 null,
                 0f,
                 points,
-                11f,
+                DeathViz3DStyle.HoverTooltipPathRadiusPx,
                 killerIcon
             );
 

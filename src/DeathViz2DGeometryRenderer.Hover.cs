@@ -19,42 +19,42 @@ public sealed partial class DeathViz2DGeometryRenderer
 
         Vector2 focusWindow = GetHoverFocusGuiPoint2D();
         GUIStyle labelStyle = UIAssets.CreateGeometryLabelStyle();
-        labelStyle.fontSize = 14;
+        labelStyle.fontSize = DeathViz3DStyle.HoverTooltipFontSize;
         labelStyle.richText = true;
         labelStyle.wordWrap = true;
         labelStyle.normal.textColor = DeathViz3DStyle.HoverTooltipTextColor;
         GUIContent content = new GUIContent(hoveredItem.text);
         bool hasIcon = hoveredItem.icon != null;
-        float padX = 8f;
+        float padding = DeathViz3DStyle.HoverTooltipPadding;
         float iconSize = hasIcon ? 52f : 0f;
         float iconGap = hasIcon ? 10f : 0f;
         float prefixWidth = iconSize + iconGap;
-        float minTooltipWidth = 180f;
-        float maxTooltipWidth = 420f + prefixWidth;
+        float minTooltipWidth = DeathViz3DStyle.HoverTooltipMinWidth;
+        float maxTooltipWidth = DeathViz3DStyle.HoverTooltipMaxWidth + prefixWidth;
         float textWidth = labelStyle.CalcSize(content).x;
         // Width is text plus icon prefix plus padding on both sides, clamped to 180 up to 420 plus
         // the prefix. For example, 100 px of text with an icon gives 100 + 62 + 16 = 178, which is
         // raised to 180.
-        float tooltipWidth = Mathf.Clamp(textWidth + prefixWidth + padX * 2f, minTooltipWidth, maxTooltipWidth);
+        float tooltipWidth = Mathf.Clamp(textWidth + prefixWidth + padding * 2f, minTooltipWidth, maxTooltipWidth);
         // The text area is whatever width is left after the clamp, never below 40 px. In the
         // example above this is 180 - 62 - 16 = 102 px, so the text wraps to this width rather
         // than its natural width.
-        float textMaxWidth = Mathf.Max(40f, tooltipWidth - prefixWidth - padX * 2f);
+        float textMaxWidth = Mathf.Max(40f, tooltipWidth - prefixWidth - padding * 2f);
         float textHeight = labelStyle.CalcHeight(content, textMaxWidth);
         // With an icon, the box is at least as tall as the 52 px icon, even when the text is a
         // single short line.
         float contentHeight = hasIcon ? Mathf.Max(textHeight, iconSize) : textHeight;
-        float tooltipHeight = contentHeight + padX * 2f;
-        float x = focusWindow.x + 18f;
-        float y = focusWindow.y + 18f;
+        float tooltipHeight = contentHeight + padding * 2f;
+        float x = focusWindow.x + DeathViz3DStyle.HoverTooltipOffsetX;
+        float y = focusWindow.y + DeathViz3DStyle.HoverTooltipOffsetY;
 
         // The tooltip is placed 18 px below and right of the focus point. It flips to the other
         // side when it would pass the 8 px screen margin.
         if (x + tooltipWidth > Screen.width - 8f)
-            x = focusWindow.x - tooltipWidth - 18f;
+            x = focusWindow.x - tooltipWidth - DeathViz3DStyle.HoverTooltipOffsetX;
 
         if (y + tooltipHeight > Screen.height - 8f)
-            y = focusWindow.y - tooltipHeight - 18f;
+            y = focusWindow.y - tooltipHeight - DeathViz3DStyle.HoverTooltipOffsetY;
 
         // After flipping, the position is clamped so all four edges keep the 8 px margin.
         x = Mathf.Clamp(x, 8f, Screen.width - tooltipWidth - 8f);
@@ -63,12 +63,12 @@ public sealed partial class DeathViz2DGeometryRenderer
         Rect outerTooltipRect = new Rect(x, y, tooltipWidth, tooltipHeight);
         // The icon and label share the same top inset. The label starts after the icon width plus
         // its gap.
-        Rect iconRect = new Rect(x + padX, y + padX, iconSize, iconSize);
+        Rect iconRect = new Rect(x + padding, y + padding, iconSize, iconSize);
         Rect labelRect = new Rect(
-            x + padX + prefixWidth,
-            y + padX,
+            x + padding + prefixWidth,
+            y + padding,
             textMaxWidth,
-            tooltipHeight - padX * 2f);
+            tooltipHeight - padding * 2f);
 
         // The background is placed before the label, and the label is then moved to the last
         // sibling, so the text always draws over the box.
@@ -411,7 +411,7 @@ public sealed partial class DeathViz2DGeometryRenderer
             return false;
 
         // Radius, path and bounds hits all allow a 6 px GUI tolerance outside the drawn shape.
-        float threshold = 6f;
+        float threshold = DeathViz3DStyle.HoverTooltipGeometryPaddingPx;
 
         if (item.worldRadius > 0f)
         {
@@ -505,7 +505,7 @@ public sealed partial class DeathViz2DGeometryRenderer
         float screenDistanceToPoint = Vector2.Distance(focusGui, tooltipGuiPoint);
         // Plain points use the item's own pixel radius, or 18 px when none is set. Unlike the
         // shape tests above, there is no extra 6 px tolerance.
-        float hitRadius = item.radiusPixels > 0f ? item.radiusPixels : 18f;
+        float hitRadius = item.radiusPixels > 0f ? item.radiusPixels : DeathViz3DStyle.HoverTooltipMarkerRadiusPx;
         if (screenDistanceToPoint > hitRadius)
             return false;
 
@@ -648,8 +648,7 @@ public sealed partial class DeathViz2DGeometryRenderer
             return false;
 
         Vector3 origin = camera.transform.position;
-        Vector3 target = worldPos;
-        Vector3 toTarget = target - origin;
+        Vector3 toTarget = worldPos - origin;
         float distance = toTarget.magnitude;
         // Points within 0.05 units of the camera are never treated as occluded.
         if (distance <= 0.05f)

@@ -55,8 +55,8 @@ public sealed partial class DeathViz2DGeometryRenderer
 			}
 			// A line needs at least two points to be hoverable; its tooltip anchors at the last
 			// point, while the ring anchors at its first point.
-			if (state.pulseLine!=null&&state.pulseLine.gameObject.activeInHierarchy&&state.pulseLine.positionCount>=2) RegisterHoverTooltip2D("AttackEventReplay",tooltipText,state.pulseLine.GetPosition(state.pulseLine.positionCount-1),state.color,state.pulseLine.gameObject,state.pulseLine,null,null,0f,GetLinePoints2D(state.pulseLine),11f,tooltipIcon,0f);
-			if (state.pulseRing!=null&&state.pulseRing.gameObject.activeInHierarchy&&state.pulseRing.positionCount>=2) RegisterHoverTooltip2D("AttackEventReplay",tooltipText,state.pulseRing.GetPosition(0),state.color,state.pulseRing.gameObject,state.pulseRing,null,null,0f,GetLinePoints2D(state.pulseRing),11f,tooltipIcon,0f);
+			if (state.pulseLine!=null&&state.pulseLine.gameObject.activeInHierarchy&&state.pulseLine.positionCount>=2) RegisterHoverTooltip2D("AttackEventReplay",tooltipText,state.pulseLine.GetPosition(state.pulseLine.positionCount-1),state.color,state.pulseLine.gameObject,state.pulseLine,null,null,0f,GetLinePoints2D(state.pulseLine),DeathViz3DStyle.HoverTooltipPathRadiusPx,tooltipIcon,0f);
+			if (state.pulseRing!=null&&state.pulseRing.gameObject.activeInHierarchy&&state.pulseRing.positionCount>=2) RegisterHoverTooltip2D("AttackEventReplay",tooltipText,state.pulseRing.GetPosition(0),state.color,state.pulseRing.gameObject,state.pulseRing,null,null,0f,GetLinePoints2D(state.pulseRing),DeathViz3DStyle.HoverTooltipPathRadiusPx,tooltipIcon,0f);
 		}
 	}
     /// <summary>
@@ -114,23 +114,23 @@ public sealed partial class DeathViz2DGeometryRenderer
 		switch (DeathVizHitPolicy.NormalizeHitKind(hitKind)) {
 			case "melee": return 0.077f;
 			case "beam_or_cone":
-			case "hitscan": return killingBlow?0.0924f:0.0616f;
-			default: return 0.0616f;
+			case "hitscan": return killingBlow?0.0924f:DeathViz2DStyle.HitLineWidth;
+			default: return DeathViz2DStyle.HitLineWidth;
 		}
 	}
 
 	private float GetAttackReplay2DMarkerScale(string hitKind,bool killingBlow) {
-		if (killingBlow)   return 0.516615f;
+		if (killingBlow)   return DeathViz2DStyle.KillingHitMarkerScale;
 		switch (DeathVizHitPolicy.NormalizeHitKind(hitKind)) {
-			case "melee":       return 0.359964f;
+			case "melee":       return DeathViz2DStyle.MeleeHitMarkerScale;
 			case "beam_or_cone":
-			case "hitscan":     return 0.253308f;
+			case "hitscan":     return DeathViz2DStyle.BeamConeHitMarkerScale;
 			case "aoe_ground":
 			case "persistent_area":
-			case "aoe_blast":   return 0.27330598f;
-			case "dot":         return 0.226644f;
-			case "environment": return 0.34996498f;
-			default:            return 0.246642f;
+			case "aoe_blast":   return DeathViz2DStyle.AoeHitMarkerScale;
+			case "dot":         return DeathViz2DStyle.DotHitMarkerScale;
+			case "environment": return DeathViz2DStyle.EnvironmentHitMarkerScale;
+			default:            return DeathViz2DStyle.GenericHitMarkerScale;
 		}
 	}
 
@@ -287,7 +287,7 @@ public sealed partial class DeathViz2DGeometryRenderer
     }
 
     public void OnLayerControlsGUI(bool interactive,bool showQuickControls,bool showAdvancedLayers) {
-        OnLayerControlsGUI(interactive,showQuickControls,showAdvancedLayers,216f);
+        OnLayerControlsGUI(interactive,showQuickControls,showAdvancedLayers,DeathViz3DStyle.LayerPanelY);
     }
 
     public void OnLayerControlsGUI(bool interactive,bool showQuickControls,bool showAdvancedLayers,float panelY) {

@@ -41,7 +41,7 @@ public sealed partial class DeathViz2DGeometryRenderer
                     GetLayerRoot("ProjectileSpawn"),
                     "ProjectileSpawn_" + entry.Key,
                     spawnPos,
-                    0.206646f,
+                    DeathViz2DStyle.ProjectileMarkerScale,
                     spawnColor);
                 ApplyProjectileObjectVisual2D(context.spawnObject, spawnColor, IsKillingProjectile2D(entry.Key, track));
 
@@ -114,7 +114,7 @@ public sealed partial class DeathViz2DGeometryRenderer
                             track,
                             0f,
                             visibleStaticPoints,
-                            11f,
+                            DeathViz3DStyle.HoverTooltipPathRadiusPx,
                             projectileIcon);
 
                         string endTriangleName = killingProjectilePath
@@ -140,7 +140,7 @@ public sealed partial class DeathViz2DGeometryRenderer
                                 null,
                                 entry.Key,
                                 track,
-                                20f,
+                                DeathViz3DStyle.HoverTooltipConeRadiusPx,
                                 null,
                                 0f,
                                 projectileIcon);
@@ -632,7 +632,7 @@ public sealed partial class DeathViz2DGeometryRenderer
         // With depth testing enabled, stay in world space with a small upward bias
         // above the ground instead of projecting onto the overlay plane.
         if (layerControls != null && layerControls.OverlayDepthTest)
-            return worldPos + Vector3.up * 0.08f;
+            return worldPos + Vector3.up * DeathViz2DStyle.DepthTestWorldLift;
 
         return projection.ProjectWorldToOverlay(worldPos);
     }

@@ -173,7 +173,7 @@ public sealed partial class DeathViz2DGeometryRenderer
                         aoeMarkerName,
                         Vector3.zero,
                         aoeMarkerRadius,
-                        new Color(pulseColor.r, pulseColor.g, pulseColor.b, 0.065f));
+                        new Color(pulseColor.r, pulseColor.g, pulseColor.b, DeathViz2DStyle.AoeBlastReplayMaxAlpha));
                 }
                 else if (renderedHitKind == "environment")
                 {
@@ -182,8 +182,8 @@ public sealed partial class DeathViz2DGeometryRenderer
                         string.Format("AttackReplay2DEnvironmentalFilledDiamond_{0}", i),
                         Vector3.zero,
                         Vector3.forward,
-                        0.549945f,
-                        e.is_killing_blow ? 1.1208879f : 0.949905f,
+                        DeathViz2DStyle.EnvironmentalDiamondWidth,
+                        e.is_killing_blow ? 1.1208879f : DeathViz2DStyle.EnvironmentalDiamondHeight,
                         new Color(pulseColor.r, pulseColor.g, pulseColor.b, 0.90f));
                 }
                 else if (renderedHitKind == "unknown")
@@ -193,8 +193,8 @@ public sealed partial class DeathViz2DGeometryRenderer
                         string.Format("AttackReplay2DUnknownFilledTriangle_{0}", i),
                         Vector3.zero,
                         Vector3.forward,
-                        e.is_killing_blow ? 0.40115985f : 0.339966f,
-                        e.is_killing_blow ? 0.16911641f : 0.143319f,
+                        e.is_killing_blow ? 0.40115985f : DeathViz2DStyle.UnknownTriangleLength,
+                        e.is_killing_blow ? 0.16911641f : DeathViz2DStyle.UnknownTriangleHalfWidth,
                         new Color(pulseColor.r, pulseColor.g, pulseColor.b, 0.95f));
                 }
                 else
@@ -274,7 +274,7 @@ public sealed partial class DeathViz2DGeometryRenderer
             return;
         }
 
-        for (int i = 0; i < 9; i++)
+        for (int i = 0; i < DeathViz2DStyle.GroundHitTriangleCount; i++)
         {
             GameObject tri = CreateFlatCenteredTriangleMarker2D(
                 layerRoot,
@@ -609,8 +609,8 @@ public sealed partial class DeathViz2DGeometryRenderer
             // Persistent areas fade between 0.50 and 0.80 alpha; blasts stay nearly transparent
             // between 0.012 and 0.065 so they don't hide what is underneath.
             float fillAlpha = Mathf.Lerp(
-                persistentArea2D ? 0.50f : 0.012f,
-                persistentArea2D ? 0.80f : 0.065f,
+                persistentArea2D ? 0.50f : DeathViz2DStyle.AoeBlastReplayMinAlpha,
+                persistentArea2D ? 0.80f : DeathViz2DStyle.AoeBlastReplayMaxAlpha,
                 Mathf.Clamp01(pulse01));
             ApplyObjectColor(state.pulseMarker, new Color(pulseColor.r, pulseColor.g, pulseColor.b, fillAlpha));
         }
@@ -796,7 +796,7 @@ public sealed partial class DeathViz2DGeometryRenderer
 
         // The crosshair arms are about 0.333 at rest and swing between 0.283 and 0.383 with the
         // pulse.
-        float crossHalfLength = 0.3333f * Mathf.Lerp(0.85f, 1.15f, Mathf.Clamp01(pulse01));
+        float crossHalfLength = DeathViz2DStyle.BeamConeCrosshair2DRadius * Mathf.Lerp(0.85f, 1.15f, Mathf.Clamp01(pulse01));
         SetAttackReplay2DShapeLine(state, 0, markerPos + Vector3.left * crossHalfLength, markerPos + Vector3.right * crossHalfLength, pulseColor);
         SetAttackReplay2DShapeLine(state, 1, markerPos + Vector3.back * crossHalfLength, markerPos + Vector3.forward * crossHalfLength, pulseColor);
 
@@ -872,7 +872,7 @@ public sealed partial class DeathViz2DGeometryRenderer
         float aoeRadius = GetAttackReplay2DRingRadius(GetRenderedHitKind2D(state.hitKind), state.evt != null && state.evt.is_killing_blow);
         // The triangles sit on a circle at 72% of the ground ring radius, so they stay inside the
         // area.
-        float ringRadius = aoeRadius * 0.72f;
+        float ringRadius = aoeRadius * DeathViz2DStyle.GroundHitTrianglePlacementRadiusMultiplier;
         float pulseScale = Mathf.Lerp(0.85f, 1.18f, Mathf.Clamp01(pulse01));
 
         for (int i = 0; i < state.pulseAuxMarkers.Count; i++)
