@@ -67,10 +67,10 @@ public class Death2DPanelRenderer
     }
 
     public void OnLayerControlsGUI(bool interactive)
-        => OnLayerControlsGUI(interactive, showQuickControls: true, showAdvancedLayers: true, panelY: 216f);
+        => OnLayerControlsGUI(interactive, showQuickControls: true, showAdvancedLayers: true, panelY: DeathViz3DStyle.LayerPanelY);
 
     public void OnLayerControlsGUI(bool interactive, bool showQuickControls, bool showAdvancedLayers)
-        => OnLayerControlsGUI(interactive, showQuickControls, showAdvancedLayers, panelY: 216f);
+        => OnLayerControlsGUI(interactive, showQuickControls, showAdvancedLayers, panelY: DeathViz3DStyle.LayerPanelY);
 
     public void OnLayerControlsGUI(bool interactive, bool showQuickControls, bool showAdvancedLayers, float panelY)
     {

@@ -26,7 +26,7 @@ public sealed class DeathViz2DRenderSurface
     /// Half of the vertical world extent visible at the overlay plane; zoom scales this, and the
     /// camera height and field of view are derived from it.
     /// </summary>
-    private float currentViewHalfHeight = 45f;
+    private float currentViewHalfHeight = DeathViz2DStyle.DefaultOrthographicSize;
     private float resolvedCameraY;
     private bool hasResolvedCameraY;
     /// <summary>
@@ -46,18 +46,18 @@ public sealed class DeathViz2DRenderSurface
     {
         get
         {
-            const float minimumSize = 6f;
-            float maximumSize = camera != null ? GetMaximumSafeOrthographicSize() : 90f;
+            const float minimumSize = DeathViz2DStyle.MinOrthographicSize;
+            float maximumSize = camera != null ? GetMaximumSafeOrthographicSize() : DeathViz2DStyle.MaxOrthographicSize;
             maximumSize = Mathf.Max(minimumSize, maximumSize);
 
-            float currentSize = camera != null ? currentViewHalfHeight : 45f;
+            float currentSize = camera != null ? currentViewHalfHeight : DeathViz2DStyle.DefaultOrthographicSize;
             currentSize = Mathf.Clamp(currentSize, minimumSize, maximumSize);
 
             // Maps half-height 6 to 100% and the maximum to 1%; e.g. with a maximum of 90,
             // half-height 48 gives t 0.5 and about 50.5%.
             float t = Mathf.InverseLerp(minimumSize, maximumSize, currentSize);
-            float percentage = Mathf.Lerp(100f, 1f, t);
-            return Mathf.Clamp(percentage, 1f, 100f);
+            float percentage = Mathf.Lerp(DeathViz2DStyle.MaxZoomPercentage, DeathViz2DStyle.MinZoomPercentage, t);
+            return Mathf.Clamp(percentage, DeathViz2DStyle.MinZoomPercentage, DeathViz2DStyle.MaxZoomPercentage);
         }
     }
 
@@ -101,10 +101,10 @@ public sealed class DeathViz2DRenderSurface
         // Perspective with a narrow 20 degree field approximates a top-down map while keeping
         // depth-based effects working.
         camera.orthographic = false;
-        camera.fieldOfView = 20f;
+        camera.fieldOfView = DeathViz2DStyle.NearOrthographicFieldOfView;
         camera.renderingPath = expectedRenderingPath;
-        camera.nearClipPlane = Mathf.Max(camera.nearClipPlane, 1f);
-        camera.farClipPlane = Mathf.Max(camera.farClipPlane, 5000f);
+        camera.nearClipPlane = Mathf.Max(camera.nearClipPlane, DeathViz2DStyle.CameraNearClip);
+        camera.farClipPlane = Mathf.Max(camera.farClipPlane, DeathViz2DStyle.CameraFarClip);
         camera.transparencySortMode = TransparencySortMode.Default;
         // Renders straight to the screen, not to a texture.
         camera.targetTexture = null;
@@ -213,7 +213,7 @@ public sealed class DeathViz2DRenderSurface
         deathWorldPosition = Vector3.zero;
         resolvedCameraY = 0f;
         hasResolvedCameraY = false;
-        currentViewHalfHeight = 45f;
+        currentViewHalfHeight = DeathViz2DStyle.DefaultOrthographicSize;
         expectedRenderingPath = (RenderingPath)(-1);
     }
 
@@ -224,11 +224,11 @@ public sealed class DeathViz2DRenderSurface
     /// </summary>
     private void ResolveSafeCameraHeight()
     {
-        float defaultViewHalfHeight = GetViewHalfHeightForZoomPercentage(85f);
+        float defaultViewHalfHeight = GetViewHalfHeightForZoomPercentage(DeathViz2DStyle.DefaultZoomPercentage);
         float defaultDesiredY = deathWorldPosition.y + GetPerspectiveDistanceForHalfHeight(defaultViewHalfHeight);
         // Height at which a 1 degree field still shows a half-height of 6, roughly 687.5 units.
-        float aerialCapDistance = 6f / Mathf.Tan(1f * Mathf.Deg2Rad * 0.5f);
-        float desiredY = deathWorldPosition.y + Mathf.Max(GetPerspectiveDistanceForHalfHeight(90f), aerialCapDistance);
+        float aerialCapDistance = DeathViz2DStyle.MinOrthographicSize / Mathf.Tan(DeathViz2DStyle.MinimumPerspectiveFieldOfView * Mathf.Deg2Rad * 0.5f);
+        float desiredY = deathWorldPosition.y + Mathf.Max(GetPerspectiveDistanceForHalfHeight(DeathViz2DStyle.MaxOrthographicSize), aerialCapDistance);
         float resolvedY = defaultDesiredY;
 
         float maxMoveDistance = Mathf.Max(0f, desiredY - defaultDesiredY);
@@ -260,7 +260,7 @@ public sealed class DeathViz2DRenderSurface
 
     private static float GetPerspectiveDistanceForHalfHeight(float viewHalfHeight)
     {
-        float halfFovRadians = 20f * Mathf.Deg2Rad * 0.5f;
+        float halfFovRadians = DeathViz2DStyle.NearOrthographicFieldOfView * Mathf.Deg2Rad * 0.5f;
         // With a 20 degree field, half-height 45 needs about 255.2 units of distance; the 0.01
         // floor avoids a zero height.
         return Mathf.Max(0.01f, viewHalfHeight / Mathf.Tan(halfFovRadians));
@@ -270,7 +270,7 @@ public sealed class DeathViz2DRenderSurface
     {
         if (camera == null || cameraObject == null) return;
         // Each view change re-clamps the half-height to 6 up to the safe maximum.
-        currentViewHalfHeight = Mathf.Clamp(currentViewHalfHeight, 6f, GetMaximumSafeOrthographicSize());
+        currentViewHalfHeight = Mathf.Clamp(currentViewHalfHeight, DeathViz2DStyle.MinOrthographicSize, GetMaximumSafeOrthographicSize());
 
         float distance = GetPerspectiveDistanceForHalfHeight(currentViewHalfHeight);
 
@@ -281,9 +281,9 @@ public sealed class DeathViz2DRenderSurface
         float targetY = Mathf.Max(startY, OverlayY + distance);
 
         camera.orthographic = false;
-        Vector3 uncollidedTargetLocalPosition = cameraObject.transform.position;
-        uncollidedTargetLocalPosition.y = targetY;
-        MoveCameraWithCollision(uncollidedTargetLocalPosition - cameraObject.transform.position);
+        Vector3 uncollidedTargetPosition = cameraObject.transform.position;
+        uncollidedTargetPosition.y = targetY;
+        MoveCameraWithCollision(uncollidedTargetPosition - cameraObject.transform.position);
 
         float observedDistance = Mathf.Max(0.01f, cameraObject.transform.position.y - OverlayY);
         // The collision move may stop the camera short of its target, so the field of view is
@@ -292,8 +292,8 @@ public sealed class DeathViz2DRenderSurface
         float observedVertical = 2f * Mathf.Atan(currentViewHalfHeight / observedDistance) * Mathf.Rad2Deg;
         camera.fieldOfView = Mathf.Clamp(
             observedVertical,
-            1f,
-            20f);
+            DeathViz2DStyle.MinimumPerspectiveFieldOfView,
+            DeathViz2DStyle.NearOrthographicFieldOfView);
         // Resets after changing the field of view so the projection and culling use the new
         // values.
         camera.ResetProjectionMatrix();
@@ -315,7 +315,7 @@ public sealed class DeathViz2DRenderSurface
 
         cameraObject.transform.rotation = Quaternion.Euler(90f, 0f, 0f);
         // Default framing is the 85% zoom level, about 19.6 half-height when the maximum is 90.
-        currentViewHalfHeight = GetViewHalfHeightForZoomPercentage(85f);
+        currentViewHalfHeight = GetViewHalfHeightForZoomPercentage(DeathViz2DStyle.DefaultZoomPercentage);
         ApplyPerspectiveView();
         ClampCameraToReplayBounds();
 
@@ -396,10 +396,10 @@ public sealed class DeathViz2DRenderSurface
         // difference, keeps that point fixed under the cursor.
         Vector3 previousWorld = GuiMouseToOverlayWorld(textureRect);
         // 0.88 and its reciprocal, so one notch in then out returns to the same size.
-        float zoomFactor = scrollDelta > 0f ? 0.88f : 1.1363636f;
+        float zoomFactor = scrollDelta > 0f ? DeathViz2DStyle.ZoomStep : 1.1363636f;
         currentViewHalfHeight = Mathf.Clamp(
             currentViewHalfHeight * zoomFactor,
-            6f,
+            DeathViz2DStyle.MinOrthographicSize,
             GetMaximumSafeOrthographicSize());
         ApplyPerspectiveView();
 
@@ -443,10 +443,10 @@ public sealed class DeathViz2DRenderSurface
 
         // Exponential rate per second: holding E for one second grows the half-height by e^0.8,
         // about 2.23 times, independent of frame rate.
-        float zoomFactor = Mathf.Exp(zoomInput * 0.8f * Time.unscaledDeltaTime);
+        float zoomFactor = Mathf.Exp(zoomInput * DeathViz2DStyle.KeyboardZoomSpeed * Time.unscaledDeltaTime);
         currentViewHalfHeight = Mathf.Clamp(
             currentViewHalfHeight * zoomFactor,
-            6f,
+            DeathViz2DStyle.MinOrthographicSize,
             GetMaximumSafeOrthographicSize());
         ApplyPerspectiveView();
         ClampCameraToReplayBounds();
@@ -457,7 +457,7 @@ public sealed class DeathViz2DRenderSurface
         if (camera == null) return 0f;
         // Pan speed scales with zoom, so crossing the view takes the same time at any zoom.
         return currentViewHalfHeight *
-               0.95f *
+               DeathViz2DStyle.KeyboardPanSpeedFactor *
                GetKeyboardPanSpeedMultiplier();
     }
 
@@ -547,9 +547,9 @@ public sealed class DeathViz2DRenderSurface
 
     private float GetCameraCollisionRadius()
     {
-        float nearClip = camera != null ? Mathf.Max(0.01f, camera.nearClipPlane) : 1f;
+        float nearClip = camera != null ? Mathf.Max(0.01f, camera.nearClipPlane) : DeathViz2DStyle.CameraNearClip;
         float aspect = camera != null ? Mathf.Max(0.1f, camera.aspect) : 16f / 9f;
-        float halfFovRadians = 20f * 0.5f * Mathf.Deg2Rad;
+        float halfFovRadians = DeathViz2DStyle.NearOrthographicFieldOfView * 0.5f * Mathf.Deg2Rad;
         float nearHeight = nearClip * Mathf.Tan(halfFovRadians);
         float nearWidth = nearHeight * aspect;
         // Radius reaches the corners of the near clip plane, so no geometry can cross the near
@@ -596,34 +596,33 @@ public sealed class DeathViz2DRenderSurface
     /// </summary>
     private float GetMaximumSafeOrthographicSize()
     {
-        if (camera == null) return 45f;
+        if (camera == null) return DeathViz2DStyle.DefaultOrthographicSize;
 
         float aspect = Mathf.Max(0.1f, camera.aspect);
 
-        float horizontalMax = 160f + 45f * aspect;
+        float horizontalMax = DeathViz2DStyle.MaxPanDistanceFromDeath + DeathViz2DStyle.DefaultOrthographicSize * aspect;
         float verticalMax = 205f;
 
         // Height must satisfy both horizontal expansion and vertical expansion.
         float maxByWidth = horizontalMax / aspect;
-        float maxByHeight = verticalMax;
 
-        float safeMax = Mathf.Min(90f, Mathf.Min(maxByWidth, maxByHeight));
+        float safeMax = Mathf.Min(DeathViz2DStyle.MaxOrthographicSize, Mathf.Min(maxByWidth, verticalMax));
         return Mathf.Clamp(
             safeMax,
-            45f,
-            90f);
+            DeathViz2DStyle.DefaultOrthographicSize,
+            DeathViz2DStyle.MaxOrthographicSize);
     }
 
     private float GetViewHalfHeightForZoomPercentage(float zoomPercentage)
     {
-        const float minimumSize = 6f;
-        float maximumSize = camera != null ? GetMaximumSafeOrthographicSize() : 90f;
+        const float minimumSize = DeathViz2DStyle.MinOrthographicSize;
+        float maximumSize = camera != null ? GetMaximumSafeOrthographicSize() : DeathViz2DStyle.MaxOrthographicSize;
         maximumSize = Mathf.Max(minimumSize, maximumSize);
 
-        float clampedZoom = Mathf.Clamp(zoomPercentage, 1f, 100f);
-        float range = Mathf.Max(0.01f, 100f - 1f);
+        float clampedZoom = Mathf.Clamp(zoomPercentage, DeathViz2DStyle.MinZoomPercentage, DeathViz2DStyle.MaxZoomPercentage);
+        float range = Mathf.Max(0.01f, DeathViz2DStyle.MaxZoomPercentage - DeathViz2DStyle.MinZoomPercentage);
         // 100% maps to half-height 6 and 1% to the maximum.
-        float t = (100f - clampedZoom) / range;
+        float t = (DeathViz2DStyle.MaxZoomPercentage - clampedZoom) / range;
 
         return Mathf.Lerp(minimumSize, maximumSize, Mathf.Clamp01(t));
     }
@@ -639,13 +638,13 @@ public sealed class DeathViz2DRenderSurface
         float visibleWorldWidth = currentViewHalfHeight * aspect;
         float visibleWorldDepth = currentViewHalfHeight;
 
-        float replayHalfWidthWithMargin = 160f + 45f * aspect;
+        float replayHalfWidthWithMargin = DeathViz2DStyle.MaxPanDistanceFromDeath + DeathViz2DStyle.DefaultOrthographicSize * aspect;
         float replayHalfDepthWithMargin = 205f;
 
         // Pan room on each axis is the margin box minus what is already visible, never negative
         // and at most 160 from the death spot.
-        maximumXOffset = Mathf.Clamp(replayHalfWidthWithMargin - visibleWorldWidth, 0f, 160f);
-        maximumZOffset = Mathf.Clamp(replayHalfDepthWithMargin - visibleWorldDepth, 0f, 160f);
+        maximumXOffset = Mathf.Clamp(replayHalfWidthWithMargin - visibleWorldWidth, 0f, DeathViz2DStyle.MaxPanDistanceFromDeath);
+        maximumZOffset = Mathf.Clamp(replayHalfDepthWithMargin - visibleWorldDepth, 0f, DeathViz2DStyle.MaxPanDistanceFromDeath);
     }
 
     private void ClampCameraToReplayBounds()
@@ -654,7 +653,7 @@ public sealed class DeathViz2DRenderSurface
 
         currentViewHalfHeight = Mathf.Clamp(
             currentViewHalfHeight,
-            6f,
+            DeathViz2DStyle.MinOrthographicSize,
             GetMaximumSafeOrthographicSize());
 
         GetCurrentViewportPanLimits(out float maxXOffset, out float maxZOffset);

@@ -217,7 +217,7 @@ public sealed class DeathViz2DSceneFilter : MonoBehaviour
             if (r == null || r.gameObject == null)
                 continue;
 
-            // Preserve RoR2's visible/pickup indicator layer.
+            // Preserve the DeathViz overlay layer.
             if (r.gameObject.layer == DeathVizEnvironmentFilter.DeathVizOverlayLayer)
                 continue;
 
@@ -381,8 +381,7 @@ public sealed class DeathViz2DSceneFilter : MonoBehaviour
             return false;
 
         // Preserve the actual RoR2 body model hierarchy for survivors, enemies, and bosses.
-        CharacterBody body = renderer.GetComponentInParent<CharacterBody>();
-        return body != null;
+        return renderer.GetComponentInParent<CharacterBody>() != null;
     }
 
     private bool IsUnstable2DRenderer(Renderer r, string objectText, string materialText)

@@ -6,7 +6,7 @@ using UnityEngine;
 public class DeathVizController
 {
     // Safety config during implementation/debug:
-    // microPhase13 re-enables the previously validated 3D death replay mode.
+    // Re-enables the previously validated 3D death replay mode.
     // The 2D panel mode remains disabled while its foundation retest is still pending.
     private static readonly bool Enable3DMode = true;
     private static readonly bool Enable2DMode = false;
@@ -125,7 +125,7 @@ public class DeathVizController
             {
                 freeCamera.ToggleEnvironmentGrayscale(logger);
 
-                // W57: 3D environment grayscale also colors the role/status overlays
+                // 3D environment grayscale also colors the role/status overlays
                 // as neutral geometry. Keep the Legend text readable by syncing the
                 // overlay/text visibility to the same 3D grayscale state instead of
                 // waiting for the F1 skip/loss gate to reapply it later.
@@ -175,7 +175,7 @@ public class DeathVizController
     /// </summary>
     private bool CanOpenDeathReplay(RunTelemetry telemetry, bool deathSaved)
     {
-        // W60: during a live stage, HUD labels and world objects can have DeathZone
+        // During a live stage, HUD labels and world objects can have DeathZone
         // type/name strings too. Do not let those strings open Death Replay before
         // the post-run report exists. The report itself exists only after the mod has
         // a completed death snapshot and a visible Victory/Game End report is active.
@@ -287,8 +287,7 @@ public class DeathVizController
         Vector3 deathPos = VizUtil.Vec3(telemetry.death.player_pos);
         freeCamera.FocusOnPlayerDeath(deathPos, logger);
 
-        // W50/W59:
-        // D3 freelook uses a dedicated Death Replay render layer. The player/death
+        // Freelook uses a dedicated Death Replay render layer. The player/death
         // coordinates remain the core truth for alignment, but visible geometry can
         // move around that core while still telling the previous-state story.
         freeCamera.SetLayerUiMode(false, logger);
@@ -297,7 +296,7 @@ public class DeathVizController
         // Layer 31 is the dedicated Death Replay render layer named above. SetLayerUiMode(false)
         // has just configured the camera for it.
         geometryRenderer.SetRenderLayerRecursive(DeathVizEnvironmentFilter.DeathVizOverlayLayer);
-        geometryRenderer.SetEnemyRoleOverlaysVisible(false); // W47: 3D starts with role overlays hidden until grayscale is toggled.
+        geometryRenderer.SetEnemyRoleOverlaysVisible(false); // 3D starts with role overlays hidden until grayscale is toggled.
         // Anything left from the 2D panel is cleared when switching into 3D.
         panel2D.Clear();
 
@@ -333,7 +332,7 @@ public class DeathVizController
 
         // In orthographic panel mode, do not add shaded 3D placeholders to the
         // underlying scene. The panel itself draws the UI-shaped Damage Viewer
-        // replacements. Keep only the D00 diagnostic summary visible and move it
+        // replacements. Keep only the diagnostic summary visible and move it
         // above the panel layer.
         geometryRenderer.Clear();
         // activeTelemetry and activeRegistryService were set just above from this call's
@@ -379,7 +378,7 @@ public class DeathVizController
         SetMode(DeathVizMode.Off);
         logger.LogInfo("DeathViz: EXIT.");
 
-        // W60: Death Replay exit is the final cleanup point. Remove panel/event
+        // Death Replay exit is the final cleanup point. Remove panel/event
         // shards and suppression shields so pause/input state returns to normal.
         DeathVizScreenUI.HideAll();
     }
@@ -404,7 +403,7 @@ public class DeathVizController
     {
         if (mode == DeathVizMode.Off)
         {
-            // W58: DeathViz can be closed while TAB/F1/F2/F5 are still ticking.
+            // DeathViz can be closed while TAB/F1/F2/F5 are still ticking.
             // Do not let a call-time label visibility decision resurrect the
             // analysis/status panel after cleanup. OFF means no replay labels.
             DeathVizLabelPolicy.SetLegendsPanelVisible(false);
@@ -418,7 +417,7 @@ public class DeathVizController
         DeathVizScreenUI.BeginFrame();
         try
         {
-            // W61 ESC firewall:
+            // ESC firewall:
             // Before any replay GUI is drawn, consume ESC while DeathViz is
             // active. This is the last DeathViz-owned barrier before Unity / RoR2
             // get a chance to interpret the key as a pause-menu request.
@@ -437,7 +436,7 @@ public class DeathVizController
             // the legend panel draws on top.
             if (mode == DeathVizMode.Replay3D)
             {
-                // W50-A: keep IMGUI tags in 3D; the proxy layer uses world-
+                // Keep IMGUI tags in 3D; the proxy layer uses world-
                 // positioned UnityEngine.UI/TMP labels for Role State and avoids
                 // IMGUI drawing order inside a dedicated replay render shard.
                 DrawControlButtons();
@@ -448,12 +447,12 @@ public class DeathVizController
 
             if (mode == DeathVizMode.Replay2D)
             {
-                // F5 / pass-3 F2: Draw 2D after the Death Replay time shard path,
+                // F5: Draw 2D after the Death Replay time shard path,
                 // so the orthographic panel is not clipped by the lighter 3D atlas UI.
                 panel2D.OnGUI();
                 DrawControlButtons();
 
-                // W57: F5 2D mode now owns the same analysis panel system as 3D.
+                // F5 2D mode now owns the same analysis panel system as 3D.
                 // TAB replay labels are kept visible in the source render; only
                 // the message panel can be expanded/collapsed with X.
                 if (deathAnalysisExpanded)
@@ -462,7 +461,7 @@ public class DeathVizController
                 }
                 DrawLegendsPanel();
 
-                // W61 F1: 2D keeps the shared replay time shard above the
+                // 2D keeps the shared replay time shard above the
                 // orthographic panel instead of relying on skip-drag culling.
                 sharedReplayTimeline.OnGUI();
                 return;
@@ -596,54 +595,54 @@ public class DeathVizController
         // For example, a 600 px panel gives columns of (600 - 28 - 14) / 2 = 279 px.
         float width = (panel.width - 28f - gap) * 0.5f;
         float right = left + width + gap;
-        float geometryLeftY = panel.y + 29f;
-        float geometryRightY = panel.y + 50f;
-        float nextRightY = panel.y + 50f;
+        float headingY = panel.y + 29f;
+        float leftStartY = panel.y + 50f;
+        float rightStartY = panel.y + 50f;
 
         bool is3D = mode == DeathVizMode.Replay3D;
 
         // Key Colors = primary marker colors, not Damage Viewer icon recolors.
         Color playerColor = DeathVizCombatColorPolicy.PlayerColor;
 
-        // W52-style status marker taxonomy: neutral white geometry icons on the
+        // Status marker taxonomy: neutral white geometry icons on the
         // left; marker colors are UNP primary semantic colors.
-        // W55: keep one whole-panel neutral-geometry source regardless of 2D/3D.
+        // Keep one whole-panel neutral-geometry source regardless of 2D/3D.
         // Previously the fixed white line/sword icons made F5 legends look like a
         // separate panel theme. The LEGEND title + border + divider still define
         // the panel chrome in both modes.
         Color neutralGeometryColor = DeathViz3DStyle.LegendNeutralGeometryColor;
 
-        DeathVizScreenUI.Label(new Rect(left, geometryLeftY, width, 18f), "COLOR", 13, playerColor, TMPro.TextAlignmentOptions.Center);
-        DeathVizScreenUI.Label(new Rect(right, geometryLeftY, width, 18f), is3D ? "3D GEOMETRY" : "2D GEOMETRY", 13, playerColor, TMPro.TextAlignmentOptions.Center);
+        DeathVizScreenUI.Label(new Rect(left, headingY, width, 18f), "COLOR", 13, playerColor, TMPro.TextAlignmentOptions.Center);
+        DeathVizScreenUI.Label(new Rect(right, headingY, width, 18f), is3D ? "3D GEOMETRY" : "2D GEOMETRY", 13, playerColor, TMPro.TextAlignmentOptions.Center);
 
         // The left column's rows start 21 px below the column headings at y + 29.
-        float geometryY = geometryRightY;
-        DrawLegendRow(left, ref geometryY, width, is3D, DeathVizLegendSymbol.ProceduralCircle, "Player", DeathViz3DStyle.ActivePlayerTimeEndColor);
-        DrawLegendRow(left, ref geometryY, width, is3D, DeathVizLegendSymbol.ProceduralCircle, "Killer / Lethal", DeathVizCombatColorPolicy.KillerColor);
-        DrawLegendRow(left, ref geometryY, width, is3D, DeathVizLegendSymbol.ProceduralCircle, "Attacker / Damage", DeathVizCombatColorPolicy.AttackerColor);
-        DrawLegendRow(left, ref geometryY, width, is3D, DeathVizLegendSymbol.ProceduralCircle, "Saw You", DeathVizCombatColorPolicy.SawOnlyColor);
-        DrawLegendRow(left, ref geometryY, width, is3D, DeathVizLegendSymbol.ProceduralCircle, "Uninvolved", DeathVizCombatColorPolicy.PassiveColor);
+        float leftY = leftStartY;
+        DrawLegendRow(left, ref leftY, width, is3D, DeathVizLegendSymbol.ProceduralCircle, "Player", DeathViz3DStyle.ActivePlayerTimeEndColor);
+        DrawLegendRow(left, ref leftY, width, is3D, DeathVizLegendSymbol.ProceduralCircle, "Killer / Lethal", DeathVizCombatColorPolicy.KillerColor);
+        DrawLegendRow(left, ref leftY, width, is3D, DeathVizLegendSymbol.ProceduralCircle, "Attacker / Damage", DeathVizCombatColorPolicy.AttackerColor);
+        DrawLegendRow(left, ref leftY, width, is3D, DeathVizLegendSymbol.ProceduralCircle, "Saw You", DeathVizCombatColorPolicy.SawOnlyColor);
+        DrawLegendRow(left, ref leftY, width, is3D, DeathVizLegendSymbol.ProceduralCircle, "Uninvolved", DeathVizCombatColorPolicy.PassiveColor);
 
         // With five 23 px color rows above, the status-marker heading sits 5 * 23 + 25 = 140 px
         // below the first color row.
-        geometryY += 25f;
-        DeathVizScreenUI.Label(new Rect(left, geometryY, width, 18f), "STATUS MARKERS", 13, playerColor, TMPro.TextAlignmentOptions.Center);
-        geometryY += 21f;
-        DrawLegendRow(left, ref geometryY, width, is3D, DeathVizLegendSymbol.ProceduralStatusMarker, "Alive Enemy", DeathVizVisualConfig.EnemyStatusMarkerColor(true, false));
-        DrawLegendRow(left, ref geometryY, width, is3D, DeathVizLegendSymbol.ProceduralStatusMarker, "Dead Enemy", DeathVizVisualConfig.EnemyStatusMarkerColor(false, true));
-        DrawLegendRow(left, ref geometryY, width, is3D, DeathVizLegendSymbol.ProceduralStatusMarker, "Unknown Enemy", DeathVizVisualConfig.EnemyStatusMarkerColor(false, false));
+        leftY += 25f;
+        DeathVizScreenUI.Label(new Rect(left, leftY, width, 18f), "STATUS MARKERS", 13, playerColor, TMPro.TextAlignmentOptions.Center);
+        leftY += 21f;
+        DrawLegendRow(left, ref leftY, width, is3D, DeathVizLegendSymbol.ProceduralStatusMarker, "Alive Enemy", DeathVizVisualConfig.EnemyStatusMarkerColor(true, false));
+        DrawLegendRow(left, ref leftY, width, is3D, DeathVizLegendSymbol.ProceduralStatusMarker, "Dead Enemy", DeathVizVisualConfig.EnemyStatusMarkerColor(false, true));
+        DrawLegendRow(left, ref leftY, width, is3D, DeathVizLegendSymbol.ProceduralStatusMarker, "Unknown Enemy", DeathVizVisualConfig.EnemyStatusMarkerColor(false, false));
 
-        float nextY = nextRightY;
-        DrawLegendRow(right, ref nextY, width, is3D, DeathVizLegendSymbol.Path, "Movement Path", neutralGeometryColor);
-        DrawLegendRow(right, ref nextY, width, is3D, DeathVizLegendSymbol.Projectile, "Projectile Hit", neutralGeometryColor);
-        DrawLegendRow(right, ref nextY, width, is3D, DeathVizLegendSymbol.Melee, "Melee Hit", neutralGeometryColor);
-        DrawLegendRow(right, ref nextY, width, is3D, DeathVizLegendSymbol.BeamCone, "Beam / Hitscan Hit", neutralGeometryColor);
-        DrawLegendRow(right, ref nextY, width, is3D, DeathVizLegendSymbol.GroundHit, "Ground Hit", neutralGeometryColor);
-        DrawLegendRow(right, ref nextY, width, is3D, DeathVizLegendSymbol.PersistentArea, "Persistent Area Damage", neutralGeometryColor);
-        DrawLegendRow(right, ref nextY, width, is3D, DeathVizLegendSymbol.Blast, "AOE Blast", neutralGeometryColor);
-        DrawLegendRow(right, ref nextY, width, is3D, DeathVizLegendSymbol.Dot, "Damage Over Time", neutralGeometryColor);
-        DrawLegendRow(right, ref nextY, width, is3D, DeathVizLegendSymbol.Unknown, "Unknown Hit", neutralGeometryColor);
-        DrawLegendRow(right, ref nextY, width, is3D, DeathVizLegendSymbol.Environment, "Environment Hit", neutralGeometryColor);
+        float rightY = rightStartY;
+        DrawLegendRow(right, ref rightY, width, is3D, DeathVizLegendSymbol.Path, "Movement Path", neutralGeometryColor);
+        DrawLegendRow(right, ref rightY, width, is3D, DeathVizLegendSymbol.Projectile, "Projectile Hit", neutralGeometryColor);
+        DrawLegendRow(right, ref rightY, width, is3D, DeathVizLegendSymbol.Melee, "Melee Hit", neutralGeometryColor);
+        DrawLegendRow(right, ref rightY, width, is3D, DeathVizLegendSymbol.BeamCone, "Beam / Hitscan Hit", neutralGeometryColor);
+        DrawLegendRow(right, ref rightY, width, is3D, DeathVizLegendSymbol.GroundHit, "Ground Hit", neutralGeometryColor);
+        DrawLegendRow(right, ref rightY, width, is3D, DeathVizLegendSymbol.PersistentArea, "Persistent Area Damage", neutralGeometryColor);
+        DrawLegendRow(right, ref rightY, width, is3D, DeathVizLegendSymbol.Blast, "AOE Blast", neutralGeometryColor);
+        DrawLegendRow(right, ref rightY, width, is3D, DeathVizLegendSymbol.Dot, "Damage Over Time", neutralGeometryColor);
+        DrawLegendRow(right, ref rightY, width, is3D, DeathVizLegendSymbol.Unknown, "Unknown Hit", neutralGeometryColor);
+        DrawLegendRow(right, ref rightY, width, is3D, DeathVizLegendSymbol.Environment, "Environment Hit", neutralGeometryColor);
 
         // The divider and footer are anchored to the panel bottom, 39 px and 32 px up. They stay
         // in place regardless of how many rows are drawn above them.
@@ -674,13 +673,13 @@ public class DeathVizController
         // either input path.
         bool wheelInput = Mathf.Abs(Input.GetAxis("Mouse ScrollWheel")) > 0.001f || Mathf.Abs(Input.mouseScrollDelta.y) > 0.01f;
 
-        float totalW = Mathf.Min(845f, Screen.width - 40f);
+        float totalW = Mathf.Min(DeathViz3DStyle.ControlStripWidth, Screen.width - 40f);
         // Ten buttons share the width, with four 4 px gaps between each pair, giving 36 px for 9
         // gaps. At the 845 px cap, each button is (845 - 36) / 10 = 80.9 px wide.
         float bw = (totalW - 36f) / 10f;
         float x = Mathf.Round((Screen.width - totalW) * 0.5f);
         // The 50 px button row sits 20 px above the bottom edge of the screen.
-        float y = Screen.height - 50f - 20f;
+        float y = Screen.height - DeathViz3DStyle.ControlStripHeight - DeathViz3DStyle.ControlStripBottomMargin;
 
         if (mode == DeathVizMode.Replay3D)
         {
@@ -714,7 +713,7 @@ public class DeathVizController
 
     private void DrawStatusPanel()
     {
-        Rect panel = new Rect(20f, 20f, 230f, 166f);
+        Rect panel = new Rect(DeathViz3DStyle.StatusPanelScreenMargin, DeathViz3DStyle.StatusPanelScreenMargin, DeathViz3DStyle.StatusPanelWidth, DeathViz3DStyle.StatusPanelHeight);
         DeathVizScreenUI.Panel(panel, "STATUS MARKERS", 15);
 
         float x = panel.x + 15f;
@@ -748,12 +747,12 @@ public class DeathVizController
         bool inputActive,
         bool selected = false)
     {
-        Rect outer = new Rect(x, y, width, 50f);
+        Rect outer = new Rect(x, y, width, DeathViz3DStyle.ControlStripHeight);
         DeathVizScreenUI.StackedKeyControl(outer, controlId, keyText, keyWidth, label, inputActive, selected);
 
         // The 4 px step after each button matches the 36 px of gaps budgeted for ten buttons in
         // DrawControlButtons.
-        x += width + 4f;
+        x += width + DeathViz3DStyle.ControlStripCellGap;
     }
 
 }

@@ -479,8 +479,7 @@ public class DeathVizEnvironmentFilter : MonoBehaviour {
             // owns the setting instance.
             if (parameters.Length != 0) continue;
 
-            MethodInfo generic = method.MakeGenericMethod(settingType);
-            return generic.Invoke(profile, null);
+            return method.MakeGenericMethod(settingType).Invoke(profile, null);
         }
 
         return null;

@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// UGUI Canvas 기반 N-F10 전용 UI 렌더러.
+/// UGUI Canvas 기반 UI 렌더러.
 /// 그리기는 ScreenSpaceOverlay Canvas에서 하고, 마우스 판정만 현재 IMGUI 이벤트를 사용한다.
 /// 처음 사용할 때 초기화되며 풀에 보관한 UI 객체를 재사용한다.
 /// </summary>

@@ -17,7 +17,7 @@ public sealed class IconBillboard : MonoBehaviour
     private static Camera FindRenderCamera()
     {
         var cameras = Camera.allCameras;
-        Camera main = null;
+        Camera bestCamera = null;
         var bestScore = float.MinValue;
         // int.MinValue sets only the top bit, so only cameras that render layer 31 qualify.
         var projectionMask = int.MinValue;
@@ -38,12 +38,12 @@ public sealed class IconBillboard : MonoBehaviour
 
             if (score > bestScore)
             {
-                main = cam;
+                bestCamera = cam;
                 bestScore = score;
             }
         }
 
         // When no camera qualifies, Camera.main is used, and it may be null as well.
-        return main != null ? main : Camera.main;
+        return bestCamera != null ? bestCamera : Camera.main;
     }
 }

@@ -79,7 +79,7 @@ public class ReplayTimelineController
 
         this.endT = telemetry.death.t;
         // The replay window is the 15 s before death, clamped so it never starts before time 0.
-        this.startT = Mathf.Max(0f, this.endT - 15f);
+        this.startT = Mathf.Max(0f, this.endT - TelemetryConstants.SlidingWindowSeconds);
         this.cursorT = this.endT;
 
         this.ready = true;
@@ -177,13 +177,13 @@ public class ReplayTimelineController
         if (!ready)
             return;
 
-        float width = 470f;
-        float height = 82f;
-        float gap = 8f;
+        float width = DeathViz3DStyle.ReplayPanelWidth;
+        float height = DeathViz3DStyle.ReplayPanelHeight;
+        float gap = DeathViz3DStyle.ReplayButtonGap;
         float overallW = width;
         float overallH = height;
         float x = Mathf.Round((Screen.width - overallW) * 0.5f);
-        float y = 20f;
+        float y = DeathViz3DStyle.ReplayPanelTopMargin;
         // The value is zero or negative, for example -3.2 at 3.2 s before death.
         float secondsBeforeDeath = cursorT - endT;
         float cursorFraction = Mathf.Clamp01(Mathf.InverseLerp(startT, endT, cursorT));
@@ -224,7 +224,7 @@ public class ReplayTimelineController
         float buttonY = y + height + gap;
         float buttonX = x + 15f;
         float buttonW = width - 30f;
-        float buttonH = 50f;
+        float buttonH = DeathViz3DStyle.ReplayButtonRowHeight;
         float buttonCellW = buttonW / 5f;
 
         DrawTimelineArrowButton(
@@ -389,7 +389,7 @@ public class ReplayTimelineController
         bool inputActive)
     {
         DeathVizScreenUI.StackedArrowControl(
-            new Rect(x, y, width, 50f),
+            new Rect(x, y, width, DeathViz3DStyle.ReplayButtonRowHeight),
             controlId,
             pointsRight,
             label,
@@ -408,7 +408,7 @@ public class ReplayTimelineController
         bool selected = false)
     {
         DeathVizScreenUI.StackedKeyControl(
-            new Rect(x, y, width, 50f),
+            new Rect(x, y, width, DeathViz3DStyle.ReplayButtonRowHeight),
             controlId,
             keyText,
             keyWidth,

@@ -78,8 +78,7 @@ public static class UIAssets
 
     private static Sprite LoadControlIcon(string fileName, ManualLogSource logger)
     {
-        var path = Path.Combine(controlIconDirectory, fileName);
-        return LoadPngSprite(path, logger);
+        return LoadPngSprite(Path.Combine(controlIconDirectory, fileName), logger);
     }
 
     /// <summary>
@@ -205,13 +204,13 @@ public static class UIAssets
 
         // FindObjectsOfTypeAll also returns inactive and prefab instances, which only the second
         // pass accepts.
-        var fonts = Resources.FindObjectsOfTypeAll<HGTextMeshProUGUI>();
+        var labels = Resources.FindObjectsOfTypeAll<HGTextMeshProUGUI>();
         for (var pass = 0; pass < 2; pass++)
         {
             var activeOnly = pass == 0;
-            for (var i = 0; i < fonts.Length; i++)
+            for (var i = 0; i < labels.Length; i++)
             {
-                var label = fonts[i];
+                var label = labels[i];
                 if (label == null || label.font == null) continue;
                 if (activeOnly && (label.gameObject == null || !label.gameObject.activeInHierarchy)) continue;
                 if (!IsUsableGameFont(label.font)) continue;
