@@ -66,7 +66,7 @@ public static class DeathVizCombatColorPolicy
 
         // The window is the 15 seconds before death, clamped at zero: a death at t=9 scans events
         // from 0 to 9, one at t=40 scans 25 to 40.
-        float start = Mathf.Max(0f, telemetry.death.t - 15f);
+        float start = Mathf.Max(0f, telemetry.death.t - TelemetryConstants.SlidingWindowSeconds);
         for (var i = 0; i < telemetry.events.Count; i++)
         {
             var e = telemetry.events[i];

@@ -42,16 +42,16 @@ public static class DeathVizEnemyPolicy
 
     public static List<EnemySnapshot> GetReplayEnemySnapshots(RunTelemetry telemetry)
     {
-        var departing = new List<EnemySnapshot>();
+        var snapshots = new List<EnemySnapshot>();
         var seenEnemyIds = new HashSet<string>();
-        if (telemetry == null || telemetry.death == null) return departing;
+        if (telemetry == null || telemetry.death == null) return snapshots;
 
         // Nearby enemies go in first, so when an id appears in both lists the nearby snapshot is
         // kept and the dead-list copy is dropped.
-        AddUniqueEnemySnapshots(departing, seenEnemyIds, telemetry.death.nearby_enemies);
-        AddUniqueEnemySnapshots(departing, seenEnemyIds, telemetry.death.dead_enemies_in_replay_window);
+        AddUniqueEnemySnapshots(snapshots, seenEnemyIds, telemetry.death.nearby_enemies);
+        AddUniqueEnemySnapshots(snapshots, seenEnemyIds, telemetry.death.dead_enemies_in_replay_window);
 
-        return departing;
+        return snapshots;
     }
 
     private static void AddUniqueEnemySnapshots(
@@ -198,10 +198,10 @@ public static class DeathVizEnemyPolicy
             return true;
         }
 
-        var buildCorpseSnapshot = FindEnemySnapshotIncludingDead(telemetry, killerId);
-        if (buildCorpseSnapshot != null && HasUsablePosition(buildCorpseSnapshot.pos))
+        var killerSnapshot = FindEnemySnapshotIncludingDead(telemetry, killerId);
+        if (killerSnapshot != null && HasUsablePosition(killerSnapshot.pos))
         {
-            pos = VizUtil.Vec3(buildCorpseSnapshot.pos);
+            pos = VizUtil.Vec3(killerSnapshot.pos);
             return true;
         }
 
@@ -252,11 +252,11 @@ public static class DeathVizEnemyPolicy
 
         for (var i = 0; i < snapshots.Count; i++)
         {
-            var e = snapshots[i];
-            if (e == null || !e.is_killer) continue;
-            if (!HasUsablePosition(e.pos)) continue;
+            var snapshot = snapshots[i];
+            if (snapshot == null || !snapshot.is_killer) continue;
+            if (!HasUsablePosition(snapshot.pos)) continue;
 
-            pos = VizUtil.Vec3(e.pos);
+            pos = VizUtil.Vec3(snapshot.pos);
             return true;
         }
 

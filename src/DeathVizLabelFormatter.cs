@@ -43,8 +43,7 @@ public static class DeathVizLabelFormatter {
 
     public static string FormatAttackerLabel(string enemyType, RegistryService registryService) {
         string enemyName = ResolveEnemyName(enemyType, registryService);
-        string value = AppendEnemyCategory(enemyName, enemyType, registryService);
-        return Label("ATTACKER:", value);
+        return Label("ATTACKER:", AppendEnemyCategory(enemyName, enemyType, registryService));
     }
 
     public static string FormatAttackReplayRoleLabel(TelemetryEvent e, RunTelemetry telemetry, RegistryService registryService) {
@@ -648,8 +647,7 @@ public static class DeathVizLabelFormatter {
         value = Regex.Replace(value.Trim(), "\\s+", " ");
         value = value.ToLowerInvariant();
 
-        TextInfo textInfo = CultureInfo.InvariantCulture.TextInfo;
-        return textInfo.ToTitleCase(value);
+        return CultureInfo.InvariantCulture.TextInfo.ToTitleCase(value);
     }
 
     /// <summary>

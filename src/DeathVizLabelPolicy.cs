@@ -267,8 +267,8 @@ public static class DeathVizLabelPolicy
 
         if (includeDeathAnalysisPanel && deathAnalysisPanelVisible)
         {
-            float width = 360f;
-            float height = 224f;
+            float width = DeathViz3DStyle.DeathAnalysisPanelWidth;
+            float height = DeathViz3DStyle.DeathAnalysisPanelHeight;
             float x = 20f;
             // Analysis panel sits 20 px above the bottom; Max keeps it at least 20 px from the top
             // on short screens. Example: height 1080 gives y = 836.
@@ -283,12 +283,12 @@ public static class DeathVizLabelPolicy
 
         float topHudHeight = 140f;
         // Top HUD block is always added: 470 px wide, centred, 20 px from the top.
-        blocked.Add(new Rect((Screen.width - 470f) * 0.5f, 20f, 470f, topHudHeight));
+        blocked.Add(new Rect((Screen.width - DeathViz3DStyle.ReplayPanelWidth) * 0.5f, DeathViz3DStyle.ReplayPanelTopMargin, DeathViz3DStyle.ReplayPanelWidth, topHudHeight));
 
         // Bottom bar is at most 845 px and keeps a 20 px margin on each side on narrow screens.
         // Example: width 800 gives 760.
-        float bottomWidth = Mathf.Min(845f, Screen.width - 40f);
-        blocked.Add(new Rect((Screen.width - bottomWidth) * 0.5f, Screen.height - 50f - 20f, bottomWidth, 50f));
+        float bottomWidth = Mathf.Min(DeathViz3DStyle.ControlStripWidth, Screen.width - 40f);
+        blocked.Add(new Rect((Screen.width - bottomWidth) * 0.5f, Screen.height - DeathViz3DStyle.ControlStripHeight - DeathViz3DStyle.ControlStripBottomMargin, bottomWidth, DeathViz3DStyle.ControlStripHeight));
 
         return blocked;
     }

@@ -11,12 +11,12 @@ public class DeathVizLayerControlsPanel
     public void OnGUI(DeathVizLayerSettings settings, bool interactive)
     {
         // Defaults: quick controls shown, advanced layers off, panel top at 216 px.
-        OnGUI(settings, interactive, true, false, 216f);
+        OnGUI(settings, interactive, true, false, DeathViz3DStyle.LayerPanelY);
     }
 
     public void OnGUI(DeathVizLayerSettings settings, bool interactive, bool showQuickControls, bool showAdvancedLayers)
     {
-        OnGUI(settings, interactive, showQuickControls, showAdvancedLayers, 216f);
+        OnGUI(settings, interactive, showQuickControls, showAdvancedLayers, DeathViz3DStyle.LayerPanelY);
     }
 
     public void OnGUI(DeathVizLayerSettings settings, bool interactive, bool showQuickControls, bool showAdvancedLayers, float panelY)
@@ -28,7 +28,7 @@ public class DeathVizLayerControlsPanel
         {
             return;
         }
-        DrawPresetsPanel(settings, interactive, 20f, panelY, 315f, 104f);
+        DrawPresetsPanel(settings, interactive, DeathViz3DStyle.LayerPanelX, panelY, DeathViz3DStyle.PresetsPanelWidth, 104f);
     }
 
     private void DrawPresetsPanel(DeathVizLayerSettings settings, bool interactive, float panelX, float panelY, float panelW, float panelH)
@@ -50,7 +50,7 @@ public class DeathVizLayerControlsPanel
         float x = panelX + 16f;
         float y = panelY + 55f;
         float rowW = panelW - 32f;
-        float rowH = 22f;
+        float rowH = DeathViz3DStyle.LayerPanelRowHeight;
 
         DrawPresetControls(settings, x, y, rowW, rowH);
         y += rowH;

@@ -135,13 +135,13 @@ public sealed class DeathVizLegendGeometryGraphic : MaskableGraphic
         Vector2 lowerRight = P(rect, scale, 16.9f, 6.1f);
         // The three faces share their edges, so one feather width keeps the seams the same on
         // every face.
-        float segments = 0.55f * scale;
+        float feather = 0.55f * scale;
 
         // Face brightness falls from top to left to right to suggest a light from above; Shade
         // keeps the alpha unchanged.
-        Polygon(vh, Shade(primary, 1.12f), segments, top, upperRight, center, upperLeft);
-        Polygon(vh, Shade(primary, 0.90f), segments, upperLeft, center, bottom, lowerLeft);
-        Polygon(vh, Shade(primary, 0.70f), segments, center, upperRight, lowerRight, bottom);
+        Polygon(vh, Shade(primary, 1.12f), feather, top, upperRight, center, upperLeft);
+        Polygon(vh, Shade(primary, 0.90f), feather, upperLeft, center, bottom, lowerLeft);
+        Polygon(vh, Shade(primary, 0.70f), feather, center, upperRight, lowerRight, bottom);
     }
 
     private void DrawSquare(VertexHelper vh, Rect rect, float scale)
@@ -224,20 +224,20 @@ public sealed class DeathVizLegendGeometryGraphic : MaskableGraphic
     private static void DrawPersistentAreaXPattern(VertexHelper vh, Vector2 center, float radiusX, float radiusY, float scale, Color tint)
     {
         // This always gives a 3 by 3 grid; the odd count keeps one cross exactly on the centre.
-        int rows = Mathf.Max(3, 3);
+        int rows = Mathf.Max(3, DeathViz3DStyle.PersistentAreaXGridSize);
         if (rows % 2 == 0)
         {
             rows++;
         }
 
-        const float patternExtent = 0.52f;
-        const float circularMask = 0.80f;
+        const float patternExtent = DeathViz3DStyle.PersistentAreaXGridExtentMultiplier;
+        const float circularMask = DeathViz3DStyle.PersistentAreaXPatternRadiusMultiplier;
         const float patternSpan = 0.70f;
-        float outerXSpan = radiusX * 0.11f * patternSpan;
-        float outerYSpan = Mathf.Max(radiusY * 0.11f * patternSpan, 0.38f * scale);
-        float segmentThickness = Mathf.Max(0.38f * scale, radiusX * 0.02f * 2f);
-        Vector2 toOuter = new Vector2(outerXSpan, outerYSpan);
-        Vector2 toInner = new Vector2(outerXSpan, -outerYSpan);
+        float outerXSpan = radiusX * DeathViz3DStyle.PersistentAreaXHalfLengthMultiplier * patternSpan;
+        float outerYSpan = Mathf.Max(radiusY * DeathViz3DStyle.PersistentAreaXHalfLengthMultiplier * patternSpan, 0.38f * scale);
+        float segmentThickness = Mathf.Max(0.38f * scale, radiusX * DeathViz3DStyle.PersistentAreaXStrokeHalfWidthMultiplier * 2f);
+        Vector2 rising = new Vector2(outerXSpan, outerYSpan);
+        Vector2 falling = new Vector2(outerXSpan, -outerYSpan);
 
         for (int row = 0; row < rows; row++)
         {
@@ -260,10 +260,10 @@ public sealed class DeathVizLegendGeometryGraphic : MaskableGraphic
                 // Each cross is two short diagonals through its centre, one rising and one
                 // falling.
                 Line(vh,
-                    localCenter - toOuter, localCenter + toOuter,
+                    localCenter - rising, localCenter + rising,
                     segmentThickness, 0.14f * scale, tint);
                 Line(vh,
-                    localCenter - toInner, localCenter + toInner,
+                    localCenter - falling, localCenter + falling,
                     segmentThickness, 0.14f * scale, tint);
             }
         }
@@ -285,23 +285,23 @@ public sealed class DeathVizLegendGeometryGraphic : MaskableGraphic
         for (int i = 0; i <= wallSegments; i++)
         {
             float normalizedX = i / (float)wallSegments;
-            float angleX = Mathf.Lerp(-1f, 1f, normalizedX);
+            float unitX = Mathf.Lerp(-1f, 1f, normalizedX);
             // This traces the half ellipse, so the wall bottom bows downward below the base centre
             // and the top bows upward above the top centre, matching a cylinder seen from slightly
             // above.
-            float y = Mathf.Sqrt(Mathf.Max(0f, 1f - angleX * angleX));
-            float x = baseCenter.x + angleX * radiusX;
+            float y = Mathf.Sqrt(Mathf.Max(0f, 1f - unitX * unitX));
+            float x = baseCenter.x + unitX * radiusX;
             Vertex(vh, new Vector2(x, baseCenter.y - y * radiusY), bottomTint);
             Vertex(vh, new Vector2(x, topCenter.y + y * radiusY), topTint);
         }
         for (int i = 0; i < wallSegments; i++)
         {
-            int edge = first + (i * 2);
-            int topEdge = edge + 1;
-            int nextBottom = edge + 2;
-            int nextTop = edge + 3;
-            vh.AddTriangle(edge, nextBottom, nextTop);
-            vh.AddTriangle(edge, nextTop, topEdge);
+            int bottom = first + (i * 2);
+            int top = bottom + 1;
+            int nextBottom = bottom + 2;
+            int nextTop = bottom + 3;
+            vh.AddTriangle(bottom, nextBottom, nextTop);
+            vh.AddTriangle(bottom, nextTop, top);
         }
     }
 
@@ -318,10 +318,10 @@ public sealed class DeathVizLegendGeometryGraphic : MaskableGraphic
 
     private void DrawBlast(VertexHelper vh, Rect rect, float scale)
     {
-        Color transparent = primary;
+        Color translucent = primary;
         // The blast is a single disc at 0.38 alpha so overlapping icons stay visible through it.
-        transparent.a = 0.38f;
-        Disc(vh, P(rect, scale, 10f, 10f), 7.6f * scale, 0.85f * scale, transparent);
+        translucent.a = 0.38f;
+        Disc(vh, P(rect, scale, 10f, 10f), 7.6f * scale, 0.85f * scale, translucent);
     }
 
     private void DrawDot(VertexHelper vh, Rect rect, float scale)
@@ -355,11 +355,11 @@ public sealed class DeathVizLegendGeometryGraphic : MaskableGraphic
         Vector2 center = P(rect, scale, 10f, 10f);
         Vector2 right = P(rect, scale, 16.7f, 10f);
         Vector2 bottom = P(rect, scale, 10f, 1f);
-        float segment = 0.55f * scale;
-        Polygon(vh, Shade(primary, 1.15f), segment, top, right, center);
-        Polygon(vh, Shade(primary, 0.98f), segment, top, center, left);
-        Polygon(vh, Shade(primary, 0.78f), segment, center, right, bottom);
-        Polygon(vh, Shade(primary, 0.62f), segment, left, center, bottom);
+        float feather = 0.55f * scale;
+        Polygon(vh, Shade(primary, 1.15f), feather, top, right, center);
+        Polygon(vh, Shade(primary, 0.98f), feather, top, center, left);
+        Polygon(vh, Shade(primary, 0.78f), feather, center, right, bottom);
+        Polygon(vh, Shade(primary, 0.62f), feather, left, center, bottom);
     }
 
     private void DrawPyramid(VertexHelper vh, Rect rect, float scale)
@@ -368,10 +368,10 @@ public sealed class DeathVizLegendGeometryGraphic : MaskableGraphic
         Vector2 left = P(rect, scale, 2.5f, 2.5f);
         Vector2 right = P(rect, scale, 17.5f, 2.5f);
         Vector2 front = P(rect, scale, 10f, 7.8f);
-        float segment = 0.6f * scale;
-        Polygon(vh, Shade(primary, 1.08f), segment, top, left, front);
-        Polygon(vh, Shade(primary, 0.80f), segment, top, front, right);
-        Polygon(vh, Shade(primary, 0.64f), segment, left, right, front);
+        float feather = 0.6f * scale;
+        Polygon(vh, Shade(primary, 1.08f), feather, top, left, front);
+        Polygon(vh, Shade(primary, 0.80f), feather, top, front, right);
+        Polygon(vh, Shade(primary, 0.64f), feather, left, right, front);
     }
 
     private void DrawInvertedTriangle(VertexHelper vh, Rect rect, float scale)
@@ -472,12 +472,12 @@ public sealed class DeathVizLegendGeometryGraphic : MaskableGraphic
         {
             // This points inward toward the centroid, so the opaque core sits inside the outline;
             // a point at the centroid is not moved.
-            Vector2 outward = centroid - points[i];
-            if (outward.sqrMagnitude > 0.0001f)
+            Vector2 inward = centroid - points[i];
+            if (inward.sqrMagnitude > 0.0001f)
             {
-                outward.Normalize();
+                inward.Normalize();
             }
-            Vertex(vh, points[i] + (outward * feather), tint);
+            Vertex(vh, points[i] + (inward * feather), tint);
         }
 
         int outerStart = vh.currentVertCount;

@@ -137,9 +137,8 @@ public static class DeathVizProjectileFilter
         {
             return false;
         }
-        bool hasProjectilePathEvidence = track.has_projectile_path_evidence ||
-                                         ProjectileIdHasPureProjectileImpactEvent(telemetry, projectileId);
-        return hasProjectilePathEvidence;
+        return track.has_projectile_path_evidence ||
+               ProjectileIdHasPureProjectileImpactEvent(telemetry, projectileId);
     }
 
     private static bool ProjectileIdHasPureProjectileImpactEvent(RunTelemetry telemetry, string projectileId)

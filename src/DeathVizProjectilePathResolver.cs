@@ -153,22 +153,22 @@ public static class DeathVizProjectilePathResolver
                 projectileId,
                 track,
                 tryResolveFallbackStart,
-                out Vector3 path01,
+                out Vector3 directSpawnPos,
                 includeLegacyKillingDamageFallback))
         {
             if (TryGetProjectileImpactWorldPosition(
                 telemetry,
                 projectileId,
                 track,
-                out Vector3 impact01,
+                out Vector3 directImpactPos,
                 includeLegacyKillingDamageFallback))
             {
                 // A spawn and impact within 0.05 units would make a zero-length line. In that case
                 // the sampled path below is built instead.
-                if (Vector3.Distance(path01, impact01) > 0.05f)
+                if (Vector3.Distance(directSpawnPos, directImpactPos) > 0.05f)
                 {
-                    points.Add(path01);
-                    points.Add(impact01);
+                    points.Add(directSpawnPos);
+                    points.Add(directImpactPos);
                     return points;
                 }
             }
@@ -179,12 +179,12 @@ public static class DeathVizProjectilePathResolver
                 projectileId,
                 track,
                 tryResolveFallbackStart,
-                out Vector3 path00,
+                out Vector3 spawnPos,
                 includeLegacyKillingDamageFallback))
         {
             // The spawn point is the first valid sample, so the loop below skips that same sample
             // through the separation check.
-            AddPointIfSeparated(points, path00, 0.05f);
+            AddPointIfSeparated(points, spawnPos, 0.05f);
         }
 
         if (track.samples != null)

@@ -361,15 +361,15 @@ public static class DeathVizProjectileReplayResolver
             }
         }
 
-        Vector3 detonationPos;
+        Vector3 headPos;
         // Adds the interpolated position at realTime so the trail head moves smoothly between
         // samples.
-        if (TryGetProjectileWorldPositionAtTime(track, realTime, out detonationPos))
+        if (TryGetProjectileWorldPositionAtTime(track, realTime, out headPos))
         {
             if (points.Count == 0 ||
-                Vector3.Distance(points[points.Count - 1], detonationPos) > ReplayAlivePad)
+                Vector3.Distance(points[points.Count - 1], headPos) > ReplayAlivePad)
             {
-                points.Add(detonationPos);
+                points.Add(headPos);
             }
         }
 

@@ -109,26 +109,26 @@ public static class DeathVizProjectileVisualPolicy
             return 0.0171f;
         }
 
-        return 0.012f;
+        return DeathViz3DStyle.ProjectilePathWidth;
     }
 
     public static float Get2DStaticPathWidth(ProjectileTrack track, RunTelemetry telemetry)
     {
         if (IsLethalProjectile(track, telemetry)) return 0.088f;
         if (IsHitProjectile(track)) return 0.07942f;
-        return 0.057199996f;
+        return DeathViz2DStyle.ProjectilePathWidth;
     }
 
     public static float Get3DStaticHitMarkerScale(ProjectileTrack track, RunTelemetry telemetry)
     {
-        if (IsLethalProjectile(track, telemetry)) return 0.219978f;
-        return 0.139986f;
+        if (IsLethalProjectile(track, telemetry)) return DeathViz3DStyle.ProjectileKillingHitSphereScale;
+        return DeathViz3DStyle.ProjectileHitSphereScale;
     }
 
     public static float Get2DStaticHitMarkerScale(ProjectileTrack track, RunTelemetry telemetry)
     {
-        if (IsLethalProjectile(track, telemetry)) return 0.516615f;
-        return 0.25997397f;
+        if (IsLethalProjectile(track, telemetry)) return DeathViz2DStyle.ProjectileKillingHitMarkerScale;
+        return DeathViz2DStyle.ProjectileHitMarkerScale;
     }
 
     public static float Get3DActiveTrailWidth(ProjectileTrack track, RunTelemetry telemetry)
@@ -156,35 +156,35 @@ public static class DeathVizProjectileVisualPolicy
     public static float Get2DActiveMarkerScale(ProjectileTrack track, RunTelemetry telemetry)
     {
         if (IsLethalProjectile(track, telemetry)) return 0.2789721f;
-        return 0.206646f;
+        return DeathViz2DStyle.ProjectileMarkerScale;
     }
 
     public static float Get3DPathEndConeLength(ProjectileTrack track, RunTelemetry telemetry)
     {
-        if (IsLethalProjectile(track, telemetry)) return 0.39329398f;
-        if (IsHitProjectile(track)) return 0.3333f;
-        return 0.283305f;
+        if (IsLethalProjectile(track, telemetry)) return DeathViz3DStyle.KillingProjectilePathEndConeLength;
+        if (IsHitProjectile(track)) return DeathViz3DStyle.HitProjectilePathEndConeLength;
+        return DeathViz3DStyle.ProjectilePathEndConeLength;
     }
 
     public static float Get3DPathEndConeRadius(ProjectileTrack track, RunTelemetry telemetry)
     {
-        if (IsLethalProjectile(track, telemetry)) return 0.113322f;
-        if (IsHitProjectile(track)) return 0.093324f;
-        return 0.079992f;
+        if (IsLethalProjectile(track, telemetry)) return DeathViz3DStyle.KillingProjectilePathEndConeRadius;
+        if (IsHitProjectile(track)) return DeathViz3DStyle.HitProjectilePathEndConeRadius;
+        return DeathViz3DStyle.ProjectilePathEndConeRadius;
     }
 
     public static float Get2DPathEndTriangleLength(ProjectileTrack track, RunTelemetry telemetry)
     {
-        if (IsLethalProjectile(track, telemetry)) return 0.449955f;
-        if (IsHitProjectile(track)) return 0.39329398f;
-        return 0.34996498f;
+        if (IsLethalProjectile(track, telemetry)) return DeathViz2DStyle.KillingProjectilePathEndTriangleLength;
+        if (IsHitProjectile(track)) return DeathViz2DStyle.HitProjectilePathEndTriangleLength;
+        return DeathViz2DStyle.ProjectilePathEndTriangleLength;
     }
 
     public static float Get2DPathEndTriangleHalfWidth(ProjectileTrack track, RunTelemetry telemetry)
     {
-        if (IsLethalProjectile(track, telemetry)) return 0.179982f;
-        if (IsHitProjectile(track)) return 0.153318f;
-        return 0.13332f;
+        if (IsLethalProjectile(track, telemetry)) return DeathViz2DStyle.KillingProjectilePathEndTriangleHalfWidth;
+        if (IsHitProjectile(track)) return DeathViz2DStyle.HitProjectilePathEndTriangleHalfWidth;
+        return DeathViz2DStyle.ProjectilePathEndTriangleHalfWidth;
     }
 
     /// <summary>
@@ -203,26 +203,26 @@ public static class DeathVizProjectileVisualPolicy
             return 0.0171f;
         }
 
-        return 0.012f;
+        return DeathViz3DStyle.ProjectilePathWidth;
     }
 
     public static float Get2DStaticPathWidth(ProjectileTrack track)
     {
         if (IsKillingProjectile(track)) return 0.088f;
         if (IsHitProjectile(track)) return 0.07942f;
-        return 0.057199996f;
+        return DeathViz2DStyle.ProjectilePathWidth;
     }
 
     public static float Get3DStaticHitMarkerScale(ProjectileTrack track)
     {
-        if (IsKillingProjectile(track)) return 0.219978f;
-        return 0.139986f;
+        if (IsKillingProjectile(track)) return DeathViz3DStyle.ProjectileKillingHitSphereScale;
+        return DeathViz3DStyle.ProjectileHitSphereScale;
     }
 
     public static float Get2DStaticHitMarkerScale(ProjectileTrack track)
     {
-        if (IsKillingProjectile(track)) return 0.516615f;
-        return 0.25997397f;
+        if (IsKillingProjectile(track)) return DeathViz2DStyle.ProjectileKillingHitMarkerScale;
+        return DeathViz2DStyle.ProjectileHitMarkerScale;
     }
 
     public static float Get3DActiveTrailWidth(ProjectileTrack track)
@@ -250,34 +250,34 @@ public static class DeathVizProjectileVisualPolicy
     public static float Get2DActiveMarkerScale(ProjectileTrack track)
     {
         if (IsKillingProjectile(track)) return 0.2789721f;
-        return 0.206646f;
+        return DeathViz2DStyle.ProjectileMarkerScale;
     }
 
     public static float Get3DPathEndConeLength(ProjectileTrack track)
     {
-        if (IsKillingProjectile(track)) return 0.39329398f;
-        if (IsHitProjectile(track)) return 0.3333f;
-        return 0.283305f;
+        if (IsKillingProjectile(track)) return DeathViz3DStyle.KillingProjectilePathEndConeLength;
+        if (IsHitProjectile(track)) return DeathViz3DStyle.HitProjectilePathEndConeLength;
+        return DeathViz3DStyle.ProjectilePathEndConeLength;
     }
 
     public static float Get3DPathEndConeRadius(ProjectileTrack track)
     {
-        if (IsKillingProjectile(track)) return 0.113322f;
-        if (IsHitProjectile(track)) return 0.093324f;
-        return 0.079992f;
+        if (IsKillingProjectile(track)) return DeathViz3DStyle.KillingProjectilePathEndConeRadius;
+        if (IsHitProjectile(track)) return DeathViz3DStyle.HitProjectilePathEndConeRadius;
+        return DeathViz3DStyle.ProjectilePathEndConeRadius;
     }
 
     public static float Get2DPathEndTriangleLength(ProjectileTrack track)
     {
-        if (IsKillingProjectile(track)) return 0.449955f;
-        if (IsHitProjectile(track)) return 0.39329398f;
-        return 0.34996498f;
+        if (IsKillingProjectile(track)) return DeathViz2DStyle.KillingProjectilePathEndTriangleLength;
+        if (IsHitProjectile(track)) return DeathViz2DStyle.HitProjectilePathEndTriangleLength;
+        return DeathViz2DStyle.ProjectilePathEndTriangleLength;
     }
 
     public static float Get2DPathEndTriangleHalfWidth(ProjectileTrack track)
     {
-        if (IsKillingProjectile(track)) return 0.179982f;
-        if (IsHitProjectile(track)) return 0.153318f;
-        return 0.13332f;
+        if (IsKillingProjectile(track)) return DeathViz2DStyle.KillingProjectilePathEndTriangleHalfWidth;
+        if (IsHitProjectile(track)) return DeathViz2DStyle.HitProjectilePathEndTriangleHalfWidth;
+        return DeathViz2DStyle.ProjectilePathEndTriangleHalfWidth;
     }
 }

@@ -527,7 +527,7 @@ public static class DeathVizReplaySampleResolver
         // Trail smoothing parameters, 8 and 18, shared by every trail built here.
         return VisualPathSmoother.SmoothForSingleLine(
             points,
-            8,
-            18f);
+            TelemetryConstants.VisualPathSmoothingSamplesPerSegment,
+            TelemetryConstants.VisualPathSmoothingMaxSegmentDistance);
     }
 }

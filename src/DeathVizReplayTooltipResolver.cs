@@ -44,8 +44,8 @@ public sealed class DeathVizDotReplayGroup
         {
             float aTime = a != null && a.evt != null ? a.evt.t : float.MaxValue;
             float bTime = b != null && b.evt != null ? b.evt.t : float.MaxValue;
-            int time = aTime.CompareTo(bTime);
-            if (time != 0) return time;
+            int timeOrder = aTime.CompareTo(bTime);
+            if (timeOrder != 0) return timeOrder;
             int ai = a != null ? a.eventIndex : int.MaxValue;
             int bi = b != null ? b.eventIndex : int.MaxValue;
             return ai.CompareTo(bi);

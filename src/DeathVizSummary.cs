@@ -52,19 +52,19 @@ public class DeathVizSummary
         TelemetryEvent lethalEvent = FindAuthoritativeLethalDamageEvent(telemetry);
         // Prefers the hit kind of the recorded lethal event. The caller's attackKind is used only
         // when no killing-blow event exists.
-        string loadedAttackKind = lethalEvent != null
+        string resolvedAttackKind = lethalEvent != null
             ? DeathVizHitPolicy.ResolveHitKindForEvent(lethalEvent, registryMatch, true)
             : DeathVizHitPolicy.NormalizeHitKind(attackKind);
-        bool usingInscriptionDot = DeathVizHitPolicy.NormalizeHitKind(loadedAttackKind) == "dot";
-        string dotTypeName = usingInscriptionDot
+        bool isDotDeath = DeathVizHitPolicy.NormalizeHitKind(resolvedAttackKind) == "dot";
+        string dotTypeName = isDotDeath
             ? DeathVizLabelFormatter.CleanAttackName(telemetry.death.killing_blow_dot_type)
             : "";
         // lethalEvent may be null at this point.
-        string attackMechanism = DeathVizHitPolicy.GetAttackMechanismDisplayName(lethalEvent, loadedAttackKind);
+        string attackMechanism = DeathVizHitPolicy.GetAttackMechanismDisplayName(lethalEvent, resolvedAttackKind);
 
         // Attack Type: for DOTs, name the damage type; for everything else,
         // label how the damage actually arrived.
-        if (usingInscriptionDot && !string.IsNullOrWhiteSpace(dotTypeName))
+        if (isDotDeath && !string.IsNullOrWhiteSpace(dotTypeName))
         {
             string dotWithSub = dotTypeName + " / Damage Over Time";
             attackType = DeathVizHitPolicy.IsProjectileDelivery(lethalEvent)
@@ -97,13 +97,13 @@ public class DeathVizSummary
         // For damage over time, the game may report the DoT controller itself as the inflictor. In
         // that case the DoT type name is shown instead.
         bool inflictorIsDotController =
-            usingInscriptionDot &&
+            isDotDeath &&
             inflictorRaw.IndexOf("DotController", StringComparison.OrdinalIgnoreCase) >= 0;
         string inflictorDisplay = inflictorIsDotController && !string.IsNullOrWhiteSpace(dotTypeName)
             ? dotTypeName
             : DeathVizLabelFormatter.CleanAttackName(inflictorRaw);
 
-        if (!usingInscriptionDot && lethalEvent != null)
+        if (!isDotDeath && lethalEvent != null)
         {
             bool inflictorIsAttacker =
                 !string.IsNullOrWhiteSpace(lethalEvent.inflictor_id) &&
@@ -138,11 +138,11 @@ public class DeathVizSummary
         GetEnemyStatusCounts(telemetry, out aliveEnemies, out deadEnemies);
         enemyCounts = string.Format("Enemies: {0} Alive | {1} Dead", aliveEnemies, deadEnemies);
 
-        string dotSourceAttack = usingInscriptionDot
+        string dotSourceAttack = isDotDeath
             ? DeathVizLabelFormatter.CleanAttackName(telemetry.death.killing_blow_dot_source_attack_name)
             : "";
         // Starts from the DoT source attack. A found registry match below then overrides it.
-        likelyAttack = usingInscriptionDot && !string.IsNullOrWhiteSpace(dotSourceAttack)
+        likelyAttack = isDotDeath && !string.IsNullOrWhiteSpace(dotSourceAttack)
             ? "Likely Attack: " + dotSourceAttack
             : "Likely Attack: unknown";
         registryConfidence = "Registry Match: none";
@@ -158,7 +158,7 @@ public class DeathVizSummary
             }
             else
             {
-                likelyAttack = "Likely Attack: " + VizUtil.HumanizeAttackKindForPanel(loadedAttackKind);
+                likelyAttack = "Likely Attack: " + VizUtil.HumanizeAttackKindForPanel(resolvedAttackKind);
             }
 
             registryConfidence = string.Format(
@@ -252,7 +252,7 @@ public class DeathVizSummary
         if (telemetry == null || telemetry.events == null)
             return null;
 
-        TelemetryEvent bestAuthoritative = null;
+        TelemetryEvent fallback = null;
 
         // Scans from newest to oldest. The first authoritative match wins immediately, and the
         // fallback keeps the newest non-authoritative one.
@@ -269,11 +269,11 @@ public class DeathVizSummary
             if (ev.authoritative)
                 return ev;
 
-            if (bestAuthoritative == null)
-                bestAuthoritative = ev;
+            if (fallback == null)
+                fallback = ev;
         }
 
-        return bestAuthoritative;
+        return fallback;
     }
 
     private static string HumanizeAttributionMethod(string method, bool inferred)

@@ -20,7 +20,7 @@ public static class VisualPathSmoother
     {
         // Uses a 70 degree turn threshold and a 135 degree reverse threshold. Hard-turn splitting
         // is currently off, so these values have no effect.
-        return SmoothForSingleLine(rawPoints, samplesPerSegment, maxSegmentDistance, 70f, 135f);
+        return SmoothForSingleLine(rawPoints, samplesPerSegment, maxSegmentDistance, TelemetryConstants.VisualPathSmoothingMaxTurnAngleDeg, TelemetryConstants.VisualPathSmoothingReverseTurnAngleDeg);
     }
 
     public static List<Vector3> SmoothForSingleLine(
