@@ -79,12 +79,12 @@ public class DamageClassifier
         if (hasAttacker && (!hasInflictor || damageInfo.inflictor == attacker.gameObject) && HasActiveMeleeAttack(attacker))
             return "melee";
 
-        if (hasAttacker && hasInflictor && damageInfo.inflictor == attacker.gameObject && distance <= 5.5f && Mathf.Abs(verticalDistance) <= 3.5f)
+        if (hasAttacker && hasInflictor && damageInfo.inflictor == attacker.gameObject && distance <= TelemetryConstants.ConservativeMeleeRange && Mathf.Abs(verticalDistance) <= 3.5f)
             return "melee";
 
         // Catch-all proximity rule: any attacker within 5.5 units and 3.5 vertical counts as
         // melee, even with a foreign inflictor.
-        if (hasAttacker && !hasProjectileController && distance <= 5.5f && Mathf.Abs(verticalDistance) <= 3.5f)
+        if (hasAttacker && !hasProjectileController && distance <= TelemetryConstants.ConservativeMeleeRange && Mathf.Abs(verticalDistance) <= 3.5f)
             return "melee";
 
         // Environment is only chosen when no attacker exists, from inflictor name tokens.

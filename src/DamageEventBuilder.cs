@@ -212,7 +212,7 @@ public class DamageEventBuilder
         if (damageEvent == null || inflictor == null) return false;
 
         var markedPersistentArea = string.Equals(damageEvent.hit_kind, "persistent_area", StringComparison.OrdinalIgnoreCase);
-        var zone = false;
+        var hasDotZone = false;
         var transform = inflictor.transform;
         var hasHitBounds = false;
         var hitBounds = new Bounds();
@@ -228,7 +228,7 @@ public class DamageEventBuilder
             var componentType = component.GetType().Name;
             if (string.Equals(componentType, "ProjectileDotZone", StringComparison.Ordinal))
             {
-                zone = true;
+                hasDotZone = true;
                 // A later zone component in the hierarchy overrides an earlier one as the centre
                 // source.
                 transform = component.transform;
@@ -254,9 +254,9 @@ public class DamageEventBuilder
             }
         }
 
-        if (!markedPersistentArea && !zone) return false;
+        if (!markedPersistentArea && !hasDotZone) return false;
 
-        if (zone)
+        if (hasDotZone)
         {
             damageEvent.hit_kind = "persistent_area";
             damageEvent.unknown_signature = "";
@@ -275,7 +275,7 @@ public class DamageEventBuilder
 
         if (string.IsNullOrWhiteSpace(damageEvent.persistent_area_measurement))
         {
-            damageEvent.persistent_area_measurement = zone
+            damageEvent.persistent_area_measurement = hasDotZone
                 ? "projectile_dot_zone_transform"
                 : "stationary_projectile_transform";
         }
@@ -297,7 +297,7 @@ public class DamageEventBuilder
         damageEvent.persistent_area_center[1] = center.y;
         damageEvent.persistent_area_center[2] = center.z;
         damageEvent.persistent_area_radius = radius;
-        damageEvent.persistent_area_measurement = zone
+        damageEvent.persistent_area_measurement = hasDotZone
             ? "projectile_dot_zone_hitbox_bounds"
             : "stationary_projectile_hitbox_bounds";
         return true;

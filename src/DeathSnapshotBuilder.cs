@@ -110,7 +110,7 @@ public class DeathSnapshotBuilder
             telemetry,
             lethalEvent,
             telemetry.death.t,
-            1.0f);
+            TelemetryConstants.DeathCandidateDisplayWindow);
             telemetry.events.Add(BuildDeathEvent(telemetry.death, lethalEvent));
             return lethalEvent;
         }
@@ -126,7 +126,7 @@ public class DeathSnapshotBuilder
         telemetry.death.killing_blow_inflictor_name = "";
         telemetry.death.killing_blow_inflictor_has_projectile_controller = false;
 
-        CaptureDeathCandidates(telemetry, telemetry.death.t, 1.0f);
+        CaptureDeathCandidates(telemetry, telemetry.death.t, TelemetryConstants.DeathCandidateDisplayWindow);
         telemetry.events.Add(BuildDeathEvent(telemetry.death, lethalEvent));
 
         return null;
@@ -176,7 +176,7 @@ public class DeathSnapshotBuilder
         TelemetryEvent pendingEvent = null;
         // The pending lethal context is trusted only if it is at most 0.1 s older than the death
         // time.
-        if (session.PendingLethalContext.IsRecent(runTimer, 0.1f))
+        if (session.PendingLethalContext.IsRecent(runTimer, TelemetryConstants.FallbackCandidateWindow))
         {
             pendingEvent = session.PendingLethalContext.DamageEvent;
         }
@@ -184,7 +184,7 @@ public class DeathSnapshotBuilder
         // The fallback candidate window is 0.1 s, much tighter than the 1 s window used on the
         // authoritative path.
         List<TelemetryEvent> recentDamageEvents =
-            GetRecentDamageCandidates(telemetry, telemetry.death.t, 0.1f);
+            GetRecentDamageCandidates(telemetry, telemetry.death.t, TelemetryConstants.FallbackCandidateWindow);
 
         foreach (TelemetryEvent evt in recentDamageEvents)
             telemetry.death.candidates.Add(BuildDeathCandidate(evt));
@@ -207,7 +207,7 @@ public class DeathSnapshotBuilder
             HostileContext bestCtx = FindBestHostileContext(
                 session,
                 telemetry.death.t,
-                0.1f);
+                TelemetryConstants.FallbackCandidateWindow);
 
             if (bestCtx != null)
             {
@@ -702,7 +702,7 @@ public class DeathSnapshotBuilder
             if (delta < 0f)
                 continue;
 
-            if (delta > 0.5f)
+            if (delta > TelemetryConstants.AuthoritativeDamageMatchWindow)
                 break;
 
             if (delta < bestDelta)

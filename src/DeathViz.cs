@@ -126,9 +126,9 @@ public class Plugin : BaseUnityPlugin
     private float lastDamageLoggedAt { get => session.LastDamageLoggedAt; set => session.LastDamageLoggedAt = value; }
     private int lastDamageEventIndex { get => session.LastDamageEventIndex; set => session.LastDamageEventIndex = value; }
 
-    private static float SampleInterval => 0.25f;
-    private static float SlidingWindowSeconds => 15f;
-    private static float DuplicateDamageWindow => 0.02f;
+    private static float SampleInterval => TelemetryConstants.SampleInterval;
+    private static float SlidingWindowSeconds => TelemetryConstants.SlidingWindowSeconds;
+    private static float DuplicateDamageWindow => TelemetryConstants.DuplicateDamageWindow;
 
     void Awake()
     {
@@ -210,7 +210,7 @@ public class Plugin : BaseUnityPlugin
             {
                 // A body that vanishes with health already at zero, or within 0.1 s of a captured
                 // lethal hit, is read as a death; otherwise it is taken as a scene change.
-                bool looksLikeDeath = lastHealth <= 0f || pendingLethalContext.IsRecent(runTimer, 0.1f);
+                bool looksLikeDeath = lastHealth <= 0f || pendingLethalContext.IsRecent(runTimer, TelemetryConstants.FallbackCandidateWindow);
 
                 if (looksLikeDeath)
                 {
@@ -538,7 +538,7 @@ public class Plugin : BaseUnityPlugin
         }
 
         perceptionTracker.PopulateNearbyEnemies(telemetry);
-        perceptionTracker.AggregateRecentDamageToNearbyEnemies(telemetry, 15f);
+        perceptionTracker.AggregateRecentDamageToNearbyEnemies(telemetry, SlidingWindowSeconds);
         ProjectileEvidenceFinalizer.FinalizeForDeath(telemetry, Logger);
 
         WriteTelemetryToDisk();
@@ -562,7 +562,7 @@ public class Plugin : BaseUnityPlugin
             runTimer);
 
         perceptionTracker.PopulateNearbyEnemies(telemetry);
-        perceptionTracker.AggregateRecentDamageToNearbyEnemies(telemetry, 15f);
+        perceptionTracker.AggregateRecentDamageToNearbyEnemies(telemetry, SlidingWindowSeconds);
         ProjectileEvidenceFinalizer.FinalizeForDeath(telemetry, Logger);
 
         WriteTelemetryToDisk();
@@ -688,14 +688,14 @@ public class Plugin : BaseUnityPlugin
         if (death.killer != null && !string.IsNullOrEmpty(death.killer.id))
             keepIds.Add(death.killer.id);
 
-        foreach (TelemetryEvent chosen in telemetry.events)
+        foreach (TelemetryEvent evt in telemetry.events)
         {
-            if (chosen == null) continue;
-            if (chosen.type != "damage_taken") continue;
-            if (chosen.t < cutoff || chosen.t > deathTime) continue;
-            if (string.IsNullOrEmpty(chosen.attacker_id)) continue;
+            if (evt == null) continue;
+            if (evt.type != "damage_taken") continue;
+            if (evt.t < cutoff || evt.t > deathTime) continue;
+            if (string.IsNullOrEmpty(evt.attacker_id)) continue;
 
-            keepIds.Add(chosen.attacker_id);
+            keepIds.Add(evt.attacker_id);
         }
 
         foreach (DeathCandidate candidate in death.candidates)

@@ -44,7 +44,7 @@ public class PerceptionTracker
 
         // Both death caches are pruned only when another hostile dies, so entries can outlive 15
         // seconds if no further kill happens; readers filter by time again themselves.
-        float cutoff = runTimer - 15f;
+        float cutoff = runTimer - TelemetryConstants.SlidingWindowSeconds;
         List<string> staleIds = new List<string>();
         foreach (KeyValuePair<string, float> kvp in recentMonsterDeaths)
         {
@@ -75,7 +75,7 @@ public class PerceptionTracker
         float distanceToPlayer = delta.magnitude;
         // Vision is modelled as a 60-unit radius plus a 120-degree cone (60 degrees either side of
         // the body's forward vector).
-        bool inVisionRadius = distanceToPlayer <= 60f;
+        bool inVisionRadius = distanceToPlayer <= TelemetryConstants.EnemyVisionRadius;
 
         bool inVisionCone = false;
         // At zero distance the direction is undefined, so the cone test is skipped and the enemy
@@ -85,7 +85,7 @@ public class PerceptionTracker
             Vector3 directionToPlayer = delta.normalized;
             float dot = Vector3.Dot(enemyBody.transform.forward, directionToPlayer);
             // cos(60°) = 0.5, so dot >= 0.5 means the player lies within 60 degrees of forward.
-            float cosThreshold = Mathf.Cos(60f * Mathf.Deg2Rad);
+            float cosThreshold = Mathf.Cos(TelemetryConstants.EnemyVisionConeHalfAngleDeg * Mathf.Deg2Rad);
             inVisionCone = dot >= cosThreshold;
         }
 
@@ -138,7 +138,7 @@ public class PerceptionTracker
 
         // Each track keeps a rolling 15-second window ending at the newest sample. At runTimer=100
         // every sample with t < 85 is dropped; a sample at exactly 85 stays.
-        float cutoff = runTimer - 15f;
+        float cutoff = runTimer - TelemetryConstants.SlidingWindowSeconds;
         telemetry.enemy_tracks[enemyId].RemoveAll(s => s.t < cutoff);
     }
 
@@ -316,7 +316,7 @@ public class PerceptionTracker
             // snapshot.
             if (recentMonsterDeaths.TryGetValue(enemyId, out float deathAnnouncedAt))
             {
-                float recentDeathCutoff = deathTime - 15f;
+                float recentDeathCutoff = deathTime - TelemetryConstants.SlidingWindowSeconds;
                 if (deathAnnouncedAt >= recentDeathCutoff && deathAnnouncedAt <= deathTime)
                     continue;
             }
@@ -464,7 +464,7 @@ public class PerceptionTracker
         enemySnapshot.last_saw_t = lastSeenT;
         // Duration assumes one sample every 0.25 seconds: 8 sightings give 2.0 seconds. Sightings
         // need not be contiguous.
-        enemySnapshot.saw_duration = sawCount * 0.25f;
+        enemySnapshot.saw_duration = sawCount * TelemetryConstants.SampleInterval;
     }
 
     /// <summary>
@@ -493,7 +493,7 @@ public class PerceptionTracker
             return;
 
         DeathSnapshot death = telemetry.death;
-        death.enemy_summary_window_seconds = 15f;
+        death.enemy_summary_window_seconds = TelemetryConstants.SlidingWindowSeconds;
         death.alive_enemy_count = 0;
         death.dead_enemy_count_in_replay_window = 0;
         death.attacker_enemy_count = 0;
@@ -537,7 +537,7 @@ public class PerceptionTracker
             return 0;
 
         float deathTime = telemetry.death.t;
-        float windowStart = deathTime - 15f;
+        float windowStart = deathTime - TelemetryConstants.SlidingWindowSeconds;
         int count = 0;
 
         foreach (KeyValuePair<string, float> kvp in recentMonsterDeaths)
@@ -723,7 +723,7 @@ public class PerceptionTracker
             return;
 
         float deathTime = telemetry.death.t;
-        float windowStart = deathTime - 15f;
+        float windowStart = deathTime - TelemetryConstants.SlidingWindowSeconds;
 
         foreach (KeyValuePair<string, float> kvp in recentMonsterDeaths)
         {

@@ -112,7 +112,7 @@ public class ProjectileTracker
 
             // Live tracks keep a rolling window of 15 seconds; for example, at runTimer 100
             // samples older than 85 are dropped.
-            float cutoff = runTimer - 15.0f;
+            float cutoff = runTimer - TelemetryConstants.SlidingWindowSeconds;
             track.samples.RemoveAll(s => s.t < cutoff);
             // The minimum distance is recomputed over the retained window, so it can only reflect
             // the last 15 seconds.
@@ -377,23 +377,23 @@ public class ProjectileTracker
     {
         if (telemetry == null || string.IsNullOrWhiteSpace(inflictorId)) return;
 
-        if (!telemetry.projectile_tracks.TryGetValue(inflictorId, out ProjectileTrack projectile))
+        if (!telemetry.projectile_tracks.TryGetValue(inflictorId, out ProjectileTrack track))
         {
-            projectile = new ProjectileTrack();
-            projectile.owner_id = "unknown";
-            projectile.owner_type = "Unknown";
-            projectile.first_seen_t = runTimer;
-            projectile.last_seen_t = runTimer;
-            telemetry.projectile_tracks[inflictorId] = projectile;
+            track = new ProjectileTrack();
+            track.owner_id = "unknown";
+            track.owner_type = "Unknown";
+            track.first_seen_t = runTimer;
+            track.last_seen_t = runTimer;
+            telemetry.projectile_tracks[inflictorId] = track;
         }
 
         // This overload does not set has_damage_evidence, so the finalizer keeps such a track only
         // if a linked damage event is found.
-        projectile.hit_player = true;
+        track.hit_player = true;
 
         if (isKillingProjectile)
         {
-            projectile.is_killing_projectile = true;
+            track.is_killing_projectile = true;
         }
     }
 
@@ -401,7 +401,7 @@ public class ProjectileTracker
     {
         if (telemetry == null || telemetry.projectile_tracks == null) return;
 
-        float cutoff = runTimer - 15.0f;
+        float cutoff = runTimer - TelemetryConstants.SlidingWindowSeconds;
         foreach (KeyValuePair<string, ProjectileTrack> pair in telemetry.projectile_tracks)
         {
             ProjectileTrack track = pair.Value;
@@ -424,9 +424,8 @@ public class ProjectileTracker
             // Tracks with any hit evidence survive even after all their samples age out, so the
             // death report can still name them.
             bool hasHitEvidence = track.hit_player || track.is_killing_projectile || track.has_damage_evidence;
-            bool shouldKeep = hasHitEvidence;
 
-            if (track.samples.Count == 0 && !shouldKeep)
+            if (track.samples.Count == 0 && !hasHitEvidence)
             {
                 toRemove.Add(pair.Key);
             }

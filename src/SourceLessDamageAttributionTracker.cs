@@ -104,7 +104,7 @@ public sealed class SourceLessDamageAttributionTracker
 
         // Attribution needs two hits in a row that name the same candidate. The first hit sets the
         // count to 1, and a hit with no candidate resets it to 0.
-        if (sequence.candidateConfirmations < 2)
+        if (sequence.candidateConfirmations < TelemetryConstants.SourceLessCandidateConfirmations)
         {
             return false;
         }
@@ -162,7 +162,7 @@ public sealed class SourceLessDamageAttributionTracker
         // latest hit, so steady damage can extend a chain indefinitely. Example: hits at 10.0 and
         // 10.6 chain, but a hit at 11.4 after 10.6 has a gap of 0.8 and starts a new sequence.
         return gap >= 0.0f
-            && gap <= 0.75f
+            && gap <= TelemetryConstants.SourceLessSequenceMaxGap
             && sequence.damageFlags == damageEvent.damage_flags
             && Mathf.Abs(sequence.procCoefficient - damageEvent.proc_coefficient) <= 0.001f;
     }
@@ -223,7 +223,7 @@ public sealed class SourceLessDamageAttributionTracker
         // last second. A negative time means it never did.
         float lastMechanicT = Mathf.Max(context.last_los_t, context.last_saw_player_t);
         float mechanicAge = now - lastMechanicT;
-        if (lastMechanicT < 0.0f || mechanicAge < 0.0f || mechanicAge > 1.0f)
+        if (lastMechanicT < 0.0f || mechanicAge < 0.0f || mechanicAge > TelemetryConstants.SourceLessCandidateTargetingWindow)
             return false;
         return IsActionState(context.last_body_state) || IsActionState(context.last_weapon_state) || IsActionState(context.last_aim_state);
     }
@@ -239,9 +239,9 @@ public sealed class SourceLessDamageAttributionTracker
             return false;
         float age = now - context.last_seen_t;
         // The enemy must have been seen within 0.5 s and be within 0 to 60 units of the player.
-        if (age < 0.0f || age > 0.5f)
+        if (age < 0.0f || age > TelemetryConstants.SourceLessCandidateSampleMaxAge)
             return false;
-        return context.last_distance_to_player >= 0.0f && context.last_distance_to_player <= 60.0f;
+        return context.last_distance_to_player >= 0.0f && context.last_distance_to_player <= TelemetryConstants.SourceLessCandidateMaxDistance;
     }
 
     private static bool IsActionState(string stateName)
@@ -284,7 +284,7 @@ public sealed class SourceLessDamageAttributionTracker
             sourceAimState = context.last_aim_state,
             sourceStateSummary = context.last_state_summary,
             applicationT = sequence.hits.Count > 0 ? sequence.hits[0].damageEvent.t : sequence.lastT,
-            expiresT = sequence.lastT + 0.75f
+            expiresT = sequence.lastT + TelemetryConstants.SourceLessSequenceMaxGap
         };
         evidence.sourcePos[0] = context.last_pos[0];
         evidence.sourcePos[1] = context.last_pos[1];

@@ -446,7 +446,7 @@ namespace DeathViz
                 if (!string.Equals(evidence.evidenceKind, "dot", StringComparison.Ordinal) ||
                     evidence.victimInstanceId != victimInstanceId ||
                     evidence.dotIndex != dotIndex ||
-                    now > evidence.expiresT + 0.5f)
+                    now > evidence.expiresT + TelemetryConstants.DotChainExpiryGrace)
                 {
                     continue;
                 }
@@ -474,7 +474,7 @@ namespace DeathViz
             var stale = new List<string>();
             foreach (var kv in evidenceById)
             {
-                if (now > kv.Value.expiresT + 0.5f)
+                if (now > kv.Value.expiresT + TelemetryConstants.DotChainExpiryGrace)
                 {
                     stale.Add(kv.Key);
                 }
@@ -650,8 +650,8 @@ namespace DeathViz
 
             for (int i = 0; i < entries.Count; i++)
             {
-                BlastEvidence se = entries[i];
-                float age = now - se.capturedRealtime;
+                BlastEvidence entry = entries[i];
+                float age = now - entry.capturedRealtime;
                 // A little negative age (down to -0.05 s) is tolerated for blasts stamped at the
                 // same frame time as the hit. Anything older than MaxEvidenceAgeSeconds cannot be
                 // the cause.
@@ -660,23 +660,23 @@ namespace DeathViz
                     continue;
                 }
 
-                float distance = Vector3.Distance(victimPos, se.origin);
+                float distance = Vector3.Distance(victimPos, entry.origin);
                 // The padding of 2 allows for the victim's core position sitting off the blast
                 // sphere's edge. With radius 4, a victim up to 6 m from the origin still counts.
-                if (distance > se.radius + MatchDistancePadding)
+                if (distance > entry.radius + MatchDistancePadding)
                 {
                     continue;
                 }
 
                 bool ownerMatch =
-                    (!string.IsNullOrEmpty(damageAttackerId) && damageAttackerId == se.attackerId) ||
-                    (!string.IsNullOrEmpty(damageInflictorId) && damageInflictorId == se.inflictorId);
+                    (!string.IsNullOrEmpty(damageAttackerId) && damageAttackerId == entry.attackerId) ||
+                    (!string.IsNullOrEmpty(damageInflictorId) && damageInflictorId == entry.inflictorId);
                 bool reportedSourceMatch =
-                    (!string.IsNullOrEmpty(se.sourceId) && se.sourceId == victimId) ||
-                    (!string.IsNullOrEmpty(se.attackerId) && se.attackerId == victimId);
-                bool teamMatch = se.teamIndex != unchecked((TeamIndex)(-1)) &&
+                    (!string.IsNullOrEmpty(entry.sourceId) && entry.sourceId == victimId) ||
+                    (!string.IsNullOrEmpty(entry.attackerId) && entry.attackerId == victimId);
+                bool teamMatch = entry.teamIndex != unchecked((TeamIndex)(-1)) &&
                                  victimTeam != unchecked((TeamIndex)(-1)) &&
-                                 se.teamIndex == victimTeam;
+                                 entry.teamIndex == victimTeam;
 
                 // Without attacker or inflictor ids on the hit, blasts fired by the victim or by
                 // the victim's own team are dropped. Nothing could tell them apart from a hostile
@@ -694,7 +694,7 @@ namespace DeathViz
                 // which is far above any age-plus-distance score within the window (0.35 s gives
                 // at most 0.7 plus distance). It can still win only if no owner-matching blast is
                 // in range, and the owner check after the loop then rejects it.
-                if ((!string.IsNullOrEmpty(se.attackerId) || !string.IsNullOrEmpty(se.inflictorId)) &&
+                if ((!string.IsNullOrEmpty(entry.attackerId) || !string.IsNullOrEmpty(entry.inflictorId)) &&
                     !ownerMatch)
                 {
                     score += 5.0f;
@@ -704,7 +704,7 @@ namespace DeathViz
                 // also matches.
                 if (!string.IsNullOrEmpty(damageInflictorId))
                 {
-                    if (!damageInflictorId.Equals(se.inflictorId, StringComparison.Ordinal))
+                    if (!damageInflictorId.Equals(entry.inflictorId, StringComparison.Ordinal))
                     {
                         score += 0.75f;
                     }

@@ -52,11 +52,11 @@ public sealed class DotAttributionTracker
         var duration = Mathf.Max(0f, dotInfo.duration);
         // A zero or negative duration still keeps the chain alive for two seconds, so ticks
         // arriving right after application can find it.
-        var chainTtl = duration > 0f ? duration : 2f;
+        var chainTtl = duration > 0f ? duration : TelemetryConstants.DotChainFallbackDuration;
 
         // A chain is reused only within half a second after it expires. Reapplying an active dot
         // keeps its chain id, so every tick of a refreshed burn shares one chain.
-        if (!activeChains.TryGetValue(chainKey, out var chain) || now > chain.expiresT + 0.5f)
+        if (!activeChains.TryGetValue(chainKey, out var chain) || now > chain.expiresT + TelemetryConstants.DotChainExpiryGrace)
         {
             chain = new DotChain
             {
@@ -85,7 +85,7 @@ public sealed class DotAttributionTracker
         // application.
         var directKey = BuildDirectKey(victimInstanceId, attackerId);
         if (recentDirectDamage.TryGetValue(directKey, out var recentDirect) &&
-            Mathf.Abs(now - recentDirect.observedT) <= 0.5f)
+            Mathf.Abs(now - recentDirect.observedT) <= TelemetryConstants.DotSourceDamageWindow)
         {
             CaptureSourceFromDirectDamage(chain, recentDirect.damageEvent, registryService);
         }
@@ -126,7 +126,7 @@ public sealed class DotAttributionTracker
             return;
         }
 
-        if (!activeChains.TryGetValue(chainKey, out var chain) || now > chain.expiresT + 0.5f)
+        if (!activeChains.TryGetValue(chainKey, out var chain) || now > chain.expiresT + TelemetryConstants.DotChainExpiryGrace)
         {
             // A tick with no known application gets a short-lived fallback chain built from the
             // tick's own attacker states, so later ticks still share one chain id.
@@ -136,7 +136,7 @@ public sealed class DotAttributionTracker
         {
             // Fallback chains are kept alive only while ticks keep coming, two seconds at a time.
             // Chains from a real application keep their applied expiry.
-            chain.expiresT = now + 2f;
+            chain.expiresT = now + TelemetryConstants.DotChainFallbackDuration;
         }
 
         activeChains[chainKey] = chain;
@@ -178,7 +178,7 @@ public sealed class DotAttributionTracker
         {
             if (chain.victimInstanceId != victimInstanceId || chain.attackerId != attackerId)
                 continue;
-            if (Mathf.Abs(now - chain.applicationT) > 0.5f)
+            if (Mathf.Abs(now - chain.applicationT) > TelemetryConstants.DotSourceDamageWindow)
                 continue;
 
             CaptureSourceFromDirectDamage(chain, damageEvent, registryService);
@@ -197,7 +197,7 @@ public sealed class DotAttributionTracker
             chainId = $"dot-fallback-{Guid.NewGuid():N}",
             applicationT = now,
             applicationDuration = 0f,
-            expiresT = now + 2f,
+            expiresT = now + TelemetryConstants.DotChainFallbackDuration,
             capturedFromApplication = false,
             sourceBodyState = damageEvent.attacker_body_state ?? "",
             sourceWeaponState = damageEvent.attacker_weapon_state ?? "",
@@ -390,7 +390,7 @@ public sealed class DotAttributionTracker
         var staleKeys = new List<string>();
         foreach (var pair in activeChains)
         {
-            if (now > pair.Value.expiresT + 0.5f)
+            if (now > pair.Value.expiresT + TelemetryConstants.DotChainExpiryGrace)
             {
                 staleKeys.Add(pair.Key);
             }
@@ -402,7 +402,7 @@ public sealed class DotAttributionTracker
         var staleDirectKeys = new List<string>();
         foreach (var pair in recentDirectDamage)
         {
-            if (now - pair.Value.observedT > 0.5f)
+            if (now - pair.Value.observedT > TelemetryConstants.DotSourceDamageWindow)
             {
                 staleDirectKeys.Add(pair.Key);
             }
