@@ -884,8 +884,7 @@ public class RegistryService
                 if (type != "damage_taken")
                     continue;
 
-                TelemetryEvent runtimeEvent = BuildTelemetryEventFromJson(evt);
-                UpsertAttackObservation(runtimeEvent, runId, stage);
+                UpsertAttackObservation(BuildTelemetryEventFromJson(evt), runId, stage);
             }
         }
 
@@ -1263,16 +1262,16 @@ public class RegistryService
             return SplitCamel(RemoveCloneSuffix(inflictorName));
         }
 
-        string h = DeathVizHitPolicy.NormalizeHitKind(hitKind);
-        if (h == "aoe_blast") return "AOE Blast";
-        if (h == "aoe_ground") return "Ground AOE";
-        if (h == "beam_or_cone") return "Beam / Cone";
-        if (h == "hitscan") return "Hitscan / Direct Ranged";
-        if (h == "persistent_area") return "Persistent Area";
-        if (h == "projectile") return "Projectile";
-        if (h == "melee") return "Melee";
-        if (h == "dot") return "DOT";
-        if (h == "environment") return "Environment";
+        string normalizedHitKind = DeathVizHitPolicy.NormalizeHitKind(hitKind);
+        if (normalizedHitKind == "aoe_blast") return "AOE Blast";
+        if (normalizedHitKind == "aoe_ground") return "Ground AOE";
+        if (normalizedHitKind == "beam_or_cone") return "Beam / Cone";
+        if (normalizedHitKind == "hitscan") return "Hitscan / Direct Ranged";
+        if (normalizedHitKind == "persistent_area") return "Persistent Area";
+        if (normalizedHitKind == "projectile") return "Projectile";
+        if (normalizedHitKind == "melee") return "Melee";
+        if (normalizedHitKind == "dot") return "DOT";
+        if (normalizedHitKind == "environment") return "Environment";
 
         return "Unknown Attack";
     }
@@ -1908,7 +1907,7 @@ public class RegistryService
 
             // Age is measured in the same units as the event and death times, so the 15 threshold
             // is in those units.
-            if (age > 15f)
+            if (age > TelemetryConstants.SlidingWindowSeconds)
                 break;
 
             // Attacker ids may not line up between events and the death snapshot,
