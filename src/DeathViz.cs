@@ -224,6 +224,13 @@ public class Plugin : BaseUnityPlugin
                     hadBody = false;
                 }
             }
+            else if (hadBody)
+            {
+                // After a saved death the vanished body is the dead one; the next body (a respawn
+                // on the next stage or a revive) starts a new stage, which clears the flag.
+                stageTransitionPending = true;
+                hadBody = false;
+            }
             return;
         }
 
@@ -235,8 +242,8 @@ public class Plugin : BaseUnityPlugin
 
         hadBody = true;
 
-        // After a death is saved, sampling stops but hadBody stays true, so the vanished body is
-        // not counted as a second death.
+        // After a death is saved, sampling stops until a new body starts the next stage, so the
+        // dead body is not counted as a second death.
         if (deathSaved)
             return;
 
@@ -587,6 +594,7 @@ public class Plugin : BaseUnityPlugin
         telemetry.player_samples.Clear();
         telemetry.enemy_tracks.Clear();
         telemetry.projectile_tracks.Clear();
+        telemetry.death = null;
 
         pendingLethalContext.Reset();
         hostileContextCache.Reset();

@@ -39,6 +39,29 @@ public class RunTests : PluginTest
     }
 
     [Fact]
+    public void APlayerWhoRespawnsAfterASavedDeathIsRecordedOnTheNextStage()
+    {
+        CharacterBody player = StartWithPlayer();
+        CharacterBody lemurian = Game.SpawnMonster("Lemurian", new Vector3(3f, 0f, 0f));
+        Game.Melee(lemurian, player, 5000f);
+        Object.Destroy(player.gameObject);
+        Object.Destroy(lemurian.gameObject);
+        Game.Seconds(0.5f);
+        CharacterBody next = Game.SpawnPlayer(new Vector3(50f, 0f, 50f));
+        CharacterBody golem = Game.SpawnMonster("Golem", new Vector3(50f, 0f, 55f));
+        Game.Seconds(0.5f);
+        Game.Melee(golem, next, 5000f);
+
+        JObject stageFile = ReadTelemetry(TelemetryFiles().Single(f => Path.GetFileName(f).StartsWith("run_death02_")));
+        Assert.Equal(2, (int)stageFile["stage"]);
+        Assert.Equal(JTokenType.Null, stageFile["death"].Type);
+        JObject death = ReadTelemetry(TelemetryFiles().Single(f => Path.GetFileName(f).StartsWith("run_death03_")));
+        Assert.Equal(2, (int)death["stage"]);
+        Assert.Equal("GOLEM_BODY_NAME", (string)death["death"]["killer"]["type"]);
+        Assert.NotEmpty(death["player_samples"]);
+    }
+
+    [Fact]
     public void ANewRunResetsTheTelemetryAndNumbersDeathsOn()
     {
         CharacterBody player = StartWithPlayer();
